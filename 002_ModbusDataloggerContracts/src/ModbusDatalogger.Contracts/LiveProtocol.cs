@@ -1,0 +1,6 @@
+namespace ModbusDatalogger.Contracts;
+
+public static class LiveProtocol
+{
+    public const int Version = 2;
+}

@@ -1,0 +1,86 @@
+namespace ModbusDatalogger.Client.Services;
+
+public class RecipeVersionDto
+{
+    public int Version { get; set; }
+    public string Status { get; set; } = "Draft";
+    public DateTime CreatedAt { get; set; }
+    public string CreatedBy { get; set; } = "";
+    public DateTime? ApprovedAt { get; set; }
+    public string ApprovedBy { get; set; } = "";
+    public string ChangeNote { get; set; } = "";
+    public string Hash { get; set; } = "";
+    public List<RecipeParameterDto> Parameters { get; set; } = new();
+}
+
+public class RecipeDto
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string Description { get; set; } = "";
+    public int? ProductId { get; set; }
+    public string ProductName { get; set; } = "";
+    public bool Archived { get; set; }
+    /// <summary>Version usable for batches and downloads (null ⇒ not yet approved).</summary>
+    public int? ApprovedVersion { get; set; }
+    /// <summary>True ⇒ an unapproved draft version exists.</summary>
+    public bool HasDraft { get; set; }
+    public int ParameterCount { get; set; }
+    public DateTime? LastDownloadAt { get; set; }
+    public List<RecipeVersionDto> Versions { get; set; } = new();
+}
+
+public class RecipeDraftRequest
+{
+    public List<RecipeParameterDto> Parameters { get; set; } = new();
+    public string ChangeNote { get; set; } = "";
+}
+
+public class RecipePreviewRow
+{
+    public string Tag { get; set; } = "";
+    public string Unit { get; set; } = "";
+    public double Target { get; set; }
+    /// <summary>Current PLC value; null ⇒ not readable.</summary>
+    public double? Current { get; set; }
+    public bool Changes { get; set; }
+    /// <summary>Why the download would abort for this row ("" ⇒ ok).</summary>
+    public string Problem { get; set; } = "";
+}
+
+public class RecipeDownloadResult
+{
+    public string Tag { get; set; } = "";
+    public double Target { get; set; }
+    public double? Before { get; set; }
+    public bool Written { get; set; }
+    public bool Verified { get; set; }
+    public double? ReadBack { get; set; }
+    public string Message { get; set; } = "";
+}
+
+public class RecipeDownloadDto
+{
+    public long Id { get; set; }
+    public int RecipeId { get; set; }
+    public string RecipeName { get; set; } = "";
+    public int Version { get; set; }
+    public string UserName { get; set; } = "";
+    public string Reason { get; set; } = "";
+    public DateTime StartedAt { get; set; }
+    public DateTime? FinishedAt { get; set; }
+    public string Status { get; set; } = "";
+    public List<RecipeDownloadResult> Results { get; set; } = new();
+}
+
+/// <summary>One version diff for the change-log / download reports.</summary>
+public class RecipeChangeEvent
+{
+    public DateTime At { get; set; }
+    public string RecipeName { get; set; } = "";
+    public int Version { get; set; }
+    public string Kind { get; set; } = "";
+    public string User { get; set; } = "";
+    public string Detail { get; set; } = "";
+    public List<string> Changes { get; set; } = new();
+}
