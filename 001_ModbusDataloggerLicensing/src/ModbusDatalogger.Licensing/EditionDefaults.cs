@@ -19,8 +19,8 @@ public static class EditionDefaults
     public static bool IsEnabled(Feature feature, ProductEdition edition) => feature switch
     {
         Feature.ModbusRtu => true,
-        Feature.ScheduledReports or Feature.OpcUa or Feature.Mqtt or Feature.Oee or Feature.Api =>
-            edition >= ProductEdition.Plant,
+        Feature.ScheduledReports or Feature.OpcUa or Feature.Mqtt or Feature.Oee or Feature.Api
+            or Feature.Interop => edition >= ProductEdition.Plant,
         _ => edition >= ProductEdition.Scada,
     };
 
@@ -51,7 +51,7 @@ public static class EditionDefaults
     {
         Feature.ModbusRtu => ProductEdition.Logger,
         Feature.ScheduledReports or Feature.OpcUa or Feature.Mqtt or Feature.Oee or Feature.Api
-            => ProductEdition.Plant,
+            or Feature.Interop => ProductEdition.Plant,
         _ => ProductEdition.Scada,
     };
 
@@ -69,6 +69,8 @@ public static class EditionDefaults
         Feature.Oee => "OEE & downtime",
         Feature.Api => "REST API & API keys",
         Feature.Scada3d => "3D plant builder & runtime",
+        Feature.Scripting => "Server scripts & screen logic",
+        Feature.Interop => "Modbus TCP / OPC UA server",
         _ => feature.ToString(),
     };
 }

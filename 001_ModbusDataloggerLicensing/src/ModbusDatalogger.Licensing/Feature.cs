@@ -40,4 +40,10 @@ public enum Feature
 
     /// <summary>Optional 3D visualization for SCADA-generated HMI screens.</summary>
     Scada3d = 11,
+
+    /// <summary>Server scripts and screen/scene logic.</summary>
+    Scripting = 12,
+
+    /// <summary>Serving tag values to other systems (Modbus TCP and OPC UA servers).</summary>
+    Interop = 13,
 }

@@ -8,17 +8,6 @@ using System.Text.RegularExpressions;
 
 namespace ModbusDatalogger.Licensing;
 
-/// <summary>Outcome of reading a license key.</summary>
-public enum LicenseKeyFormat
-{
-    Empty,
-    /// <summary>Old dash-separated token — no signature.</summary>
-    Legacy,
-    Valid,
-    BadSignature,
-    Malformed,
-}
-
 /// <summary>
 /// Signed license keys: a dash-separated token carrying an explicit, signed
 /// entitlement — edition, named features, connection and tag limits, issue

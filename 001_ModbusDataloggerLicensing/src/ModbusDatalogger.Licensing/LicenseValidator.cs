@@ -22,8 +22,11 @@ public static class LicenseValidator
                 return new LicenseCheck(LicenseProblem.LegacyFormat, null,
                     "This is an old-format license key, which is no longer accepted. " +
                     "Ask Torroria for a new license key for this PC.");
-            case LicenseKeyFormat.Malformed:
             case LicenseKeyFormat.BadSignature:
+                return new LicenseCheck(LicenseProblem.Signature, null,
+                    "This is not a valid Torroria SENTRIQ license key. " +
+                    "Check that the whole key was copied.");
+            case LicenseKeyFormat.Malformed:
                 return new LicenseCheck(LicenseProblem.Invalid, null,
                     "This is not a valid Torroria SENTRIQ license key. " +
                     "Check that the whole key was copied.");
@@ -54,4 +57,6 @@ public enum LicenseProblem
     Invalid,
     WrongMachine,
     Expired,
+    /// <summary>Right shape, but the signature does not match: altered or not ours.</summary>
+    Signature,
 }

@@ -43,7 +43,7 @@ public static class S7Addresses
             if (dbNumber is < 1 or > 65535) { error = "Data block numbers are 1-65535."; return false; }
             if (size == S7Size.Bit && bit < 0) { error = "A bit address needs the bit: DB1.DBX0.0."; return false; }
             if (size != S7Size.Bit && bit >= 0) { error = "Only DBX addresses take a bit number."; return false; }
-            address = new S7Address(S7Area.DataBlock, dbNumber, offset, Math.Max(0, bit), size);
+            address = new S7Address(S7Area.Db, dbNumber, offset, Math.Max(0, bit), size);
             return true;
         }
 

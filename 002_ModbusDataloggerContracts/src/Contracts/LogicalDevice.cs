@@ -57,7 +57,7 @@ public static class DeviceRules
                 break;
             case ModbusRtuSettings rtu:
                 ValidateModbus(rtu, errors, rtu: true);
-                if (rtu.Link == Link.Serial)
+                if (rtu.Link == RtuLink.Serial)
                 {
                     if (string.IsNullOrWhiteSpace(rtu.SerialPort))
                         errors.Add("Serial port is required (e.g. COM3 or /dev/ttyUSB0).");

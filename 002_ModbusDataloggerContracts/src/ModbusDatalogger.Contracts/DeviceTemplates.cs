@@ -183,7 +183,7 @@ public static class DeviceTemplateRules
         WriteMin       = t.WriteMin,
         WriteMax       = t.WriteMax,
         // Logged tags log on change; string tags are never logged this way.
-        LogMode        = t.Log && t.DataType != TagDataType.String ? LogMode.OnChange : LogMode.Off,
+        LogMode        = t.Log && t.DataType != TagDataType.String ? LogMode.OnChange : LogMode.Disabled,
         LogIntervalMs  = scanRateMs,
         LogMaxIntervalSec = 600,
         IsEnabled      = true,
@@ -231,7 +231,7 @@ public static class DeviceTemplateRules
                 Writable     = t.Access == TagAccess.ReadWrite,
                 WriteMin     = t.WriteMin,
                 WriteMax     = t.WriteMax,
-                Log          = t.LogMode != LogMode.Off,
+                Log          = t.LogMode != LogMode.Disabled,
             }).ToList(),
         };
     }

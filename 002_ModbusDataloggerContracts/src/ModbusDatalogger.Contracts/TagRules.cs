@@ -85,13 +85,13 @@ public static class TagRules
 
     /// <summary>True for tables that can be written (holding registers and coils).</summary>
     public static bool IsWritableTable(RegisterType t)
-        => t is RegisterType.Holding or RegisterType.Coil;
+        => t is RegisterType.HoldingRegister or RegisterType.Coil;
 
     /// <summary>Tag protocols whose tags are addressed by a symbolic address rather than a
     /// Modbus table + offset.</summary>
     public static bool UsesSymbolicAddress(DeviceProtocol protocol) => protocol
         is DeviceProtocol.EtherNetIp or DeviceProtocol.SiemensS7
-        or DeviceProtocol.InternalS7 or DeviceProtocol.InternalMqttPublish or DeviceProtocol.Internal;
+        or DeviceProtocol.MqttSubscribe or DeviceProtocol.Internal;
 
     /// <summary>The data types a tag's protocol supports.</summary>
     public static IReadOnlyList<TagDataType> AllowedDataTypes(DeviceProtocol protocol, RegisterType table) => protocol switch

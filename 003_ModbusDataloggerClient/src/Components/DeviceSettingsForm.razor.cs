@@ -161,9 +161,9 @@ namespace ModbusDatalogger.Client.Components
                     builder.OpenElement(93, "button");
                     builder.AddAttribute(94, "type", "button");
                     builder.AddAttribute(95, "role", "radio");
-                    builder.AddAttribute(96, "aria-checked", rtu.Link == RtuLink.Gateway);
-                    builder.AddAttribute(97, "class", rtu.Link == RtuLink.Gateway ? "active" : "");
-                    builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { rtu.Link = RtuLink.Gateway; Changed(); }));
+                    builder.AddAttribute(96, "aria-checked", rtu.Link == RtuLink.TcpGateway);
+                    builder.AddAttribute(97, "class", rtu.Link == RtuLink.TcpGateway ? "active" : "");
+                    builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { rtu.Link = RtuLink.TcpGateway; Changed(); }));
                     builder.AddContent(99, "Serial-to-Ethernet gateway");
                     builder.CloseElement();
 

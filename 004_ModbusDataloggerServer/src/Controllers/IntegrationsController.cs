@@ -32,7 +32,7 @@ public class IntegrationsController : ControllerBase
     }
 
     [HttpGet("mqtt")]
-    [RequireFeature(ModbusDatalogger.Licensing.Feature.Historian)]
+    [RequireFeature(ModbusDatalogger.Licensing.Feature.Mqtt)]
     [Authorize(Roles = "Admin")]
     public async Task<ActionResult<ApiResponse<MqttSettings>>> GetMqtt()
     {
@@ -43,7 +43,7 @@ public class IntegrationsController : ControllerBase
     }
 
     [HttpPut("mqtt")]
-    [RequireFeature(ModbusDatalogger.Licensing.Feature.Historian)]
+    [RequireFeature(ModbusDatalogger.Licensing.Feature.Mqtt)]
     [Authorize(Roles = "Admin")]
     public async Task<ActionResult<ApiResponse<MqttSettings>>> SaveMqtt([FromBody] MqttSettings settings)
     {
@@ -88,7 +88,7 @@ public class IntegrationsController : ControllerBase
     }
 
     [HttpGet("mqtt/status")]
-    [RequireFeature(ModbusDatalogger.Licensing.Feature.Historian)]
+    [RequireFeature(ModbusDatalogger.Licensing.Feature.Mqtt)]
     public ActionResult<ApiResponse<object>> MqttStatus()
     {
         return Ok(ApiResponse<object>.Ok(new
@@ -102,7 +102,7 @@ public class IntegrationsController : ControllerBase
 
     /// <summary>Connect + publish one probe message with the saved settings.</summary>
     [HttpPost("mqtt/test")]
-    [RequireFeature(ModbusDatalogger.Licensing.Feature.Historian)]
+    [RequireFeature(ModbusDatalogger.Licensing.Feature.Mqtt)]
     [Authorize(Roles = "Admin,Operator")]
     public async Task<ActionResult<ApiResponse>> MqttTest()
     {

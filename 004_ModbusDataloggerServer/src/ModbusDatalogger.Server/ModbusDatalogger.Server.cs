@@ -119,17 +119,6 @@ namespace ModbusDatalogger.Server.Services
         System.Threading.Tasks.Task<ModbusDatalogger.Server.Models.DTOs.RegisterAnalyticsDto> GetRegisterAnalyticsAsync(string tag, System.DateTime? start, System.DateTime? end, double? highLimit, double? lowLimit, int buckets);
     }
 
-    public interface IAuditLogService
-    {
-        System.Threading.Tasks.Task LogAsync(string userId, string userName, string action, string category, string entityType = default(string), string entityId = default(string), string oldValue = default(string), string newValue = default(string), string ipAddress = default(string), string details = default(string));
-
-        System.Threading.Tasks.Task<ModbusDatalogger.Server.Models.DTOs.AuditLogPageDto> GetLogsAsync(ModbusDatalogger.Server.Models.DTOs.AuditLogFilterDto filter);
-
-        System.Threading.Tasks.Task<ModbusDatalogger.Server.Models.DTOs.AuditLogItemDto> GetLogByIdAsync(long id);
-
-        System.Threading.Tasks.Task<AuditVerifyResultDto> VerifyChainAsync();
-    }
-
     public interface IBackupService
     {
         System.Threading.Tasks.Task<(bool ok, string message, string fileName)> BackupNowAsync();
@@ -368,67 +357,6 @@ namespace ModbusDatalogger.Server.Services
         System.Threading.Tasks.Task<System.Collections.Generic.List<ModbusDatalogger.Server.Models.DTOs.ProcessReportInfoDto>> ListAsync();
 
         System.Threading.Tasks.Task<ModbusDatalogger.Server.Models.DTOs.ProcessReportDto> BuildAsync(string key, System.DateTime fromUtc, System.DateTime toUtc, string generatedBy, System.Threading.CancellationToken ct = default(System.Threading.CancellationToken));
-    }
-
-    public interface IProductionService
-    {
-        System.Threading.Tasks.Task<System.Collections.Generic.List<DowntimeReasonDto>> GetReasonsAsync();
-
-        System.Threading.Tasks.Task<DowntimeReasonDto> SaveReasonAsync(DowntimeReasonDto dto, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task DeleteReasonAsync(int id, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task<System.Collections.Generic.List<ShiftDto>> GetShiftsAsync();
-
-        System.Threading.Tasks.Task<ShiftDto> SaveShiftAsync(ShiftDto dto, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task DeleteShiftAsync(int id, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task<System.Collections.Generic.List<CalendarExceptionDto>> GetExceptionsAsync(System.DateTime fromUtc, System.DateTime toUtc);
-
-        System.Threading.Tasks.Task<CalendarExceptionDto> SaveExceptionAsync(CalendarExceptionDto dto, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task DeleteExceptionAsync(int id, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task<System.Collections.Generic.List<ProductDto>> GetProductsAsync();
-
-        System.Threading.Tasks.Task<ProductDto> SaveProductAsync(ProductDto dto, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task DeleteProductAsync(int id, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task<System.Collections.Generic.List<CriticalParameterDto>> GetParametersAsync();
-
-        System.Threading.Tasks.Task<CriticalParameterDto> SaveParameterAsync(CriticalParameterDto dto, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task DeleteParameterAsync(int id, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task CodeStopAsync(CodeStopRequest req, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task<ParetoDto> GetParetoAsync(System.DateTime fromUtc, System.DateTime toUtc);
-
-        System.Threading.Tasks.Task<ShiftReportDto> GetShiftReportAsync(System.DateOnly localDate);
-
-        System.Threading.Tasks.Task<System.Collections.Generic.List<BatchDto>> GetBatchesAsync(string search, string status, int take);
-
-        System.Threading.Tasks.Task<BatchDto> GetBatchAsync(long id, bool includeLive);
-
-        System.Threading.Tasks.Task<BatchDto> GetRunningBatchAsync();
-
-        System.Threading.Tasks.Task<BatchDto> StartBatchAsync(BatchStartRequest req, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task<BatchDto> EndBatchAsync(long id, BatchEndRequest req, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task<BatchDto> ReviewBatchAsync(long id, BatchReviewRequest req, string userId, string userName, string ip);
-
-        System.Threading.Tasks.Task<BatchMaterialDto> AddMaterialAsync(long batchId, BatchMaterialDto dto, string userName);
-
-        System.Threading.Tasks.Task<TraceResultDto> TraceAsync(string lot);
-
-        System.Threading.Tasks.Task<(string sig, string record)> GetBatchRecordAsync(long id);
-
-        System.Threading.Tasks.Task AddSignatureAsync(ModbusDatalogger.Server.Models.Entities.ElectronicSignature sig);
-
-        System.Threading.Tasks.Task<(int added, int skipped)> ImportMasterDataAsync(System.Collections.Generic.List<DowntimeReasonDto> reasons, System.Collections.Generic.List<ShiftDto> shifts, System.Collections.Generic.List<ProductDto> products, bool overwrite, string userId, string userName, string ip);
     }
 
     public interface IProjectService

@@ -127,7 +127,7 @@ public class ConfigurationService : IConfigurationService
                 tagDto.Name = reg.TagName.Trim();
                 tagDto.DeviceId = deviceId;
                 tagDto.IsEnabled = true;
-                tagDto.LogMode = LogMode.TimeBased;
+                tagDto.LogMode = LogMode.Periodic;
                 edit.Create.Add(tagDto);
             }
         }
@@ -231,11 +231,11 @@ public class ConfigurationService : IConfigurationService
         Set(reg.TileSize ?? "medium", before.TileSize, () => t.TileSize = reg.TileSize ?? "medium");
         Set(reg.Decimals, before.Decimals, () => t.Decimals = reg.Decimals);
         Set(reg.Writable, before.Writable, () => t.Access =
-            reg.Writable && TagRules.IsWritableTable(t.RegisterType) ? TagAccess.ReadWrite : TagAccess.Read);
+            reg.Writable && TagRules.IsWritableTable(t.RegisterType) ? TagAccess.ReadWrite : TagAccess.ReadOnly);
         Set(reg.WriteMin, before.WriteMin, () => t.WriteMin = reg.WriteMin);
         Set(reg.WriteMax, before.WriteMax, () => t.WriteMax = reg.WriteMax);
 
-        if (t.LogMode == LogMode.TimeBased && t.LogIntervalMs != interval && endiannessChanged)
+        if (t.LogMode == LogMode.Periodic && t.LogIntervalMs != interval && endiannessChanged)
             t.LogIntervalMs = interval;
 
         return changed;

@@ -31,8 +31,8 @@ public class DeviceIoService : IDeviceIoService
         if (problems.Count > 0) { result.Message = problems[0]; return result; }
         if (!await ProtocolLicensing.IsLicensedAsync(_features, dto.Protocol))
         { result.Message = ProtocolLicensing.Name(dto.Protocol) + " requires the Plant edition."; return result; }
-        if (dto.Protocol is DeviceProtocol.S7 or DeviceProtocol.GE_PLC && tags.Count == 0 && dto.Id <= 0)
-        { result.Message = dto.Protocol == DeviceProtocol.S7 ? "Add at least one tag (e.g. MW0) to test. S7 has no generic probe address." : "Add at least one controller tag to test."; return result; }
+        if (dto.Protocol is DeviceProtocol.SiemensS7 or DeviceProtocol.EtherNetIp && tags.Count == 0 && dto.Id <= 0)
+        { result.Message = dto.Protocol == DeviceProtocol.SiemensS7 ? "Add at least one tag (e.g. MW0) to test. S7 has no generic probe address." : "Add at least one controller tag to test."; return result; }
 
         // A saved device is tested with its own first tags by default;
         // a new device with no tags gets a protocol probe.
@@ -42,15 +42,15 @@ public class DeviceIoService : IDeviceIoService
             tags = (await db.Tags.AsNoTracking().Where(t => t.DeviceId == dto.Id && t.IsEnabled)
                 .OrderBy(t => t.SortOrder).ThenBy(t => t.Id).Take(MaxTestTags).ToListAsync()).Select(TagService.ToDto).ToList();
         }
-        if (dto.Protocol == DeviceProtocol.Calculated && tags.Count == 0)
+        if (dto.Protocol == DeviceProtocol.Internal && tags.Count == 0)
         { result.Success = true; result.Message = "Calculated & memory tags need no connection."; return result; }
-        if (tags.Count == 0 && dto.Protocol != DeviceProtocol.OPC_UA)
+        if (tags.Count == 0 && dto.Protocol != DeviceProtocol.OpcUa)
             tags.Add(new TagDto { Id = -1, Name = "Probe (HR 0)", RegisterType = RegisterType.HoldingRegister, Address = 0, DataType = TagDataType.Int16 });
         if (tags.Count == 0) // OPC UA with no tags: read the server's state node, proving connectivity
             tags.Add(new TagDto { Id = -1, Name = "Server status", NodeId = "i=2259", DataType = TagDataType.UInt32 });
 
         var defs = tags.Take(MaxTestTags).Select((t, i) => { var c = t.Clone(); if (c.Id == 0) c.Id = -(i + 2); return TagDefinition.From(c); }).ToList();
-        var device = DeviceDefinition.From(new DeviceDto { Id = dto.Protocol == DeviceProtocol.OPC_UA ? 0 : dto.Id, Name = dto.Name, Protocol = dto.Protocol, Settings = dto.Settings, DefaultScanRateMs = dto.DefaultScanRateMs }, protectedSecret);
+        var device = DeviceDefinition.From(new DeviceDto { Id = dto.Protocol == DeviceProtocol.OpcUa ? 0 : dto.Id, Name = dto.Name, Protocol = dto.Protocol, Settings = dto.Settings, DefaultScanRateMs = dto.DefaultScanRateMs }, protectedSecret);
 
         var sw = System.Diagnostics.Stopwatch.StartNew();
         try

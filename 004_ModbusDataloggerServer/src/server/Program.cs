@@ -388,7 +388,7 @@ public class Program
             branch.Use(async (ctx, next) =>
             {
                 var gate = ctx.RequestServices.GetRequiredService<IFeatureGate>();
-                if (!await gate.IsEnabledAsync(Feature.ApiDocumentation))
+                if (!await gate.IsEnabledAsync(Feature.Api))
                 {
                     ctx.Response.StatusCode = StatusCodes.Status403Forbidden;
                     await ctx.Response.WriteAsync("API documentation requires the Plant edition.");

@@ -416,7 +416,7 @@ public class HmiFaceplate : ComponentBase
         get
         {
             if (string.IsNullOrEmpty(Widget.Tag) || IsReserved(Widget.Tag))
-                return Params.FirstOrDefault(p => p.DataType is TagDataType.Int32 or TagDataType.Float)?.Name;
+                return Params.FirstOrDefault(p => p.DataType is TagDataType.Int32 or TagDataType.Float32)?.Name;
             return Widget.Tag;
         }
     }
@@ -433,7 +433,7 @@ public class HmiFaceplate : ComponentBase
                     // A widget sitting on one of the device's other tags is already what the body
                     // shows: drawing it again as a specification row is the same tag twice.
                     && !string.Equals(t.Name, Widget.Tag, StringComparison.OrdinalIgnoreCase))
-        .OrderBy(t => t.DataType is TagDataType.Int32 or TagDataType.Float ? 0 : 1)   // numeric values first
+        .OrderBy(t => t.DataType is TagDataType.Int32 or TagDataType.Float32 ? 0 : 1)   // numeric values first
         .ThenBy(t => t.Name).ToList();
 
     #endregion

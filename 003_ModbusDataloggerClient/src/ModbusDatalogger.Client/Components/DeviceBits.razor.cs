@@ -11,9 +11,9 @@ public class DeviceBits : ComponentBase
     {
         var (cls, dot, label) = state switch
         {
-            DeviceRuntimeState.Stable => ("ok", "●", "Online"),
+            DeviceRuntimeState.Online => ("ok", "●", "Online"),
             DeviceRuntimeState.Degraded => ("warn", "▲", "Degraded"),
-            DeviceRuntimeState.Lost => ("bad", "■", "Offline"),
+            DeviceRuntimeState.Offline => ("bad", "■", "Offline"),
             DeviceRuntimeState.Starting => ("idle", "◌", "Starting"),
             DeviceRuntimeState.Unlicensed => ("lock", "🔒", "Unlicensed"),
             _ => ("off", "○", "Disabled"),
@@ -31,12 +31,12 @@ public class DeviceBits : ComponentBase
     {
         var label = p switch
         {
-            DeviceProtocol.Modbus => "Modbus TCP",
+            DeviceProtocol.ModbusTcp => "Modbus TCP",
             DeviceProtocol.ModbusRtu => "Modbus RTU",
-            DeviceProtocol.Calculated => "Calculated",
-            DeviceProtocol.S7 => "Siemens S7",
+            DeviceProtocol.Internal => "Calculated",
+            DeviceProtocol.SiemensS7 => "Siemens S7",
             DeviceProtocol.EtherNetIp => "EtherNet/IP",
-            DeviceProtocol.Mqtt => "MQTT",
+            DeviceProtocol.MqttSubscribe => "MQTT",
             _ => "OPC UA",
         };
         b.OpenElement(8, "span");

@@ -268,9 +268,9 @@ public class OpcUaBrowser : ComponentBase
         "UInt32" => TagDataType.UInt32,
         "Int64" => TagDataType.Int64,
         "UInt64" => TagDataType.UInt64,
-        "Float" => TagDataType.Float,
+        "Float" => TagDataType.Float32,
         "String" or "LocalizedText" or "DateTime" => TagDataType.String,
-        _ => TagDataType.Double,
+        _ => TagDataType.Float64,
     };
 
     /// <summary>
@@ -297,10 +297,10 @@ public class OpcUaBrowser : ComponentBase
                 NodeId = n.NodeId,
                 DataType = type,
                 Length = type == TagDataType.String ? 64 : 0,
-                LogMode = type == TagDataType.String ? LogMode.OnChange : LogMode.Cyclic,
+                LogMode = type == TagDataType.String ? LogMode.OnChange : LogMode.Periodic,
                 LogIntervalMs = scanRateMs,
                 LogMaxIntervalSec = 600,
-                Access = TagAccess.Read,
+                Access = TagAccess.ReadOnly,
             };
         }).ToList();
     }

@@ -219,7 +219,7 @@ public class TagEditor : ComponentBase
         if (t == TagDataType.String)
         {
             if (Tag.Length <= 0) Tag.Length = 10;
-            Tag.LogMode = LogMode.Off;
+            Tag.LogMode = LogMode.Disabled;
             Tag.Access = TagAccess.ReadOnly;
         }
         _addressText = ModbusAddress.Format(Tag.RegisterType, Tag.Address, Tag.BitIndex, Style);
@@ -234,8 +234,8 @@ public class TagEditor : ComponentBase
     /// <summary>Placeholder in the address box for the active numbering style.</summary>
     private string AddressPlaceholder => Style switch
     {
-        AddressStyle.IoScan => "40001, 30005, 40101.3",
-        AddressStyle.UnitBased => "HR 1, IR 5",
+        AddressStyle.Modicon => "40001, 30005, 40101.3",
+        AddressStyle.OneBased => "HR 1, IR 5",
         _ => "HR 0, IR 4",
     };
 
@@ -281,7 +281,7 @@ public class TagEditor : ComponentBase
     private static string ScalingLabel(ScalingType s) => s switch
     {
         ScalingType.Linear => "Linear (2-point)",
-        ScalingType.GainOffset => "Gain + offset",
+        ScalingType.ScaleOffset => "Gain + offset",
         ScalingType.SquareRoot => "Square root",
         _ => "None",
     };
@@ -355,7 +355,7 @@ public class TagEditor : ComponentBase
                 "Totaliser (rate per " + (d.TimeBaseSeconds == 1 ? "second" : d.TimeBaseSeconds == 60 ? "minute" : d.TimeBaseSeconds == 86400 ? "day" : "hour") +
                 "); kept across restarts; write to reset." + reads,
             InternalTagKind.RunHours => $"Running hours while the condition is true; kept across restarts; write to preset.{reads}",
-            InternalTagKind.Counter => $"Counts false → true transitions; kept across restarts; write to reset.{reads}",
+            InternalTagKind.Count => $"Counts false → true transitions; kept across restarts; write to reset.{reads}",
             _ => "Memory value. Set by operators, scripts or writes; kept across restarts.",
         };
     }
@@ -372,7 +372,7 @@ public class TagEditor : ComponentBase
     private string? PlcAddressError()
     {
         if (string.IsNullOrWhiteSpace(Tag.NodeId)) return null;
-        if (Protocol == DeviceProtocol.AllenBradleyClx)
+        if (Protocol == DeviceProtocol.EtherNetIp)
             return LogixTags.Validate(Tag.NodeId);   // readable name: any valid ControlLogix symbol
         if (!S7Addresses.TryParse(Tag.NodeId, out var a, out var error)) return error;
         return S7Addresses.CheckType(a, Tag.DataType);
@@ -676,7 +676,7 @@ public class TagEditor : ComponentBase
                     builder.CloseElement();
                     builder.CloseElement();
                 }
-                else if (Protocol is DeviceProtocol.SiemensS7 or DeviceProtocol.AllenBradleyClx)
+                else if (Protocol is DeviceProtocol.SiemensS7 or DeviceProtocol.EtherNetIp)
                 {
                     builder.OpenElement(200, "div");
                     builder.AddAttribute(201, "class", "form-group");
@@ -713,7 +713,7 @@ public class TagEditor : ComponentBase
                     }
                     builder.CloseElement();
                 }
-                else if (Protocol == DeviceProtocol.Mqtt)
+                else if (Protocol == DeviceProtocol.MqttSubscribe)
                 {
                     builder.OpenElement(220, "div");
                     builder.AddAttribute(221, "class", "form-group");
@@ -769,12 +769,12 @@ public class TagEditor : ComponentBase
                     builder.AddAttribute(253, "value", Tag.RegisterType);
                     builder.AddAttribute(254, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, TableChanged));
                     builder.OpenElement(255, "option");
-                    builder.AddAttribute(256, "value", RegisterType.Holding);
+                    builder.AddAttribute(256, "value", RegisterType.HoldingRegister);
                     builder.AddContent(257, "Holding register (FC03/06/16)");
                     builder.CloseElement();
                     builder.AddMarkupContent(258, "\n");
                     builder.OpenElement(259, "option");
-                    builder.AddAttribute(260, "value", RegisterType.Input);
+                    builder.AddAttribute(260, "value", RegisterType.InputRegister);
                     builder.AddContent(261, "Input register (FC04)");
                     builder.CloseElement();
                     builder.AddMarkupContent(262, "\n");
@@ -1030,7 +1030,7 @@ public class TagEditor : ComponentBase
                     builder.AddContent(429, Tag.ScalingType == ScalingType.SquareRoot ? " Square root: for DP flow transmitters." : "");
                     builder.CloseElement();
                 }
-                if (Tag.ScalingType == ScalingType.GainOffset)
+                if (Tag.ScalingType == ScalingType.ScaleOffset)
                 {
                     builder.OpenElement(430, "div");
                     builder.AddAttribute(431, "class", "form-row");
@@ -1142,13 +1142,13 @@ public class TagEditor : ComponentBase
                     builder.AddAttribute(508, "role", "radio");
                     builder.AddAttribute(509, "aria-checked", Tag.LogMode == mode);
                     builder.AddAttribute(510, "class", Tag.LogMode == mode ? "active" : "");
-                    builder.AddAttribute(511, "disabled", Tag.DataType == TagDataType.String && mode != LogMode.Off);
+                    builder.AddAttribute(511, "disabled", Tag.DataType == TagDataType.String && mode != LogMode.Disabled);
                     builder.AddAttribute(512, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Tag.LogMode = mode));
                     builder.AddContent(513, mode == LogMode.OnChange ? "On change" : mode.ToString());
                     builder.CloseElement();
                 }
                 builder.CloseElement();
-                if (Tag.LogMode == LogMode.Interval)
+                if (Tag.LogMode == LogMode.Periodic)
                 {
                     builder.OpenElement(514, "div");
                     builder.AddAttribute(515, "class", "form-group");
@@ -1197,7 +1197,7 @@ public class TagEditor : ComponentBase
                     builder.CloseElement();
                     builder.AddMarkupContent(549, "\n");
                     builder.OpenElement(550, "option");
-                    builder.AddAttribute(551, "value", DeadbandMode.PercentOfRange);
+                    builder.AddAttribute(551, "value", DeadbandMode.Percent);
                     builder.AddContent(552, "% of range");
                     builder.CloseElement();
                     builder.CloseElement();
@@ -1220,7 +1220,7 @@ public class TagEditor : ComponentBase
                     builder.AddMarkupContent(564, "\n");
                     builder.AddMarkupContent(565, "<div class=\"form-hint\">Logged when the value moves more than the deadband (0 = any change), and at least every heartbeat even when steady.</div>");
                 }
-                if (Tag.LogMode != LogMode.Off)
+                if (Tag.LogMode != LogMode.Disabled)
                 {
                     builder.OpenElement(566, "div");
                     builder.AddAttribute(567, "class", "estimate");

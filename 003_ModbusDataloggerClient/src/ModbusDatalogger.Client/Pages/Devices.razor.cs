@@ -113,11 +113,11 @@ public class Devices : ComponentBase, IDisposable
         builder.AddContent(41, "EtherNet/IP");
         builder.CloseElement();
         builder.OpenElement(42, "option");
-        builder.AddAttribute(43, "value", DeviceProtocol.Mqtt);
+        builder.AddAttribute(43, "value", DeviceProtocol.MqttSubscribe);
         builder.AddContent(44, "MQTT");
         builder.CloseElement();
         builder.OpenElement(45, "option");
-        builder.AddAttribute(46, "value", DeviceProtocol.Virtual);
+        builder.AddAttribute(46, "value", DeviceProtocol.Internal);
         builder.AddContent(47, "Calculated & memory");
         builder.CloseElement();
         builder.CloseElement();
@@ -245,7 +245,7 @@ public class Devices : ComponentBase, IDisposable
                     builder.AddContent(119, d.Description);
                     builder.CloseElement();
                 }
-                if (d.LastError != null && d.State is DeviceRuntimeState.Error or DeviceRuntimeState.Offline)
+                if (d.LastError != null && d.State is DeviceRuntimeState.Offline or DeviceRuntimeState.Offline)
                 {
                     builder.OpenElement(120, "div");
                     builder.AddAttribute(121, "class", "cell-sub cell-error");

@@ -11,7 +11,7 @@ namespace ModbusDatalogger.Server.Controllers;
 [ApiController]
 [Route("api/oee")]
 [Authorize]
-[Licensing.RequireFeature(Feature.Reports)]
+[Licensing.RequireFeature(Feature.Oee)]
 public class OeeController : ControllerBase
 {
     private readonly IOeeService _oee;

@@ -42,7 +42,7 @@ public sealed class MqttSubscribeDriver(ISecretProtector secrets, ILogger<MqttSu
 
     private readonly ConcurrentDictionary<int, Session> _sessions = new();
 
-    public DeviceProtocol Protocol => DeviceProtocol.Mqtt;
+    public DeviceProtocol Protocol => DeviceProtocol.MqttSubscribe;
 
     public async Task<DriverReadResult> ReadAsync(DeviceDefinition device, IReadOnlyList<TagDefinition> tags, CancellationToken ct)
     {
@@ -79,7 +79,7 @@ public sealed class MqttSubscribeDriver(ISecretProtector secrets, ILogger<MqttSu
                 // (whatever the source JSON held) has nothing to be and fails like any bad payload
                 switch (value)
                 {
-                    case string str when tag.DataType == TagDataType.Text:
+                    case string str when tag.DataType == TagDataType.String:
                         result.Texts[tag.Id] = str;
                         break;
                     case double d when double.IsFinite(d):
@@ -269,7 +269,7 @@ public sealed class MqttSubscribeDriver(ISecretProtector secrets, ILogger<MqttSu
     /// </summary>
     internal static object? Normalise(object? v, TagDataType type)
     {
-        if (type == TagDataType.Text)
+        if (type == TagDataType.String)
             return v switch { null => null, string str => str, bool b => b ? "true" : "false",
                 double d => d.ToString(CultureInfo.InvariantCulture), _ => v.ToString() };
         return v switch

@@ -40,7 +40,7 @@ public sealed class S7Driver : IProtocolDriver
             {
                 if ((DeviceProtocol)t.Protocol != DeviceProtocol.SiemensS7 || t.Address is not S7Address a)
                 { result.Failed[t.Id] = "Invalid or missing S7 address"; continue; }
-                if (t.DataType is TagDataType.String or TagDataType.WString)
+                if (t.DataType is TagDataType.String or TagDataType.String)
                 { result.Failed[t.Id] = "Siemens S7 text (STRING) is not supported yet"; continue; }
                 try { items.Add((t, ToItem(a, t.DataType))); }
                 catch (Exception ex) { result.Failed[t.Id] = ex.Message; }
@@ -91,7 +91,7 @@ public sealed class S7Driver : IProtocolDriver
     {
         if ((DeviceProtocol)tag.Protocol != DeviceProtocol.SiemensS7 || tag.Address is not S7Address a)
             throw new ArgumentException("Invalid S7 tag address.");
-        if (tag.DataType is TagDataType.String or TagDataType.WString)
+        if (tag.DataType is TagDataType.String or TagDataType.String)
             throw new NotSupportedException("Siemens S7 text (STRING) is not supported yet.");
         if (tag.ReadOnly) throw new InvalidOperationException($"Tag '{tag.Name}' is read-only.");
 

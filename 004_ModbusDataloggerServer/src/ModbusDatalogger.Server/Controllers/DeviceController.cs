@@ -58,7 +58,7 @@ namespace ModbusDatalogger.Server.Controllers
 
             var registerCount = Math.Clamp(request.TestRegisterCount, 1, 20);
             var order = string.Equals(request.Endianness, "LittleEndian", StringComparison.OrdinalIgnoreCase)
-                ? ByteOrder.LittleEndian : ByteOrder.BigEndian;
+                ? ByteOrder.DCBA : ByteOrder.ABCD;
 
             var probeTags = Enumerable.Range(0, registerCount).Select(i => new TagDto
             {

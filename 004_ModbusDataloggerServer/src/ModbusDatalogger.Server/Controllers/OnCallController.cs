@@ -20,7 +20,7 @@ namespace ModbusDatalogger.Server.Controllers;
 [ApiController]
 [Route("api/oncall")]
 [Authorize]
-[RequireFeature(Feature.AdvancedAlarming)]
+[RequireFeature(Feature.Notifications)]
 public class OnCallController : ControllerBase
 {
     private readonly IDbContextFactory<AppDbContext> _dbFactory;

@@ -17,7 +17,7 @@ namespace ModbusDatalogger.Server.Controllers;
 [ApiController]
 [Route("api/production")]
 [Authorize]
-[RequireFeature(Feature.ProductionContext)]
+[RequireFeature(Feature.Oee)]
 public class ProductionController : ControllerBase
 {
     private readonly IProductionService _prod;

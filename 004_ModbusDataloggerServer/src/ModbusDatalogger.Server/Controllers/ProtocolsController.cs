@@ -18,9 +18,9 @@ public class ProtocolsController : ControllerBase
     public async Task<ActionResult<ApiResponse<List<ProtocolDescriptor>>>> Get([FromServices] IFeatureGate features)
     {
         var opcUa = await features.IsEnabledAsync(Feature.OpcUa);
-        var cloudMqtt = await features.IsEnabledAsync(Feature.CloudMqtt);
+        var cloudMqtt = await features.IsEnabledAsync(Feature.Mqtt);
         var modbusRegisters = new List<RegisterType>
-            { RegisterType.Holding, RegisterType.Input, RegisterType.Coil, RegisterType.Discrete };
+            { RegisterType.HoldingRegister, RegisterType.InputRegister, RegisterType.Coil, RegisterType.DiscreteInput };
         var list = new List<ProtocolDescriptor>
         {
             new()
@@ -55,36 +55,36 @@ public class ProtocolsController : ControllerBase
             },
             new()
             {
-                Protocol = DeviceProtocol.Snap7S7,
+                Protocol = DeviceProtocol.SiemensS7,
                 DisplayName = "Siemens S7",
                 Description = "S7-300/400/1200/1500 over Ethernet (ISO-on-TCP, port 102) with absolute addresses such as DB1.DBD4, MW20, I0.0.",
                 Licensed = opcUa,
                 RequiredEdition = opcUa ? null : FeatureGate.RequiredEdition(Feature.OpcUa).ToString(),
                 UsesNodeId = true,
                 DataTypes = S7Addresses.DataTypes.ToList(),
-                Defaults = DeviceSettings.CreateDefault(DeviceProtocol.Snap7S7)
+                Defaults = DeviceSettings.CreateDefault(DeviceProtocol.SiemensS7)
             },
             new()
             {
-                Protocol = DeviceProtocol.AbCip,
+                Protocol = DeviceProtocol.EtherNetIp,
                 DisplayName = "EtherNet/IP (Allen-Bradley)",
                 Description = "ControlLogix, CompactLogix and Micro800 by controller tag name (CIP).",
                 Licensed = opcUa,
                 RequiredEdition = opcUa ? null : FeatureGate.RequiredEdition(Feature.OpcUa).ToString(),
                 UsesNodeId = true,
                 DataTypes = LogixTags.DataTypes.ToList(),
-                Defaults = DeviceSettings.CreateDefault(DeviceProtocol.AbCip)
+                Defaults = DeviceSettings.CreateDefault(DeviceProtocol.EtherNetIp)
             },
             new()
             {
-                Protocol = DeviceProtocol.Mqtt,
+                Protocol = DeviceProtocol.MqttSubscribe,
                 DisplayName = "MQTT (subscribe)",
                 Description = "IIoT sensors, gateways and edge devices publishing to a broker: plain values, JSON fields or Sparkplug B metrics.",
                 Licensed = cloudMqtt,
-                RequiredEdition = cloudMqtt ? null : FeatureGate.RequiredEdition(Feature.CloudMqtt).ToString(),
+                RequiredEdition = cloudMqtt ? null : FeatureGate.RequiredEdition(Feature.Mqtt).ToString(),
                 UsesNodeId = true,
                 DataTypes = MqttSources.DataTypes.ToList(),
-                Defaults = DeviceSettings.CreateDefault(DeviceProtocol.Mqtt)
+                Defaults = DeviceSettings.CreateDefault(DeviceProtocol.MqttSubscribe)
             },
             new()
             {

@@ -17,7 +17,7 @@ namespace ModbusDatalogger.Server.Controllers
     [ApiController]
     [Route("api/recipes")]
     [Authorize]
-    [RequireFeature(ModbusDatalogger.Licensing.Feature.RecipeCompare)]
+    [RequireFeature(ModbusDatalogger.Licensing.Feature.Oee)]
     public class RecipesController : ControllerBase
     {
         private readonly RecipeService _recipes;

@@ -88,8 +88,8 @@ public class RevisionsController : ControllerBase
     private async Task<Microsoft.AspNetCore.Mvc.ObjectResult?> GateAsync(string docType)
     {
         var feature = docType == "scene"
-            ? Feature.HmiScreens
-            : Feature.AdvancedLogic;
+            ? Feature.Hmi
+            : Feature.Scripting;
         return await _features.IsEnabledAsync(feature)
             ? null
             : Server.Licensing.RequireFeatureAttribute.NotLicensed(feature);

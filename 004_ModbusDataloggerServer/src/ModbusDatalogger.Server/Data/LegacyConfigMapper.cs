@@ -42,11 +42,11 @@ public static class LegacyConfigMapper
         {
             TagDataType.Bool => "Boolean",
             TagDataType.Int16 => "Int16",
-            TagDataType.UInt16 or TagDataType.Raw16 or TagDataType.Bitfield16 => "UInt16",
+            TagDataType.UInt16 or TagDataType.UInt16 or TagDataType.UInt16 => "UInt16",
             TagDataType.Int32 => "Int32",
-            TagDataType.UInt32 or TagDataType.Raw32 => "UInt32",
+            TagDataType.UInt32 or TagDataType.UInt32 => "UInt32",
             TagDataType.Float32 => "Float32",
-            TagDataType.Int64 or TagDataType.Raw64 => "Int64",
+            TagDataType.Int64 or TagDataType.Int64 => "Int64",
             TagDataType.Float64 => "Float64",
             _ => "Int16",
         };
@@ -56,10 +56,10 @@ public static class LegacyConfigMapper
 
     public static RegisterType MapRegisterType(string? t) => t switch
     {
-        "InputRegister" => RegisterType.Input,
+        "InputRegister" => RegisterType.InputRegister,
         "Coil" => RegisterType.Coil,
-        "DiscreteInput" => RegisterType.Discrete,
-        _ => RegisterType.Holding,
+        "DiscreteInput" => RegisterType.DiscreteInput,
+        _ => RegisterType.HoldingRegister,
     };
 
     // ---------------- polling interval ----------------
@@ -87,7 +87,7 @@ public static class LegacyConfigMapper
     {
         "rtu" => new ModbusRtuSettings
         {
-            Link = RtuLink.SerialPort,
+            Link = RtuLink.Serial,
             SerialPort = c.SerialPort,
             BaudRate = c.BaudRate > 0 ? c.BaudRate : 9600,
             Parity = c.Parity?.ToLowerInvariant() switch { "even" => SerialParity.Even, "odd" => SerialParity.Odd, _ => SerialParity.None },
@@ -97,7 +97,7 @@ public static class LegacyConfigMapper
         },
         "rtuovertcp" => new ModbusRtuSettings
         {
-            Link = RtuLink.Tcp,
+            Link = RtuLink.TcpGateway,
             Host = c.IpAddress, Port = c.Port, UnitId = c.UnitIdentifier,
         },
         "opcua" => new OpcUaSettings { EndpointUrl = c.OpcUaEndpoint, Username = c.OpcUaUsername },
@@ -134,10 +134,10 @@ public static class LegacyConfigMapper
         t.TileColor = Trunc(r.Color ?? "", 20);
         t.TileFontSize = r.FontSize;
         t.TileSize = r.TileSize is "small" or "medium" or "large" or "wide" ? r.TileSize! : "medium";
-        t.Access = r.Writable && TagRules.IsWritableTable(regType) ? TagAccess.ReadWrite : TagAccess.Read;
+        t.Access = r.Writable && TagRules.IsWritableTable(regType) ? TagAccess.ReadWrite : TagAccess.ReadOnly;
         t.WriteMin = r.WriteMin;
         t.WriteMax = r.WriteMax;
-        t.LogMode = LogMode.OnScan;
+        t.LogMode = LogMode.Periodic;
         t.LogIntervalMs = deviceIntervalMs;
     }
 
@@ -193,7 +193,7 @@ public static class LegacyConfigMapper
                 dto.Port = tcp.Port;
                 dto.UnitIdentifier = (byte)Math.Clamp(tcp.UnitId, 0, 255);
                 break;
-            case ModbusRtuSettings rtu when rtu.Link == RtuLink.Tcp:
+            case ModbusRtuSettings rtu when rtu.Link == RtuLink.TcpGateway:
                 dto.Transport = "RtuOverTcp";
                 dto.IpAddress = rtu.Host;
                 dto.Port = rtu.Port;

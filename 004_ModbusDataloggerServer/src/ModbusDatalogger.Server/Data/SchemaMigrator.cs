@@ -478,7 +478,7 @@ public static class SchemaMigrator
             else if (finalName != rd.TagName)
                 report.Notes.Add($"Tag '{rd.TagName}' on device '{device.Name}' renamed to '{finalName}' (invalid characters / reserved prefix).");
             tagNames.Add(finalName);
-            var t = new Tag { Id = rd.Id, Name = finalName, DeviceId = deviceId, IsEnabled = true, LogDeadbandMode = DeadbandMode.Off, LogMaxIntervalSec = 600, CreatedAt = device.CreatedAt, UpdatedAt = device.UpdatedAt, Version = 1 };
+            var t = new Tag { Id = rd.Id, Name = finalName, DeviceId = deviceId, IsEnabled = true, LogDeadbandMode = DeadbandMode.Absolute, LogMaxIntervalSec = 600, CreatedAt = device.CreatedAt, UpdatedAt = device.UpdatedAt, Version = 1 };
             LegacyConfigMapper.ApplyRegister(rd, legacy.Config.Endianness, device.DefaultScanRateMs, t);
             db.Tags.Add(t);
         }

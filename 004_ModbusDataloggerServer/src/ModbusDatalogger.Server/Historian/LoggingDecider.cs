@@ -15,11 +15,11 @@ public sealed class LoggingDecider
     /// <summary>Returns the row to store for a decoded value, or null to skip.</summary>
     public Sample? OnValue(TagDefinition tag, long nowMs, double value)
     {
-        if (tag.LogMode == LogMode.Off || tag.IsString || !double.IsFinite(value)) return null;
+        if (tag.LogMode == LogMode.Disabled || tag.IsString || !double.IsFinite(value)) return null;
         var s = GetState(tag.Id);
         var qualityBack = s.LastQuality != TagQuality.Good;
 
-        if (tag.LogMode == LogMode.Cyclic)
+        if (tag.LogMode == LogMode.Periodic)
         {
             var interval = Math.Max(100, tag.LogIntervalMs);
             var bucket = nowMs / interval;
@@ -39,7 +39,7 @@ public sealed class LoggingDecider
     /// <summary>Records a bad quality (register error) as a row carrying no value.</summary>
     public Sample? OnBad(TagDefinition tag, long nowMs)
     {
-        if (tag.LogMode == LogMode.Off || tag.IsString) return null;
+        if (tag.LogMode == LogMode.Disabled || tag.IsString) return null;
         var s = GetState(tag.Id);
         if (s.LastQuality == TagQuality.Bad) return null; // already recorded
         s.LastQuality = TagQuality.Bad;

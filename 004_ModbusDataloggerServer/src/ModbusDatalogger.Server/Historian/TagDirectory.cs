@@ -63,7 +63,7 @@ public sealed class TagDirectory
                 byId[t.Id] = new TagRef(t.Id, t.Name, t.Unit, t.DeviceId,
                     devices.GetValueOrDefault(t.DeviceId, ""), false, t.LogMode, t.LogIntervalMs, t.LogMaxIntervalSec, t.Decimals);
             foreach (var t in tombstones.Where(t => !byId.ContainsKey(t.Id)))
-                byId[t.Id] = new TagRef(t.Id, t.Name, t.Unit, t.DeviceId, t.DeviceName, true, LogMode.Cyclic, 0, 0, 2);
+                byId[t.Id] = new TagRef(t.Id, t.Name, t.Unit, t.DeviceId, t.DeviceName, true, LogMode.Periodic, 0, 0, 2);
 
             _byName = byId.Values.GroupBy(t => t.Name, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.OrderBy(t => t.Deleted).ThenByDescending(t => t.Id).ToList(),

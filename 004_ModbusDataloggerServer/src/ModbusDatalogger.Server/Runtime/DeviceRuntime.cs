@@ -18,7 +18,7 @@ public sealed class DeviceDefinition
       {
         ModbusTcpSettings tcp => $"tcp:{tcp.Host}:{tcp.Port}",
         // RTU framing carried over TCP is keyed by its network endpoint.
-        ModbusRtuSettings { Link: RtuLink.RtuOverTcp } r => $"rtutcp:{r.Host}:{r.Port}",
+        ModbusRtuSettings { Link: RtuLink.TcpGateway } r => $"rtutcp:{r.Host}:{r.Port}",
         ModbusRtuSettings r => "rtu:" + r.SerialPort,
         OpcUaSettings u => "opcua:" + u.EndpointUrl,
         SiemensS7Settings s => $"s7:{s.Host}:{s.Port}",

@@ -131,20 +131,20 @@ public partial class LicenseService
             // document is intact falls back to the Standard edition.
             // A tampered active document never gets this fallback.
             if (!rememberedEvidenceInvalid)
-                return new LicenseEvaluation(LicenseMode.Paused, LicenseEntitlement.ForEdition(ProductEdition.Standard),
+                return new LicenseEvaluation(LicenseMode.Paused, LicenseEntitlement.ForEdition(ProductEdition.Logger),
                     check, remembered, trialEnds, graceEnds);
             return new LicenseEvaluation(LicenseMode.Restricted, entitlement, check, remembered, trialEnds, graceEnds);
         }
 
         if (now < trialEnds)
-            return new LicenseEvaluation(LicenseMode.Trial, LicenseEntitlement.ForEdition(ProductEdition.Enterprise), check, null, trialEnds, null);
+            return new LicenseEvaluation(LicenseMode.Trial, LicenseEntitlement.ForEdition(ProductEdition.Plant), check, null, trialEnds, null);
 
         var endsAt = trialEnds.AddDays(GraceDays);
         if (now < endsAt)
-            return new LicenseEvaluation(LicenseMode.TrialEnded, LicenseEntitlement.ForEdition(ProductEdition.Enterprise),
+            return new LicenseEvaluation(LicenseMode.TrialEnded, LicenseEntitlement.ForEdition(ProductEdition.Plant),
                 check, null, trialEnds, endsAt);
 
-        return new LicenseEvaluation(LicenseMode.Paused, LicenseEntitlement.ForEdition(ProductEdition.Standard), check, null, trialEnds, endsAt);
+        return new LicenseEvaluation(LicenseMode.Paused, LicenseEntitlement.ForEdition(ProductEdition.Logger), check, null, trialEnds, endsAt);
     }
 
     /// <summary>Builds a licence-transfer request describing this PC and the

@@ -325,7 +325,7 @@ public partial class TagService : ITagService
         {
             var protocol = grp.First().Device.Protocol;
             var style    = grp.First().Device.GetSettings()
-                              is ModbusSettingsBase m ? m.AddressStyle : AddressStyle.Base0;
+                              is ModbusSettingsBase m ? m.AddressStyle : AddressStyle.ZeroBased;
 
             foreach (var entry in grp)
             {
@@ -531,7 +531,7 @@ public partial class TagService : ITagService
 
             dto.DeviceId = device.Id;
             var problems = TagCsv.Apply(rec, dto, device.Protocol,
-                ((device.GetSettings() as ModbusSettingsBase)?.AddressStyle) ?? AddressStyle.Base0);
+                ((device.GetSettings() as ModbusSettingsBase)?.AddressStyle) ?? AddressStyle.ZeroBased);
             foreach (var p in problems)
                 result.Errors.Add(new TagRowError
                 {
@@ -686,7 +686,7 @@ public partial class TagService : ITagService
             rows2.Add((kv.Value, null));
 
         var paths = await GroupService.ResolvePathsAsync(db, dtos.Select(t => t.GroupId));
-        var style = (device!.GetSettings() as ModbusSettingsBase)?.AddressStyle ?? AddressStyle.Base0;
+        var style = (device!.GetSettings() as ModbusSettingsBase)?.AddressStyle ?? AddressStyle.ZeroBased;
 
         var csv = TagCsv.Export(rows2, device.Protocol, style,
             gid => gid is { } id && paths.TryGetValue(id, out var p) ? p : null,
@@ -703,7 +703,7 @@ public partial class TagService : ITagService
 
         // exercises the property setter, throws on bad input
         var decoder = Protocol.For(device.Protocol);
-        var style = device.GetSettings() is ModbusSettingsBase m ? m.AddressStyle : AddressStyle.Base0;
+        var style = device.GetSettings() is ModbusSettingsBase m ? m.AddressStyle : AddressStyle.ZeroBased;
         try
         {
             decoder.AddressFormat.Parse(tag.Address, style);

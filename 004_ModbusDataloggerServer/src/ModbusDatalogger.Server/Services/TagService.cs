@@ -186,7 +186,7 @@ public partial class TagService : ITagService
             .ToListAsync();
 
         return TagCsv.Export(tags.Select(ToDto),
-            id => devices.TryGetValue(id, out var d) ? (d.Name, d.Protocol, d.AddressStyle) : ("", DeviceProtocol.RtuOrTcp, AddressStyle.ZeroBased),
+            id => devices.TryGetValue(id, out var d) ? (d.Name, d.Protocol, d.AddressStyle) : ("", DeviceProtocol.ModbusRtu, AddressStyle.ZeroBased),
             gid => gid != null ? groups.FirstOrDefault(g => g.Id == gid.Value)?.Name : null);
     }
 }

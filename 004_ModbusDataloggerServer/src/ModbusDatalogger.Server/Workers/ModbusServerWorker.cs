@@ -96,7 +96,7 @@ public sealed class ModbusServerWorker : BackgroundService
         // Plant edition or above. The DB flag still governs Enabled/port/unit/map; the gate
         // decides whether the feature is allowed to run (a running server is stopped here on
         // the next reconcile once the feature is no longer allowed).
-        var enabled = s.ModbusServerEnabled && await _features.IsEnabledAsync(ModbusDatalogger.Licensing.Feature.ModbusServer);
+        var enabled = s.ModbusServerEnabled && await _features.IsEnabledAsync(ModbusDatalogger.Licensing.Feature.Interop);
         if (!enabled)
         {
             if (_server is not null) Stop();
@@ -106,7 +106,7 @@ public sealed class ModbusServerWorker : BackgroundService
         }
 
         var map = _server is not null && _settings?.UpdatedAt == s.UpdatedAt ? _map : Parse(s.ModbusMapJson);
-        var writable = (await db.Tags.AsNoTracking().Where(t => t.Access == TagAccessMode.ServerWrite).Select(t => t.Name).ToListAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var writable = (await db.Tags.AsNoTracking().Where(t => t.Access == TagAccess.ReadWrite).Select(t => t.Name).ToListAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         _writableRegisters = map.Where(m => writable.Contains(m.Tag)).SelectMany(m => Enumerable.Range(m.Address, Words(m.Type))).ToHashSet();
 
         if (_server is not null && _settings?.UpdatedAt == s.UpdatedAt) return;

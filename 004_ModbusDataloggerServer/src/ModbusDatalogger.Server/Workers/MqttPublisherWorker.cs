@@ -65,7 +65,7 @@ public class MqttPublisherWorker : BackgroundService
             {
                 try
                 {
-                    var settings = await _features.IsEnabledAsync(Feature.MqttPublish) ? await LoadSettingsAsync(stoppingToken) : null;
+                    var settings = await _features.IsEnabledAsync(Feature.Mqtt) ? await LoadSettingsAsync(stoppingToken) : null;
                     await _clientLock.WaitAsync(stoppingToken);
                     try
                     {

@@ -32,7 +32,7 @@ public class ReportSchedulerWorker : BackgroundService
                 {
                     // Scheduled reports are a licensed feature — leave the scheduler idle
                     // (rather than failing every tick) when it's unlicensed.
-                    if (!await _features.IsEnabledAsync(Feature.AdvancedReports))
+                    if (!await _features.IsEnabledAsync(Feature.ScheduledReports))
                         continue;
 
                     using var scope = _services.CreateScope();

@@ -16,7 +16,7 @@ namespace ModbusDatalogger.Server.Controllers;
 [ApiController]
 [Route("api/assets")]
 [Authorize]
-[RequireAnyFeature(Feature.DataLogging, Feature.Dashboard)]
+[RequireAnyFeature(Feature.Hmi, Feature.Scada3d)]
 public class AssetsController : ControllerBase
 {
     private readonly IDbContextFactory<AppDbContext> _dbFactory;

@@ -101,7 +101,7 @@ public class DeviceService : IDeviceService
 
         if (!_control.Connections.TryGetValue(d.Id, out var status))
         {
-            dto.State = DeviceRuntimeState.NotPolled;
+            dto.State = DeviceRuntimeState.Unlicensed;
             dto.StatusMessage = "Waiting for the poller…";
             return dto;
         }
@@ -118,11 +118,11 @@ public class DeviceService : IDeviceService
         dto.FailedPolls = status.FailedPolls;
         // A "Not polled" status from the poller is shown as such, not as a running device.
         dto.State = status.StatusMessage.StartsWith("Not polled", StringComparison.Ordinal)
-            ? DeviceRuntimeState.NotPolled
-            : status.TotalPolls == 0 && status.FailedPolls == 0 ? DeviceRuntimeState.NotPolled
-            : !status.IsConnected ? DeviceRuntimeState.Error
-            : status.BadTags > 0 ? DeviceRuntimeState.Warning
-            : DeviceRuntimeState.Running;
+            ? DeviceRuntimeState.Unlicensed
+            : status.TotalPolls == 0 && status.FailedPolls == 0 ? DeviceRuntimeState.Unlicensed
+            : !status.IsConnected ? DeviceRuntimeState.Offline
+            : status.BadTags > 0 ? DeviceRuntimeState.Degraded
+            : DeviceRuntimeState.Online;
         return dto;
     }
 

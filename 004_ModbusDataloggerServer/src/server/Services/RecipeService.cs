@@ -262,7 +262,7 @@ public sealed class RecipeService
                 problems.Add($"{tag} is a text tag.");
             if (!double.IsFinite(p.Value))
                 problems.Add($"{tag}: enter a number.");
-            else if (info.DataType == TagDataType.Bit && p.Value is not (0 or 1))
+            else if (info.DataType == TagDataType.Bool && p.Value is not (0 or 1))
                 problems.Add($"{tag} is on/off: use 0 or 1.");
             else if (info.WriteMin is { } min && p.Value < min || info.WriteMax is { } max && p.Value > max)
                 problems.Add($"{tag}: {p.Value} is outside the write limits {info.WriteMin?.ToString() ?? "−∞"} … {info.WriteMax?.ToString() ?? "∞"}.");

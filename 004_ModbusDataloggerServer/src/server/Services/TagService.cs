@@ -45,9 +45,9 @@ public partial class TagService : ITagService
     {
         DeviceId = device.Id,
         DataType = TagRules.UsesSymbolicAddress(device.Protocol)
-            ? TagDataType.Structure : TagDataType.Int16,
+            ? TagDataType.Int16 : TagDataType.Int16,
         RegisterType = RegisterType.HoldingRegister,
-        LogMode = LogMode.Interval,
+        LogMode = LogMode.Periodic,
         LogIntervalMs = device.DefaultScanRateMs,
         LogMaxIntervalSec = 600,
         IsEnabled = true,

@@ -142,7 +142,7 @@ public class TagTable : ComponentBase, IDisposable
     {
         var device = DeviceOf(t.DeviceId);
         return TagRules.FormatAddress(t, device?.Protocol ?? t.Protocol ?? DeviceProtocol.ModbusTcp,
-            device?.AddressStyle ?? AddressStyle.Documentation);
+            device?.AddressStyle ?? AddressStyle.Modicon);
     }
 
     private static string LogText(TagDto t) => t.LogMode switch
@@ -481,7 +481,7 @@ public class TagTable : ComponentBase, IDisposable
         builder.AddAttribute(35, "onclick", Click(() => OpenEditor(t)));
         builder.AddContent(36, t.DataType);
         builder.AddContent(37, t.DataType == TagDataType.String ? $"[{t.Length}]" : "");
-        builder.AddContent(38, TagRules.WordCount(t.DataType, 0) > 1 && t.ByteOrder != ByteOrder.BigEndian ? $" {t.ByteOrder}" : "");
+        builder.AddContent(38, TagRules.WordCount(t.DataType, 0) > 1 && t.ByteOrder != ByteOrder.ABCD ? $" {t.ByteOrder}" : "");
         builder.CloseElement();
         builder.AddMarkupContent(39, " ");
 
@@ -514,7 +514,7 @@ public class TagTable : ComponentBase, IDisposable
         builder.AddAttribute(54, "class", "num");
         if (live is not null)
         {
-            var text = live.Text ?? live.Value.ToString(t.DataType == TagDataType.Boolean ? "0" : "N" + Math.Clamp(t.Decimals, 0, 10));
+            var text = live.Text ?? live.Value.ToString(t.DataType == TagDataType.Bool ? "0" : "N" + Math.Clamp(t.Decimals, 0, 10));
             builder.OpenElement(55, "span");
             builder.AddAttribute(56, "class", "live-val q-" + live.Quality.ToLowerInvariant());
             builder.AddAttribute(57, "title", live.Quality + " · " + live.Timestamp.ToLocalTime().ToString("HH:mm:ss"));
@@ -617,7 +617,7 @@ public class TagTable : ComponentBase, IDisposable
         builder.OpenComponent<TagEditor>(0);
         builder.AddComponentParameter(1, "Tag", tag);
         builder.AddComponentParameter(2, "Protocol", device?.Protocol ?? DeviceProtocol.ModbusTcp);
-        builder.AddComponentParameter(3, "Style", device?.AddressStyle ?? AddressStyle.Documentation);
+        builder.AddComponentParameter(3, "Style", device?.AddressStyle ?? AddressStyle.Modicon);
         builder.AddComponentParameter(4, "DeviceName", device?.Name ?? "");
         builder.AddComponentParameter(5, "DeviceScanRateMs", device?.DefaultScanRateMs ?? 1000);
         builder.AddComponentParameter(6, "Groups", GroupsOf(tag.DeviceId));

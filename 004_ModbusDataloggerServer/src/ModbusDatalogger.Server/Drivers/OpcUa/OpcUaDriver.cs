@@ -205,9 +205,9 @@ public sealed class OpcUaDriver : IProtocolDriver, IBrowsableDriver, IDisposable
         "UInt32" => TagDataType.UInt32,
         "Int64" => TagDataType.Int64,
         "UInt64" => TagDataType.UInt64,
-        "Float" => TagDataType.Float,
+        "Float" => TagDataType.Float32,
         "String" or "LocalizedText" or "DateTime" => TagDataType.String,
-        _ => TagDataType.Double
+        _ => TagDataType.Float64
     };
 
     /// <summary>Use the device's session — or a throwaway one for the editor's pre-save test/browse

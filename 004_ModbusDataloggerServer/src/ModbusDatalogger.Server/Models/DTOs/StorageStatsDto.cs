@@ -116,3 +116,11 @@ public bool Mine { get; set; } /// <summary>Whether the caller may edit (owner +
 public bool CanEdit { get; set; } }
 public class ReportPresetDto { public int Id { get; set; } public string Name { get; set; } = ""; public bool Shared { get; set; } public int? ConnectionId { get; set; } public List<string> TagNames { get; set; } = new(); public int PeriodHours { get; set; } public string Aggregation { get; set; } = ""; public string AggregateFunction { get; set; } = "avg"; public string OwnerName { get; set; } = ""; public bool Mine { get; set; } public bool CanEdit { get; set; } /// <summary>Names of the schedules that use this preset (delete-safety display).</summary>
 public List<string> UsedBySchedules { get; set; } = new(); }
+
+public class ApiResponse<T> : ApiResponse
+{
+    public static ApiResponse<T> Ok(T data, string message = "Success") => new() { Success = true, Message = message, Data = data };
+    public static new ApiResponse<T> Fail(string message) => new() { Success = false, Message = message };
+
+    public T? Data { get; set; }
+}

@@ -19,7 +19,7 @@ namespace ModbusDatalogger.Server.Controllers;
 [ApiController]
 [Route("api/apikeys")]
 [Authorize(Roles = "Admin")]
-[RequireFeature(Feature.Automation)]
+[RequireFeature(Feature.Api)]
 public class ApiKeysController : ControllerBase
 {
     private readonly IDbContextFactory<SystemDbContext> _dbFactory;

@@ -48,7 +48,7 @@ public class OeeService : IOeeService
     /// </summary>
     internal static double GapSecondsFor(TagRef? t)
     {
-        if (t?.LogMode is LogMode.Interval)
+        if (t?.LogMode is LogMode.Periodic)
             return Math.Max(GapSeconds, 2.5 * t.LogIntervalMs / 1000d);
         if (t?.LogMode is LogMode.OnChange && t.LogMaxIntervalSec > 0)
             return Math.Max(GapSeconds, 2.5 * t.LogMaxIntervalSec);

@@ -90,7 +90,7 @@ public sealed class InternalDriver : IProtocolDriver
                     computed = Evaluate(def2.Expression, scope);
                     break;
                 }
-                case InternalTagKind.Accumulate:
+                case InternalTagKind.Totaliser:
                 {
                     var rate = Evaluate(def2.Expression, scope);
                     var dt = Step(st!, now);
@@ -106,7 +106,7 @@ public sealed class InternalDriver : IProtocolDriver
                     computed = st.Value;
                     break;
                 }
-                case InternalTagKind.OnSeconds:
+                case InternalTagKind.RunHours:
                 {
                     var cond = Truthy(def2.Expression, scope);
                     var dt = Step(st!, now);
@@ -119,7 +119,7 @@ public sealed class InternalDriver : IProtocolDriver
                     computed = st.Value;
                     break;
                 }
-                case InternalTagKind.Counter:
+                case InternalTagKind.Count:
                 {
                     var cond = Truthy(def2.Expression, scope);
                     Step(st!, now);
@@ -139,7 +139,7 @@ public sealed class InternalDriver : IProtocolDriver
 
             if (computed is { } v && double.IsFinite(v))
             {
-                if (tag.DataType == TagDataType.Boolean) v = v != 0 ? 1 : 0;
+                if (tag.DataType == TagDataType.Bool) v = v != 0 ? 1 : 0;
                 else if (tag.DataType == TagDataType.Int32) v = Math.Round(v);
                 result.Values[tag.Id] = v;
                 values[tag.Name] = v;
@@ -161,7 +161,7 @@ public sealed class InternalDriver : IProtocolDriver
             return new WriteOutcome { Message = "Expression tags are calculated and cannot be written." };
         await LoadStateAsync(new[] { tag.Id }, ct);
         var st = _state.GetOrAdd(tag.Id, _ => new State { LastUtc = _utcNow(), Definition = tag.NodeId });
-        st.Value = tag.DataType == TagDataType.Boolean ? (engineeringValue != 0 ? 1 : 0) : engineeringValue;
+        st.Value = tag.DataType == TagDataType.Bool ? (engineeringValue != 0 ? 1 : 0) : engineeringValue;
         st.LastUtc = _utcNow();
         st.Dirty = true;
         await PersistAsync(true);

@@ -53,7 +53,7 @@ public class ScriptUiController : ControllerBase
         if (docType != "screen" && docType != "scene")
             return BadRequest(ApiResponse<ScriptRunResult>.Fail("docType must be screen or scene."));
 
-        Feature docFeature = docType == "scene" ? Feature.Scene : Feature.Hmi;
+        Feature docFeature = docType == "scene" ? Feature.Scada3d : Feature.Hmi;
         if (!await _features.IsEnabledAsync(docFeature)) return RequireFeatureAttribute.NotLicensed(docFeature);
 
         string trigger = (req.Trigger ?? "").Trim();

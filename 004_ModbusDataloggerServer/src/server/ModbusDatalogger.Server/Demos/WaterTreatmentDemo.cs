@@ -194,8 +194,8 @@ public static class WaterTreatmentDemo
                 Name = t.Name, DeviceId = deviceId, Description = t.Description,
                 GroupId = groupIds.TryGetValue(t.Group, out var gid) ? gid : null, SortOrder = i,
                 RegisterType = RegisterType.HoldingRegister, Address = t.Address,
-                DataType = t.Type switch { "Boolean" => TagDataType.Boolean, "Float32" => TagDataType.Float32, "Float64" => TagDataType.Float64, "UInt16" => TagDataType.UInt16, _ => TagDataType.Int16 },
-                ByteOrder = ByteOrder.BigEndian,
+                DataType = t.Type switch { "Boolean" => TagDataType.Bool, "Float32" => TagDataType.Float32, "Float64" => TagDataType.Float64, "UInt16" => TagDataType.UInt16, _ => TagDataType.Int16 },
+                ByteOrder = ByteOrder.ABCD,
                 Unit = t.Unit, Decimals = t.Decimals, EngLow = t.EngLow, EngHigh = t.EngHigh,
                 Access = t.Writable ? TagAccess.ReadWrite : TagAccess.ReadOnly,
                 WriteMin = t.WriteMin, WriteMax = t.WriteMax,
@@ -205,8 +205,8 @@ public static class WaterTreatmentDemo
             {
                 case 'a': dto.LogMode = LogMode.OnChange; dto.LogIntervalMs = 10000; break;
                 case 'c': dto.LogMode = LogMode.OnChange; dto.LogIntervalMs = 60000; break;
-                case 'd': dto.LogMode = LogMode.OnChangeAndTimed; dto.LogMaxIntervalSec = 300; break;
-                default: dto.LogMode = LogMode.Off; break;
+                case 'd': dto.LogMode = LogMode.OnChange; dto.LogMaxIntervalSec = 300; break;
+                default: dto.LogMode = LogMode.Disabled; break;
             }
             return dto;
         }).ToList();

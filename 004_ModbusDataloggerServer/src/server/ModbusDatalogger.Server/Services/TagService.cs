@@ -125,7 +125,7 @@ public partial class TagService : ITagService
             return new TagDto
             {
                 Id = t.Id, Name = t.Name, DeviceId = t.DeviceId,
-                DeviceName = dev?.Name ?? "", DeviceProtocol = dev?.Protocol ?? DeviceProtocol.Tcp,
+                DeviceName = dev?.Name ?? "", DeviceProtocol = dev?.Protocol ?? DeviceProtocol.ModbusTcp,
                 GroupId = t.GroupId, GroupPath = GroupPath(groups, t.GroupId),
                 Description = t.Description, IsEnabled = t.IsEnabled, SortOrder = t.SortOrder,
                 RegisterType = t.RegisterType, Address = t.Address, BitIndex = t.BitIndex,
@@ -292,7 +292,7 @@ public partial class TagService : ITagService
                 case TagBulkOp.SetLogging:
                     entry.AuditLine = row.Name + " logging = " + req.LogMode;
                     after.LogMode = req.LogMode;
-                    if (req.LogMode == LogMode.Changes) after.LogDeadband = 0;  // keep the rule coherent
+                    if (req.LogMode == LogMode.OnChange) after.LogDeadband = 0;  // keep the rule coherent
                     break;
                 case TagBulkOp.Move:
                     var oldPath = GroupPath(groups, row.GroupId);
@@ -344,7 +344,7 @@ public partial class TagService : ITagService
                         Apply(p.Entry.Apply!, fresh);
                         // Exception logging without a scan override and without an interval
                         // would log nothing, so apply the default floor.
-                        if (fresh.LogMode == LogMode.Changes && fresh.ScanRateMs == 0
+                        if (fresh.LogMode == LogMode.OnChange && fresh.ScanRateMs == 0
                             && fresh.LogIntervalMs <= 0)
                             fresh.LogIntervalMs = ModbusDatalogger.Contracts.TagRules.DefaultExceptionScanMs;
                         var row1 = fresh;
@@ -513,7 +513,7 @@ public partial class TagService : ITagService
             DataType = TagDataType.Bool,
             Decimals = 0,
             IsSystem = true,
-            LogMode = LogMode.No,
+            LogMode = LogMode.Disabled,
             ShowOnDashboard = false,
         }));
         return new TagCatalogDto { Version = version.ToString(), Tags = items };

@@ -67,7 +67,7 @@ public class Tag : IScalingSpec
     public RegisterType RegisterType { get; set; }
     public int Address { get; set; }
     public int? BitIndex { get; set; }
-    public TagDataType DataType { get; set; } = TagDataType.Float;
+    public TagDataType DataType { get; set; } = TagDataType.Float32;
     public ByteOrder ByteOrder { get; set; }
     public int Length { get; set; }
 
@@ -95,7 +95,7 @@ public class Tag : IScalingSpec
     public double? WriteMax { get; set; }
 
     // --- Historian ---
-    public LogMode LogMode { get; set; } = LogMode.Deadband;
+    public LogMode LogMode { get; set; } = LogMode.OnChange;
     public int LogIntervalMs { get; set; } = 1000;
     public double LogDeadband { get; set; }
     public DeadbandMode LogDeadbandMode { get; set; }

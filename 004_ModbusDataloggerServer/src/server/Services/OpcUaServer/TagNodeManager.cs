@@ -72,7 +72,7 @@ sealed class TagNodeManager : CustomNodeManager2
                 {
                     var writable = tag.Writable
                         && _settings.OpcUaServerAllowWrites
-                        && tag.DataType != TagDataType.Text;
+                        && tag.DataType != TagDataType.String;
                     var node = new BaseDataVariableState(folder)
                     {
                         NodeId = new NodeId(tag.Name, NamespaceIndex),
@@ -83,8 +83,8 @@ sealed class TagNodeManager : CustomNodeManager2
                         ReferenceTypeId = ReferenceTypeIds.Organizes,
                         DataType = tag.DataType switch
                         {
-                            TagDataType.Boolean => DataTypeIds.Boolean,
-                            TagDataType.Text => DataTypeIds.String,
+                            TagDataType.Bool => DataTypeIds.Boolean,
+                            TagDataType.String => DataTypeIds.String,
                             _ => DataTypeIds.Double,
                         },
                         ValueRank = ValueRanks.Scalar,
@@ -120,8 +120,8 @@ sealed class TagNodeManager : CustomNodeManager2
 
                 object? val = tag.DataType switch
                 {
-                    TagDataType.Boolean => v.Value != 0,
-                    TagDataType.Text => v.Text ?? "",
+                    TagDataType.Bool => v.Value != 0,
+                    TagDataType.String => v.Text ?? "",
                     _ => v.Value,
                 };
                 node.Value = val;

@@ -29,7 +29,7 @@ public partial class TagService : ITagService
 
         return tags.Select(t => new TagDto(t,
             devices.TryGetValue(t.DeviceId, out var d) ? d.Name : "?",
-            devices.TryGetValue(t.DeviceId, out d) ? d.Protocol : DeviceProtocol.Modbus,
+            devices.TryGetValue(t.DeviceId, out d) ? d.Protocol : DeviceProtocol.ModbusTcp,
             groups.Where(g => g.DeviceId == t.DeviceId).Select(g => new TagGroupDto(g.Id, g.Name)).ToList(),
             alarmCounts.TryGetValue(t.Id, out var c) ? c : 0)).ToList();
     }

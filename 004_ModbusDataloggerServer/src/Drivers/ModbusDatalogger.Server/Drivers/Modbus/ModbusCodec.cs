@@ -13,10 +13,10 @@ public static class ModbusCodec
     // ── byte / word order ─────────────────────────────────────────────────────────────────────
 
     /// <summary>Does this order put the little-endian byte first (CDAB, BADC)?</summary>
-    public static bool SwapsBytes(ByteOrder o) => o is ByteOrder.LittleEndian or ByteOrder.Cdab;
+    public static bool SwapsBytes(ByteOrder o) => o is ByteOrder.DCBA or ByteOrder.CDAB;
 
     /// <summary>Are the register <b>words</b> sent low-word-first (DCBA, CDAB)?</summary>
-    public static bool SwapsWords(ByteOrder o) => o is ByteOrder.Dcba or ByteOrder.Cdab;
+    public static bool SwapsWords(ByteOrder o) => o is ByteOrder.DCBA or ByteOrder.CDAB;
 
     private static ushort Swap(ushort w) => (ushort)((w << 8) | (w >> 8));
 
@@ -51,7 +51,7 @@ public static class ModbusCodec
                 TagDataType.Bool => (bit is { } b ? (w >> b) & 1 : w) != 0 ? 1 : 0,
                 TagDataType.Int16 => unchecked((short)w),
                 TagDataType.UInt16 => w,
-                TagDataType.Bcd => DecodeBcd(w, 4),
+                TagDataType.Bcd16 => DecodeBcd(w, 4),
                 _ => unchecked((short)w),
             };
         }
@@ -115,7 +115,7 @@ public static class ModbusCodec
             case TagDataType.Int16: return One(unchecked((ushort)(short)CheckedInteger(raw, short.MinValue, short.MaxValue, type)), order);
             case TagDataType.UInt16: return One((ushort)CheckedInteger(raw, 0, ushort.MaxValue, type), order);
             case TagDataType.Bool: return One(raw != 0 ? (ushort)1 : (ushort)0, order);
-            case TagDataType.Bcd: return One((ushort)EncodeBcd((ulong)CheckedInteger(raw, 0, 9999, type), 4), order);
+            case TagDataType.Bcd16: return One((ushort)EncodeBcd((ulong)CheckedInteger(raw, 0, 9999, type), 4), order);
             case TagDataType.String: throw new NotSupportedException("Writing String tags is not supported.");
             default: break;
         }
@@ -161,8 +161,8 @@ public static class ModbusCodec
     private static ushort[] One(ushort logical, ByteOrder order) => [NormalizeWord(logical, order)];
 
     /// <summary>
-    /// Registers → one integer, most significant first. <see cref="ByteOrder.Dcba"/>/
-    /// <see cref="ByteOrder.Cdab"/> arrive low-word-first, so the words are walked in reverse.
+    /// Registers → one integer, most significant first. <see cref="ByteOrder.DCBA"/>/
+    /// <see cref="ByteOrder.CDAB"/> arrive low-word-first, so the words are walked in reverse.
     /// Per-word byte order first — the two are independent settings.
     /// </summary>
     private static ulong Assemble(ReadOnlySpan<ushort> words, ByteOrder order)

@@ -34,7 +34,7 @@ public sealed record ModbusLink(
     public static ModbusLink From(DeviceSettings settings) => settings switch
     {
         ModbusTcpSettings tcp => new(Tcp, tcp.Host, tcp.Port, "", 0, SerialParity.None, 1, tcp.TimeoutMs),
-        ModbusRtuSettings { Link: RtuLink.TcpBridge } r => new(RtuOverTcp, r.Host, r.Port, "", 0, SerialParity.None, 1, r.TimeoutMs),
+        ModbusRtuSettings { Link: RtuLink.TcpGateway } r => new(RtuOverTcp, r.Host, r.Port, "", 0, SerialParity.None, 1, r.TimeoutMs),
         ModbusRtuSettings r => new(RtuSerial, "", 0, r.SerialPort, r.BaudRate, r.Parity, r.StopBits, r.TimeoutMs),
         _ => throw new ArgumentException($"{settings.Protocol} is not a Modbus protocol."),
     };

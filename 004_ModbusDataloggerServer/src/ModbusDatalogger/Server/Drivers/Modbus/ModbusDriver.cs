@@ -11,7 +11,7 @@ public sealed class ModbusDriver : IProtocolDriver
 
     public ModbusDriver(ModbusConnectionPool pool) => _pool = pool;
 
-    public DeviceProtocol Protocol => DeviceProtocol.Modbus;
+    public DeviceProtocol Protocol => DeviceProtocol.ModbusTcp;
 
     private static ModbusSettingsBase SettingsOf(DeviceDefinition d)
         => (d.Settings as ModbusSettingsBase)
@@ -138,7 +138,7 @@ public sealed class ModbusDriver : IProtocolDriver
         // Writing a single bit inside a register would silently write the whole word
         // and destroy the neighbouring bits. Read-modify-write instead: read the current
         // word, change only the requested bit, write it back and verify the result.
-        if (tag.DataType == TagDataType.Number && tag.BitIndex is int bitIdx)
+        if (tag.DataType == TagDataType.UInt16 && tag.BitIndex is int bitIdx)
         {
             return await _pool.ExecuteAsync(ModbusLink.From(s), client =>
             {
@@ -148,7 +148,7 @@ public sealed class ModbusDriver : IProtocolDriver
                 client.WriteSingleRegister(unit, tag.Address, word);
 
                 var backWords = client.ReadHoldingRegisters<ushort>(unit, tag.Address, 1).ToArray();
-                var backBit = ModbusCodec.Decode(TagDataType.Number, tag.ByteOrder, backWords, bitIdx);
+                var backBit = ModbusCodec.Decode(TagDataType.UInt16, tag.ByteOrder, backWords, bitIdx);
                 return Verify(tag, raw != 0 ? 1 : 0, backBit);
             }, ct);
         }
