@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Microsoft.AspNetCore.Components.Web;
-using ModbusDatalogger.Client.Auth;
 using ModbusDatalogger.Client.Layout;
 using ModbusDatalogger.Client.Services;
 using ModbusDatalogger.Contracts;

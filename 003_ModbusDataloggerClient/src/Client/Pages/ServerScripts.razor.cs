@@ -15,9 +15,6 @@ namespace ModbusDatalogger.Client.Pages;
 /// Server scripting: C# that the datalogger itself runs on a timer, on tag change, on alarm transitions
 /// and at startup.  This page edits the automation scripts and the library scripts.
 /// </summary>
-[Authorize(Roles = "Admin,Operator")]
-[Route("/engineering/scripts")]
-[Layout(typeof(EngineeringLayout))]
 public partial class ServerScripts : ComponentBase, IAsyncDisposable
 {
     [Inject]

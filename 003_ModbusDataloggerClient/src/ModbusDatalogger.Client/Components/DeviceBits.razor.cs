@@ -1,7 +1,6 @@
 namespace ModbusDatalogger.Client.Components;
 
 using Microsoft.AspNetCore.Components;
-using ModbusDatalogger.Client.Api;
 using ModbusDatalogger.Contracts;
 
 /// <summary>Shared rendering helpers for device status chips and protocol badges.</summary>

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using ModbusDatalogger.Client.Components.Engineering;
 using ModbusDatalogger.Client.Components.Shell;
 using ModbusDatalogger.Client.Services;
 using ModbusDatalogger.Contracts;

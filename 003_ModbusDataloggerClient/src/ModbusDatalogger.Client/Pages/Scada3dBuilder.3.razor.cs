@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 using System.Linq;
 using System.Security.Cryptography;
 using ModbusDatalogger.Client.Services;
-using ModbusDatalogger.Client.Services.Obj3d;
 using ModbusDatalogger.Client.Layout;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Authorization;
@@ -11,9 +10,6 @@ using Microsoft.JSInterop;
 
 namespace ModbusDatalogger.Client.Pages;
 
-[Authorize(Roles = "Admin,Operator")]
-[Layout(typeof(EngineeringLayout))]
-[Route("/scada3d/edit")]
 public partial class Scada3dBuilder : IAsyncDisposable
 {
     // ------------------------------------------------------------------

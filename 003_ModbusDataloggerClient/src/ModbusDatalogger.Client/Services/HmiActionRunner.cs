@@ -1,4 +1,3 @@
-using ModbusDatalogger.Client.Components.Hmi;
 using ModbusDatalogger.Contracts;
 
 namespace ModbusDatalogger.Client.Services;

@@ -98,7 +98,7 @@ public sealed class HmiScope(HmiLiveData data, IReadOnlyDictionary<string, strin
 }
 
 /// <summary>An event raised by a widget in a running screen.</summary>
-public sealed record HmiWidgetEvent(HmiWidget Source, BoundWidget Bound, ModbusDatalogger.Client.Components.Hmi.HmiScreen Owner, IReadOnlyDictionary<string, string>? Params, Microsoft.AspNetCore.Components.Web.MouseEventArgs Mouse);
+public sealed record HmiWidgetEvent(HmiWidget Source, BoundWidget Bound, ModbusDatalogger.Client.Services.HmiScreen Owner, IReadOnlyDictionary<string, string>? Params, Microsoft.AspNetCore.Components.Web.MouseEventArgs Mouse);
 
 /// <summary>One widget, with its live value reduced to what the markup needs to draw it.</summary>
 public readonly record struct BoundWidget(HmiWidget W, double? Value, string Text, bool Visible, bool Blink, string Tooltip, string Quality);

@@ -14,9 +14,6 @@ namespace ModbusDatalogger.Client.Pages;
 /// Operator-script editor: server scripts and the shared library, created from templates, with snippets and
 /// confirmations for risky changes.
 /// </summary>
-[Authorize(Roles = "Admin,Operator")]
-[Route("/engineering/scripts")]
-[Layout(typeof(EngineeringLayout))]
 public partial class ServerScripts : ComponentBase, IAsyncDisposable
 {
     private static readonly (string Group, string Label)[] Groups =
