@@ -1250,7 +1250,7 @@ public class Scada3dRuntime : ComponentBase, IHmiActionHost, IAsyncDisposable
     {
         if (_replayOpen) return; // a recording is never acknowledged
 
-        try { await Api.AckAlarmAsync(ruleId, comment: null); await RefreshAlarmsAsync(); }
+        try { await Api.AckAlarmAsync(ruleId, note: null); await RefreshAlarmsAsync(); }
         catch (Exception ex) { Notify("Acknowledge failed: " + ex.Message, "error"); }
     }
 

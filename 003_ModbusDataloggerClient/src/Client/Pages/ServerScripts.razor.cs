@@ -352,7 +352,7 @@ public partial class ServerScripts : ComponentBase, IAsyncDisposable
             Danger = false,
             Action = async sign =>
             {
-                var resp = await Api.SaveScriptStateAsync(new ScriptStateDto { Id = saved.Id, EnabledBefore = saved.Enabled, EnabledAfter = enable }, sign);
+                var resp = await Api.SetScriptEnabledAsync(saved.Id, enable, sign);
                 if (!resp.Success)
                 {
                     // A wrong password keeps the prompt up so it can be retried.
@@ -416,7 +416,7 @@ public partial class ServerScripts : ComponentBase, IAsyncDisposable
             TypeToConfirm = saved.Name,
             Action = async sign =>
             {
-                var resp = await Api.DeleteScriptAsync(new ScriptStateDto { Id = saved.Id }, sign);
+                var resp = await Api.DeleteScriptAsync(saved.Id, sign);
                 if (!resp.Success)
                 {
                     return resp.Message ?? "The script was not deleted. The server did not answer.";
@@ -582,6 +582,8 @@ public partial class ServerScripts : ComponentBase, IAsyncDisposable
 
     private bool MatchesRef(string text)
         => string.IsNullOrWhiteSpace(_refSearch) || text.Contains(_refSearch.Trim(), StringComparison.OrdinalIgnoreCase);
+
+    private static string Html(string text) => System.Net.WebUtility.HtmlEncode(text);
 
     private IEnumerable<IGrouping<string, CodeEditor.ApiSymbol>> RefGroups()
         => CodeEditor.ApiFor("server").Where(a => MatchesRef(a.Label + " " + a.Signature + " " + a.Info)).GroupBy(a => a.Group);

@@ -688,8 +688,8 @@ public class Devices : ComponentBase, IDisposable
                 builder.CloseElement();
             }
         };
-        if (!await _confirm!.AskAsync("Delete " + d.Name + "?", content, "Delete device", true, confirmText: d.Name)) return;
-        var (ok, sign) = await _sign!.RequestAsync("Delete device " + d.Name, requireReason: true);
+        if (!await _confirm!.AskAsync("Delete " + d.Name + "?", content, "Delete device", true, typeToConfirm: d.Name)) return;
+        var (ok, sign) = await _sign!.RequestAsync("Delete device " + d.Name, danger: true);
         if (!ok) return;
         var resp = await Api.DeleteDeviceAsync(d.Id, sign);
         Show(resp.Message ?? (resp.Success ? "Deleted" : "Delete failed"), resp.Success);

@@ -355,7 +355,7 @@ public class TagDatabase : ComponentBase
         var f = _folderEdit!;
         f.Name = _folderName.Trim();
         var signed = await _sign.RequestAsync(f.Id > 0 ? $"Rename folder {f.Name}" : $"Create folder {f.Name}", "Configuration change", "Sign & save");
-        if (!signed.Ok) return;
+        if (!signed.Signed) return;
         var r = await Api.SaveTagGroupAsync(f, signed.Esign);
         if (!r.Success) { _message = r.Message; _messageOk = false; return; }
         _folderEdit = null;
@@ -369,8 +369,8 @@ public class TagDatabase : ComponentBase
     {
         var g = _selectedGroup!;
         if (!await _confirm.AskAsync($"Delete folder {g.Name}?", "Its tags and sub-folders move up one level; nothing else is deleted.", "Delete folder", danger: true)) return;
-        var signed = await _sign.RequestAsync($"Delete folder {g.Name}", "Configuration change", "Sign & save", strong: true);
-        if (!signed.Ok) return;
+        var signed = await _sign.RequestAsync($"Delete folder {g.Name}", "Configuration change", "Sign & save", danger: true);
+        if (!signed.Signed) return;
         var r = await Api.DeleteTagGroupAsync(g.Id, signed.Esign);
         _message = r.Message; _messageOk = r.Success;
         await LoadGroupsAsync(g.DeviceId);

@@ -184,7 +184,7 @@ public class ApiClient
     public async Task<ApiResponse<List<ActiveAlarm>>?> GetActiveAlarmsAsync()
         => await Deserialize<ApiResponse<List<ActiveAlarm>>>(await _http.GetAsync("api/alarms/active"));
 
-    public async Task<ApiResponse?> AckAlarmAsync(int ruleId, string note)
+    public async Task<ApiResponse?> AckAlarmAsync(int ruleId, string? note = null)
         => await Deserialize<ApiResponse>(await _http.PostAsJsonAsync($"api/alarms/{ruleId}/ack", new { note }, JsonOpts));
 
     public async Task<ApiResponse<AlarmRule>?> ShelveAlarmAsync(int ruleId, int minutes)

@@ -47,7 +47,7 @@ public class SignatureInfo
 public class RecipeParameterDto
 {
     public string Tag { get; set; } = "";
-    public string Value { get; set; } = "";
+    public double Value { get; set; }
     public string Unit { get; set; } = "";
     public string Description { get; set; } = "";
     public string Note { get; set; } = "";

@@ -120,7 +120,7 @@ public sealed class ShellState : IDisposable
 
     public async Task AckAsync(int ruleId)
     {
-        await _api.AckAlarmAsync(ruleId, "");
+        await _api.AckAlarmAsync(ruleId);
         await RefreshAlarmsAsync();
     }
 

@@ -8,7 +8,7 @@ public class UserInfo
     public string? Email { get; set; }
     public string? Role { get; set; }
     public bool IsActive { get; set; }
-    public DateTime CreatedAt { get; set; }
+    public DateTime? CreatedAt { get; set; }
     public DateTime? LastLoginAt { get; set; }
     public bool MustChangePassword { get; set; }
     public bool MustEnrollMfa { get; set; }
@@ -31,8 +31,8 @@ public class UpdateUserRequest
     public string? DisplayName { get; set; }
     public string? Email { get; set; }
     public string? Role { get; set; }
-    public bool? IsActive { get; set; }
-    public bool? MustChangePassword { get; set; }
+    public bool IsActive { get; set; }
+    public bool MustChangePassword { get; set; }
 }
 
 public class CreatedApiKey

@@ -149,7 +149,7 @@ public partial class AddDeviceWizard : ComponentBase
         _error = null;
         // Sign first: the same signature covers the device and the tags added with it.
         var (go, sign) = await _sign.RequestAsync(
-            $"Create device {_device.Name}", "Configuration change", "Sign & save", requireComment: false);
+            $"Create device {_device.Name}", "Configuration change", "Sign & save");
         if (!go) return;
 
         _busy = true;

@@ -1076,8 +1076,8 @@ public class TagTable : ComponentBase, IDisposable
                 $"{string.Join(", ", names.Take(8))}{(names.Count > 8 ? $" and {names.Count - 8} more" : "")} " +
                 $"will stop being acquired.{(alarms > 0 ? $" {alarms} alarm rule(s) bound to them are removed too." : "")} " +
                 "Logged history is kept. Screens that use these names will show 'tag not found'.",
-                "Delete", danger: true, requireTyped: names.Count > 1 ? "DELETE" : null)) return;
-        var (ok, sign) = await _sign.RequestAsync($"Delete {names.Count} tag(s)", "Configuration change", "Sign & save", destructive: true);
+                "Delete", danger: true, typeToConfirm: names.Count > 1 ? "DELETE" : null)) return;
+        var (ok, sign) = await _sign.RequestAsync($"Delete {names.Count} tag(s)", "Configuration change", "Sign & save", danger: true);
         if (!ok) return;
         var ids = _selected.ToList();
         _selected.Clear();

@@ -53,7 +53,7 @@ public partial class Scada3dBuilder : IAsyncDisposable
             _doc = Parse(inner);
             Sel.Clear();
             _dirty = true;
-            await ReloadEngine(frame: true);
+            await ReloadEngine(keepCamera: false);
             Flash("Older version loaded. Save to make it current (Undo reverts).", true);
         }
         catch (Exception ex) { Flash("That version could not be read: " + ex.Message, false); }
@@ -135,7 +135,7 @@ public partial class Scada3dBuilder : IAsyncDisposable
         Sel.Clear();
         _dirty = true;
         if (string.IsNullOrWhiteSpace(SceneName) || SceneName == "Plant") SceneName = "CIP Demo Plant";
-        await ReloadEngine(frame: false);
+        await ReloadEngine(keepCamera: true);
         Flash("Demo plant loaded. Provision the CIP simulator device to animate it, then save.", true);
     }
 
@@ -196,7 +196,7 @@ public partial class Scada3dBuilder : IAsyncDisposable
     private static string? Str(ChangeEventArgs e) { var s = e.Value?.ToString()?.Trim(); return string.IsNullOrEmpty(s) ? null : s; }
     private static double? Num(ChangeEventArgs e) => double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float,
         System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : (double?)null;
-    private void Flash(string msg, bool ok) { Alert = msg; AlertOk = ok; StateHasChanged(); _ = Task.Delay(3500).ContinueWith(_ => { if (Alert == msg) Alert = null; return InvokeAsync(StateHasChanged); }); }
+    private void Flash(string msg, bool ok = false) { Alert = msg; AlertOk = ok; StateHasChanged(); _ = Task.Delay(3500).ContinueWith(_ => { if (Alert == msg) Alert = null; return InvokeAsync(StateHasChanged); }); }
     public async ValueTask DisposeAsync()
     {
         Live.OnValues -= OnLive;
