@@ -92,7 +92,7 @@ public class LogbookController : ControllerBase
 
         // Phase 2: the e-signature ceremony.
         var (signed, _, ceremonyError) = await _esign.SignAsync(
-            HttpContext, "ShiftLog", id.ToString(), "Reviewed", hash!, stampAttestation: true);
+            HttpContext, "ShiftLog", id.ToString(), "Reviewed", hash!, always: true);
         if (!signed)
             return Ok(ApiResponse.Fail(ceremonyError ?? "The signature was not applied."));
 

@@ -208,7 +208,7 @@ public class ProductionController : ControllerBase
             var batch = await _prod.EndBatchAsync(id, req, UserId, UserName, Ip);
             // Completing *is* the signing act (21 CFR 11.50): sign the final record hash.
             var (signed, _, signErr) = await esign.SignAsync(HttpContext, "Batch", id.ToString(),
-                req.Abort ? "Aborted" : "Performed", batch.RecordHash, isSignerCheck: true);
+                req.Abort ? "Aborted" : "Performed", batch.RecordHash, always: true);
             if (!signed)
                 return Ok(ApiResponse<BatchDto>.Fail("Batch closed but the signature was not applied: " + signErr +
                     " Sign it from the batch record."));

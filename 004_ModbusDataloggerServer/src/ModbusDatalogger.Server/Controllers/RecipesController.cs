@@ -89,7 +89,7 @@ namespace ModbusDatalogger.Server.Controllers
             if (!staged) return Ok(ApiResponse.Fail(msg));
 
             var (signed, _, signErr) = await _esign.SignAsync(
-                HttpContext, "RecipeVersion", $"{id}:v{version}", "Approved", hash, requiresReauth: true);
+                HttpContext, "RecipeVersion", $"{id}:v{version}", "Approved", hash, always: true);
             if (!signed) return Ok(ApiResponse.Fail(signErr ?? "The signature was not applied."));
 
             var (ok, result) = await _recipes.CompleteApprovalAsync(id, version, hash, Actor);
@@ -120,7 +120,7 @@ namespace ModbusDatalogger.Server.Controllers
             if (result != null)
             {
                 await _esign.SignAsync(HttpContext, "RecipeDownload", result.Id.ToString(), "Performed",
-                    RecipeService.Hash(id, version, System.Text.Json.JsonSerializer.Serialize(result.Results)), requiresReauth: true);
+                    RecipeService.Hash(id, version, System.Text.Json.JsonSerializer.Serialize(result.Results)), always: true);
             }
 
             return Ok(ok ? ApiResponse<RecipeDownloadDto>.Ok(result!, msg) : new ApiResponse<RecipeDownloadDto> { Success = false, Message = msg, Data = result });
