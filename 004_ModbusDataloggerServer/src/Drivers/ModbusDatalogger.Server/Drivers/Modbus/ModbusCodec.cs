@@ -12,8 +12,8 @@ public static class ModbusCodec
 {
     // ── byte / word order ─────────────────────────────────────────────────────────────────────
 
-    /// <summary>Does this order put the little-endian byte first (CDAB, BADC)?</summary>
-    public static bool SwapsBytes(ByteOrder o) => o is ByteOrder.DCBA or ByteOrder.CDAB;
+    /// <summary>Does this order put the little-endian byte first (BADC, DCBA)?</summary>
+    public static bool SwapsBytes(ByteOrder o) => o is ByteOrder.BADC or ByteOrder.DCBA;
 
     /// <summary>Are the register <b>words</b> sent low-word-first (DCBA, CDAB)?</summary>
     public static bool SwapsWords(ByteOrder o) => o is ByteOrder.DCBA or ByteOrder.CDAB;
@@ -23,7 +23,7 @@ public static class ModbusCodec
     /// <summary>
     /// Restores Modbus register byte order: for little-endian orders each on-wire word holds
     /// [lo][hi], so the bytes swap on the way in. After this every word is logical big-endian and
-    /// the <c>Read/WriteTag</c> surface is honest about byte order. No-op for ABCD/DCBA.
+    /// the <c>Read/WriteTag</c> surface is honest about byte order. No-op for ABCD/CDAB.
     /// </summary>
     public static ushort NormalizeWord(ushort w, ByteOrder o) => SwapsBytes(o) ? Swap(w) : w;
 
