@@ -309,13 +309,13 @@ namespace ModbusDatalogger.Server.Services
 
         System.Threading.Tasks.Task DeliverAsync(AlarmTransition t, ModbusDatalogger.Server.Models.Entities.NotificationSettings s);
 
-        System.Threading.Tasks.Task<(bool ok, string qr, string message)> GetWhatsAppQrAsync();
+        System.Threading.Tasks.Task<(bool Ok, string Qr, string Message)> GetWhatsAppQrAsync();
 
         System.Threading.Tasks.Task<ModbusDatalogger.Server.Workers.WhatsAppStatusResult> GetWhatsAppStatusAsync();
 
         System.Threading.Tasks.Task<bool> LogoutWhatsAppAsync();
 
-        System.Threading.Tasks.Task<(bool ok, string detail)> SendToAsync(string channel, ModbusDatalogger.Server.Models.Entities.NotifyContact contact, ModbusDatalogger.Server.Services.Escalation.AlarmMessage msg, ModbusDatalogger.Server.Models.Entities.NotificationSettings s, System.Threading.CancellationToken ct = default(System.Threading.CancellationToken));
+        System.Threading.Tasks.Task<(bool ok, string error)> SendToAsync(string channel, ModbusDatalogger.Server.Models.Entities.NotifyContact contact, ModbusDatalogger.Server.Services.Escalation.AlarmMessage msg, ModbusDatalogger.Server.Models.Entities.NotificationSettings s, System.Threading.CancellationToken ct = default(System.Threading.CancellationToken));
     }
 
     public interface IOeeService
@@ -475,6 +475,6 @@ namespace ModbusDatalogger.Server.Services
 
         System.Threading.Tasks.Task<bool> HasSubscriptionsAsync();
 
-        System.Threading.Tasks.Task<(int ok, int failed)> SendAsync(string title, string body, string priority, string url, string tag, string onlyUserId = null);
+        System.Threading.Tasks.Task<(int sent, int failed)> SendAsync(string title, string body, string priority, string url, string tag, string onlyUserId = null);
     }
 }
