@@ -43,6 +43,14 @@ public class NotificationDispatchWorker : BackgroundService
             {
                 try
                 {
+                    // Browser push: each subscribed device filters on its own minimum priority.
+                    using (var pushScope = _services.CreateScope())
+                    {
+                        var push = pushScope.ServiceProvider.GetRequiredService<IWebPushService>();
+                        if (await push.HasSubscriptionsAsync())
+                            await push.SendAsync($"{t.Rule.Priority} alarm {t.Type}: {t.Rule.Name}", t.Message, t.Rule.Priority, "/alarms", t.Rule.Tag);
+                    }
+
                     if (!await _features.IsEnabledAsync(Feature.Notifications))
                         continue;
 
