@@ -1,5 +1,6 @@
 namespace ModbusDatalogger.Server.Helpers;
 
+using iText.IO.Font.Constants;
 using iText.IO.Image;
 using iText.Kernel.Colors;
 using iText.Kernel.Font;

@@ -1,3 +1,4 @@
+using iText.IO.Font.Constants;
 using iText.Kernel.Colors;
 using iText.Kernel.Font;
 using iText.Kernel.Geom;
@@ -372,7 +373,7 @@ public static class ProductionReportGenerator
             .SetFontColor(ColorConstants.DARK_GRAY).SetMargin(0).SetMarginBottom(2));
 
     internal static void KeyValues(Document doc, PdfFont normal, PdfFont bold,
-        (string K, string V)[] rows)
+        params (string K, string V)[] rows)
     {
         var t = new Table(UnitValue.CreatePercentArray([2.2f, 5f])).UseAllAvailableWidth();
         foreach (var (k, v) in rows)
@@ -385,7 +386,7 @@ public static class ProductionReportGenerator
         doc.Add(t);
     }
 
-    internal static Table Table(float[] widths) =>
+    internal static Table Table(params float[] widths) =>
         new Table(UnitValue.CreatePercentArray(widths)).UseAllAvailableWidth().SetMarginBottom(4);
 
     internal static void HeadCell(Table t, string text, PdfFont bold) =>
