@@ -80,7 +80,7 @@ public class IntegrationsController : ControllerBase
         var userId = User.FindFirstValue(ClaimTypes.NameIdentifier) ?? "UNKNOWN";
         var username = User.Identity?.Name ?? "Unknown";
         await _audit.LogAsync(userId, username, "MQTT Settings Updated", "Config", "MqttSettings", s.Id.ToString(),
-            ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString(),
+            ip: HttpContext.Connection.RemoteIpAddress?.ToString(),
             details: $"{(s.Enabled ? "on" : "off")} → {s.BrokerHost}:{s.BrokerPort} topic '{s.BaseTopic}'");
 
         s.Password = _secrets.MaskOf(s.Password);

@@ -388,6 +388,6 @@ public class InteropController : ControllerBase
             User.Identity?.Name ?? "Unknown",
             action, "Config", entity, id,
             oldValue: null, newValue: null,
-            ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString(),
+            ip: HttpContext.Connection.RemoteIpAddress?.ToString(),
             details: details);
 }

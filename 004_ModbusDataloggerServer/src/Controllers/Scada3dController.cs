@@ -90,7 +90,7 @@ public class Scada3dController : ControllerBase
 
         await _audit.LogAsync(User.FindFirstValue(ClaimTypes.NameIdentifier) ?? "UNKNOWN", userName,
             $"3D Scene Saved: {e.Name}", "Config", "Scene3d", e.Id.ToString(),
-            ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString());
+            ip: HttpContext.Connection.RemoteIpAddress?.ToString());
         return Ok(ApiResponse<Scene3dDto>.Ok(new Scene3dDto { Id = e.Id, Name = e.Name, Json = e.Json }, "Scene saved"));
     }
 

@@ -253,6 +253,6 @@ public class SimulatorController : ControllerBase
         var userId   = User.FindFirstValue(ClaimTypes.NameIdentifier) ?? "UNKNOWN";
         var userName = User.Identity?.Name ?? "Unknown";
         var ip       = HttpContext.Connection.RemoteIpAddress?.ToString();
-        await _audit.LogAsync(userId, userName, action, "Config", "Simulator", ipAddress: ip, details: details);
+        await _audit.LogAsync(userId, userName, action, "Config", "Simulator", ip: ip, details: details);
     }
 }

@@ -299,6 +299,6 @@ public class OnCallController : ControllerBase
         User.Identity?.Name ?? "Unknown",
         action,
         "Config",
-        targetIp: HttpContext.Connection.RemoteIpAddress?.ToString(),
+        ip: HttpContext.Connection.RemoteIpAddress?.ToString(),
         details: details);
 }

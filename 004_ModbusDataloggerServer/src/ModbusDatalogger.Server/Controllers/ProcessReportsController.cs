@@ -78,5 +78,5 @@ public class ProcessReportsController : ControllerBase
     private Task AuditAsync(string format, ProcessReportDto r) => _audit.LogAsync(
         User.FindFirstValue(ClaimTypes.NameIdentifier) ?? "UNKNOWN", User.Identity?.Name ?? "Unknown",
         $"{format} Process Report Generated", "Report", "ProcessReport", r.Key,
-        ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString(), details: $"{r.Title}: {r.From:u} to {r.To:u}");
+        ip: HttpContext.Connection.RemoteIpAddress?.ToString(), details: $"{r.Title}: {r.From:u} to {r.To:u}");
 }

@@ -28,7 +28,7 @@ public class AuditLogService : IAuditLogService
         string userId, string userName, string action, string category,
         string? entityType = null, string? entityId = null,
         string? oldValue = null, string? newValue = null,
-        string? ipAddress = null, string? details = null)
+        string? ip = null, string? details = null)
     {
         await ChainLock.WaitAsync();
         try
@@ -48,7 +48,7 @@ public class AuditLogService : IAuditLogService
                 EntityId = Trunc(entityId, 100),
                 OldValue = oldValue,
                 NewValue = newValue,
-                IpAddress = Trunc(ipAddress, 45),
+                IpAddress = Trunc(ip, 45),
                 Details = Trunc(details, 500),
                 PreviousHash = prevHash ?? "",
             };

@@ -25,7 +25,7 @@ public interface IAuditLogService
     Task LogAsync(string userId, string userName, string action, string category,
                   string? entityType = null, string? entityId = null,
                   string? oldValue = null, string? newValue = null,
-                  string? ipAddress = null, string? details = null);
+                  string? ip = null, string? details = null);
     /// <summary>Re-walk the whole chain and report any gap/edit (tamper evidence).</summary>
     Task<AuditVerifyResultDto> VerifyChainAsync();
     Task<AuditLogPageDto> GetLogsAsync(AuditLogFilterDto filter);

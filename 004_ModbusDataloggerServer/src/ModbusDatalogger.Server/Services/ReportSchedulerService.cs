@@ -51,7 +51,7 @@ public class ReportSchedulerService : IReportSchedulerService
         if (isNew) db.ReportSchedules.Add(existing);
         await db.SaveChangesAsync();
         await _audit.LogAsync(userId, userName, $"Report Schedule {(isNew ? "Created" : "Updated")}: {existing.Name}",
-            "Config", "ReportSchedule", existing.Id.ToString(), detail: $"{existing.Frequency} @ {existing.Hour:00}:00, {existing.Format}, last {existing.PeriodHours} h", ip: ip);
+            "Config", "ReportSchedule", existing.Id.ToString(), details: $"{existing.Frequency} @ {existing.Hour:00}:00, {existing.Format}, last {existing.PeriodHours} h", ip: ip);
         return existing;
     }
 

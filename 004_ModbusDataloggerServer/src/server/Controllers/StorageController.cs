@@ -137,7 +137,7 @@ public class StorageController : ControllerBase
         var userId = User.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier) ?? "UNKNOWN";
         var userName = User.Identity?.Name ?? "Unknown";
         await _audit.LogAsync(userId, userName, ok ? "Database Restore Staged" : "Database Restore Rejected", "Config",
-            entityName: "Backup", entityId: req.FileName, ip: HttpContext.Connection.RemoteIpAddress?.ToString(), details: $"{message}; reason: {Request.Headers["X-ESign-Reason"]}");
+            entityType: "Backup", entityId: req.FileName, ip: HttpContext.Connection.RemoteIpAddress?.ToString(), details: $"{message}; reason: {Request.Headers["X-ESign-Reason"]}");
         return Ok(ok ? ApiResponse.Ok(message) : ApiResponse.Fail(message));
     }
 
