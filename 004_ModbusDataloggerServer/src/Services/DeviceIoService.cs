@@ -62,7 +62,7 @@ public class DeviceIoService : IDeviceIoService
             foreach (var def in defs)
             {
                 var v = new TagTestValue { TagId = def.Id > 0 ? def.Id : null, Name = def.Name, Address = def.AddressText(dto.Protocol) };
-                if (read.Values.TryGetValue(def.Id, out var raw)) { v.Raw = raw; v.Value = def.ToEngineering(raw); }
+                if (read.Values.TryGetValue(def.Id, out var raw)) { v.Raw = raw; v.Value = Scaling.ToEngineering(def, raw); }
                 else if (read.Texts.TryGetValue(def.Id, out var txt)) v.Text = txt;
                 else v.Error = read.Failed.TryGetValue(def.Id, out var e) ? e : "No value";
                 result.Values.Add(v);

@@ -131,7 +131,7 @@ namespace ModbusDatalogger.Server.Controllers
                 IpAddress = dev?.Host,
                 Port = dev?.Port,
                 TotalRecordsLogged = totalRecords,
-                LiveData = HttpContext.RequestServices.GetRequiredService<TagRegistry>().Snapshot(includeBad: true),
+                LiveData = HttpContext.RequestServices.GetRequiredService<TagRegistry>().Snapshot(includeSystem: true),
                 Connections = connections
             };
 

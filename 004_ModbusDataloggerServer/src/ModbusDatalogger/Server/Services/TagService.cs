@@ -9,7 +9,7 @@ namespace ModbusDatalogger.Server.Services;
 
 public partial class TagService : ITagService
 {
-    public async Task<TagBulkResult> ApplyBulkAsync(TagBulkRequest req, string user)
+    public async Task<TagBulkResult> BulkAsync(TagBulkRequest req, UserContext user)
     {
         var result = new TagBulkResult();
         await using var db = await _dbFactory.CreateDbContextAsync();

@@ -7,7 +7,7 @@ namespace ModbusDatalogger.Server.Services;
 
 public partial class TagService : ITagService
 {
-    public async Task<TagPageDto> GetPageAsync(TagQuery query)
+    public async Task<TagPageDto> QueryAsync(TagQuery query)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
         var q = db.Tags.AsNoTracking().AsQueryable();
