@@ -101,7 +101,7 @@ public class DeviceService : IDeviceService
 
         if (!_control.Connections.TryGetValue(d.Id, out var status))
         {
-            dto.State = DeviceRuntimeState.Unlicensed;
+            dto.State = DeviceRuntimeState.Starting;
             dto.StatusMessage = "Waiting for the poller…";
             return dto;
         }
@@ -119,7 +119,7 @@ public class DeviceService : IDeviceService
         // A "Not polled" status from the poller is shown as such, not as a running device.
         dto.State = status.StatusMessage.StartsWith("Not polled", StringComparison.Ordinal)
             ? DeviceRuntimeState.Unlicensed
-            : status.TotalPolls == 0 && status.FailedPolls == 0 ? DeviceRuntimeState.Unlicensed
+            : status.TotalPolls == 0 && status.FailedPolls == 0 ? DeviceRuntimeState.Starting
             : !status.IsConnected ? DeviceRuntimeState.Offline
             : status.BadTags > 0 ? DeviceRuntimeState.Degraded
             : DeviceRuntimeState.Online;

@@ -65,6 +65,9 @@ public partial class TagService : ITagService
         var groups = referenced.Count == 0
             ? new List<TagGroup>()
             : await db.TagGroups.AsNoTracking().ToListAsync();  // needed for ancestors, not just the named rows
+        var tagIds = tags.Select(t => t.Id).ToList();
+        var alarmCounts = await db.AlarmRules.AsNoTracking().Where(r => r.TagId != null && tagIds.Contains(r.TagId.Value))
+            .GroupBy(r => r.TagId!.Value).Select(g => new { g.Key, Count = g.Count() }).ToDictionaryAsync(x => x.Key, x => x.Count);
 
         return tags.Select(t =>
         {
@@ -88,6 +91,7 @@ public partial class TagService : ITagService
                 ShowOnDashboard = t.ShowOnDashboard, TileColor = t.TileColor, TileFontSize = t.TileFontSize,
                 TileSize = t.TileSize,
                 Version = t.Version, CreatedAt = t.CreatedAt, UpdatedAt = t.UpdatedAt,
+                AlarmCount = alarmCounts.GetValueOrDefault(t.Id),
             };
         }).ToList();
     }
@@ -260,9 +264,12 @@ public partial class TagService : ITagService
             .Where(g => g.DeviceId == deviceId)
             .OrderBy(g => g.ParentId).ThenBy(g => g.SortOrder).ThenBy(g => g.Name)
             .ToListAsync();
+        var counts = await db.Tags.AsNoTracking().Where(t => t.DeviceId == deviceId && t.GroupId != null)
+            .GroupBy(t => t.GroupId!.Value).Select(x => new { x.Key, Count = x.Count() }).ToDictionaryAsync(x => x.Key, x => x.Count);
         return groups.Select(g => new TagGroupDto
         {
             Id = g.Id, DeviceId = g.DeviceId, ParentId = g.ParentId, Name = g.Name, SortOrder = g.SortOrder,
+            TagCount = counts.GetValueOrDefault(g.Id),
         }).ToList();
     }
 
