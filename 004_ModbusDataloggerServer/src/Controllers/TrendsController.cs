@@ -164,7 +164,7 @@ public class TrendsController : ControllerBase
         if (v.Shared)
             await _audit.LogAsync(UserId, UserName,
                 id.HasValue ? "Trend View Updated" : "Trend View Shared", "Config", "TrendView", v.Id.ToString(),
-                details: $"{v.Area}/{v.Name}: {string.Join(", ", dto.Pens)}", ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString());
+                details: $"{v.Area}/{v.Name}: {string.Join(", ", dto.Pens)}", ip: HttpContext.Connection.RemoteIpAddress?.ToString());
 
         return Ok(ApiResponse<TrendViewDto>.Ok(ToDto(v), "View saved."));
     }
@@ -194,7 +194,7 @@ public class TrendsController : ControllerBase
         await db.SaveChangesAsync();
         if (v.Shared)
             await _audit.LogAsync(UserId, UserName, "Trend View Deleted", "Config", "TrendView", id.ToString(),
-                details: v.Area + "/" + v.Name, ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString());
+                details: v.Area + "/" + v.Name, ip: HttpContext.Connection.RemoteIpAddress?.ToString());
 
         return Ok(ApiResponse.Ok("View deleted."));
     }
@@ -289,7 +289,7 @@ public class TrendsController : ControllerBase
         // while the plant was running.
         await _audit.LogAsync(UserId, UserName, "Trend Note Added", "Operation", "TrendAnnotation", a.Id.ToString(),
             details: $"{at.ToLocalTime():yyyy-MM-dd HH:mm:ss}{(tag.Length > 0 ? $" [{tag}]" : "")}: {text}",
-            ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString());
+            ip: HttpContext.Connection.RemoteIpAddress?.ToString());
 
         return Ok(ApiResponse<TrendAnnotationDto>.Ok(new TrendAnnotationDto
         {
@@ -314,7 +314,7 @@ public class TrendsController : ControllerBase
         db.TrendAnnotations.Remove(a);
         await db.SaveChangesAsync();
         await _audit.LogAsync(UserId, UserName, "Trend Note Deleted", "Operation", "TrendAnnotation", id.ToString(),
-            details: "by " + a.UserName + ": " + a.Text, ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString());
+            details: "by " + a.UserName + ": " + a.Text, ip: HttpContext.Connection.RemoteIpAddress?.ToString());
         return Ok(ApiResponse.Ok("Note deleted."));
     }
 
@@ -363,7 +363,7 @@ public class TrendsController : ControllerBase
         await _audit.LogAsync(UserId, UserName, "Trend Data Exported", "Report", details:
             $"{string.Join(", ", columns.Select(c => c.Name))}: {from:yyyy-MM-dd HH:mm} to {to:yyyy-MM-dd HH:mm}"
             + (truncated ? " (truncated)" : ""),
-            ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString());
+            ip: HttpContext.Connection.RemoteIpAddress?.ToString());
 
         // A BOM, so Excel opens it as UTF-8 rather than guessing the code page of a tag description.
         return File(Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(csv)).ToArray(), "text/csv",

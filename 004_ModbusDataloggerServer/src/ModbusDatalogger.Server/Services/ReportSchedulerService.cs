@@ -51,7 +51,7 @@ public class ReportSchedulerService : IReportSchedulerService
         if (isNew) db.ReportSchedules.Add(existing);
         await db.SaveChangesAsync();
         await _audit.LogAsync(userId, userName, $"Report Schedule {(isNew ? "Created" : "Updated")}: {existing.Name}",
-            "Config", "ReportSchedule", existing.Id.ToString(), details: $"{existing.Frequency} @ {existing.Hour:00}:00, {existing.Format}, last {existing.PeriodHours} h", ipAddress: ip);
+            "Config", "ReportSchedule", existing.Id.ToString(), detail: $"{existing.Frequency} @ {existing.Hour:00}:00, {existing.Format}, last {existing.PeriodHours} h", ip: ip);
         return existing;
     }
 
@@ -63,7 +63,7 @@ public class ReportSchedulerService : IReportSchedulerService
         {
             db.ReportSchedules.Remove(s);
             await db.SaveChangesAsync();
-            await _audit.LogAsync(userId, userName, $"Report Schedule Deleted: {s.Name}", "Config", "ReportSchedule", id.ToString(), ipAddress: ip);
+            await _audit.LogAsync(userId, userName, $"Report Schedule Deleted: {s.Name}", "Config", "ReportSchedule", id.ToString(), ip: ip);
         }
     }
 

@@ -88,7 +88,7 @@ public class StorageController : ControllerBase
         var userName = User.Identity?.Name ?? "Unknown";
         var ip = HttpContext.Connection.RemoteIpAddress?.ToString();
         await _audit.LogAsync(userId, userName, "Manual Storage Purge", "Config",
-            ipAddress: ip, details: $"Deleted {deleted} records older than {retentionDays} days" + (signReason is not null ? $"; E-SIGNED, reason: {signReason}" : ""));
+            ip: ip, details: $"Deleted {deleted} records older than {retentionDays} days" + (signReason is not null ? $"; E-SIGNED, reason: {signReason}" : ""));
         await _diagnostics.LogAsync("Info", "Rotation", "Manual purge executed",
             $"{userName} purged {deleted} record(s) older than {retentionDays} days");
 
@@ -109,7 +109,7 @@ public class StorageController : ControllerBase
         var (ok, message, _) = await backup.BackupNowAsync();
         var userId = User.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier) ?? "UNKNOWN";
         var userName = User.Identity?.Name ?? "Unknown";
-        await _audit.LogAsync(userId, userName, "Manual Database Backup", "Config", ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString(), details: message);
+        await _audit.LogAsync(userId, userName, "Manual Database Backup", "Config", ip: HttpContext.Connection.RemoteIpAddress?.ToString(), details: message);
         return Ok(ok ? ApiResponse.Ok(message) : ApiResponse.Fail(message));
     }
 
@@ -137,7 +137,7 @@ public class StorageController : ControllerBase
         var userId = User.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier) ?? "UNKNOWN";
         var userName = User.Identity?.Name ?? "Unknown";
         await _audit.LogAsync(userId, userName, ok ? "Database Restore Staged" : "Database Restore Rejected", "Config",
-            entityType: "Backup", entityId: req.FileName, ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString(), details: $"{message}; reason: {Request.Headers["X-ESign-Reason"]}");
+            entityName: "Backup", entityId: req.FileName, ip: HttpContext.Connection.RemoteIpAddress?.ToString(), details: $"{message}; reason: {Request.Headers["X-ESign-Reason"]}");
         return Ok(ok ? ApiResponse.Ok(message) : ApiResponse.Fail(message));
     }
 
@@ -153,7 +153,7 @@ public class StorageController : ControllerBase
     {
         var userId = User.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier) ?? "UNKNOWN";
         var userName = User.Identity?.Name ?? "Unknown";
-        await _audit.LogAsync(userId, userName, "Service Restart Requested", "System", ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString());
+        await _audit.LogAsync(userId, userName, "Service Restart Requested", "System", ip: HttpContext.Connection.RemoteIpAddress?.ToString());
 
         _ = Task.Run(async () =>
         {
