@@ -39,7 +39,7 @@ public static class ScriptValidation
       dto.Trigger = "manual";     // irrelevant for a library
       if (Encoding.UTF8.GetByteCount(dto.Code) > 256 * 1024)    // libraries can be larger
         return $"A library script can be at most {256} KB.";
-      return ScriptSandbox.CompileLibrary(dto.Name, dto.Code).Diagnostics;
+      return ScriptSandbox.CompileLibrary(dto.Name, dto.Code).Error;
     }
 
     if (Array.IndexOf(ScriptHost.Triggers, dto.Trigger) < 0)

@@ -1,7 +1,7 @@
+using System.Buffers;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using ModbusDatalogger.Server.Data;
 using ModbusDatalogger.Server.Models.Entities;
@@ -163,7 +163,7 @@ public class MqttPublisherWorker : BackgroundService
         if (s.UseTls)
             builder = builder.WithTlsOptions(o => o.UseTls(true));
 
-        var client = new MqttFactory().CreateMqttClient();
+        var client = new MqttClientFactory().CreateMqttClient();
 
         // Sparkplug B: listen for NCMD on our node so a host can request a rebirth
         // (that is how SCADA tells us to start publishing again after it restarts).
@@ -171,7 +171,7 @@ public class MqttPublisherWorker : BackgroundService
         {
             client.ApplicationMessageReceivedAsync += e =>
             {
-                var bytes = e.ApplicationMessage.PayloadSegment.ToArray();
+                var bytes = e.ApplicationMessage.Payload.ToArray();
                 if (SparkplugB.IsRebirthRequest(bytes)) _rebirthRequested = true;
                 return Task.CompletedTask;
             };

@@ -37,7 +37,7 @@ public static class SparkplugB
     public static ulong Now() => (ulong)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
     /// <summary>Encode a Sparkplug Payload (proto2 top-level message).</summary>
-    public static byte[] EncodePayload(ulong timestamp, ulong? seq, IEnumerable<Metric> metrics)
+    public static byte[] EncodePayload(ulong timestamp, ulong? seq, params IEnumerable<Metric> metrics)
     {
         var w = new ProtoWriter();
         w.WriteVarintField(1, timestamp);

@@ -43,7 +43,7 @@ namespace ModbusDatalogger.Server.Scripting
 
     public sealed class ScriptSession
     {
-        internal Engine Engine { get; init; } = null!;
+        internal Engine Engine { get; set; } = null!;
         internal ScriptRunContext? Current { get; set; }
         internal JsValue Run { get; set; } = JsValue.Undefined;
         internal JsValue Main { get; set; } = JsValue.Undefined;

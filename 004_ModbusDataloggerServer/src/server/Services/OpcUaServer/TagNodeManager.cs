@@ -6,6 +6,9 @@ using Opc.Ua.Server;
 
 namespace ModbusDatalogger.Server.Services.OpcUaServer;
 
+using ServiceResult = Opc.Ua.ServiceResult;
+using StatusCodes = Opc.Ua.StatusCodes;
+
 /// <summary>
 /// The address-space half of the OPC UA server: every application tag becomes a
 /// <c>BaseDataVariable</c> (writable only where the tag and the settings allow it)
@@ -151,7 +154,7 @@ sealed class TagNodeManager : CustomNodeManager2
         var actor = new WriteActor($"opcua:{identity.Name}", $"{identity.Name} (OPC UA)", null, null, false);
         using var scope = _scopes.CreateScope();
         var svc = scope.ServiceProvider.GetRequiredService<ITagWriteService>();
-        var result = svc.WriteAsync(tagName, number, actor, "OPC UA server client write").GetAwaiter().GetResult();
+        var result = svc.WriteAsync(tagName, number, actor, "OPC UA server client write", CancellationToken.None).GetAwaiter().GetResult();
         if (!result.Success)
         {
             _logger.LogInformation("OPC UA write to {Tag} by {User} refused: {Message}", tagName, identity.Name, result.Message);
