@@ -1,3 +1,4 @@
+using System.Buffers;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
@@ -7,7 +8,6 @@ using ModbusDatalogger.Contracts;
 using ModbusDatalogger.Server.Runtime;
 using ModbusDatalogger.Server.Services;
 using MQTTnet;
-using MQTTnet.Client;
 
 namespace ModbusDatalogger.Server.Drivers.Mqtt;
 
@@ -115,12 +115,12 @@ public sealed class MqttSubscribeDriver(ISecretProtector secrets, ILogger<MqttSu
         }
         await CloseAsync(device);
 
-        var client = new MqttFactory().CreateMqttClient();
+        var client = new MqttClientFactory().CreateMqttClient();
         var session = new Session { Client = client, Key = key };
         client.ApplicationMessageReceivedAsync += e =>
         {
             var topic = e.ApplicationMessage.Topic;
-            var payload = e.ApplicationMessage.PayloadSegment.ToArray();
+            var payload = e.ApplicationMessage.Payload.ToArray();
             session.Last[topic] = new Message(payload, DateTime.UtcNow);
             if (topic.StartsWith("spBv1.0/", StringComparison.Ordinal))
                 OnSparkplug(session, topic, payload);

@@ -38,7 +38,7 @@ public sealed class S7Driver : IProtocolDriver
             var items = new List<(TagDefinition tag, DataItem item)>(tags.Count);
             foreach (var t in tags)
             {
-                if ((DeviceProtocol)t.Protocol != DeviceProtocol.SiemensS7 || t.Address is not S7Address a)
+                if (!S7Addresses.TryParse(t.NodeId, out var a, out _))
                 { result.Failed[t.Id] = "Invalid or missing S7 address"; continue; }
                 if (t.DataType is TagDataType.String or TagDataType.String)
                 { result.Failed[t.Id] = "Siemens S7 text (STRING) is not supported yet"; continue; }
@@ -89,18 +89,18 @@ public sealed class S7Driver : IProtocolDriver
 
     public async Task<WriteOutcome> WriteAsync(DeviceDefinition device, TagDefinition tag, double value, CancellationToken ct)
     {
-        if ((DeviceProtocol)tag.Protocol != DeviceProtocol.SiemensS7 || tag.Address is not S7Address a)
+        if (!S7Addresses.TryParse(tag.NodeId, out var a, out _))
             throw new ArgumentException("Invalid S7 tag address.");
         if (tag.DataType is TagDataType.String or TagDataType.String)
             throw new NotSupportedException("Siemens S7 text (STRING) is not supported yet.");
-        if (tag.ReadOnly) throw new InvalidOperationException($"Tag '{tag.Name}' is read-only.");
+        if (!tag.Writable) throw new InvalidOperationException($"Tag '{tag.Name}' is read-only.");
 
         var session = await SessionAsync(device, ct);
         var item = ToItem(a, tag.DataType);
         item.Value = ToPlcValue(tag.DataType, value);
 
         // BOOL bits (M/I/Q) must be written with the bit-aware call; everything else is a plain write.
-        bool isBit = tag.Address is S7Address { Size: S7Size.Bit };
+        bool isBit = a.Size == S7Size.Bit;
 
         await session.Lock.WaitAsync(ct);
         try

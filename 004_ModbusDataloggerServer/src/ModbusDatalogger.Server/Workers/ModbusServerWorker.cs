@@ -3,6 +3,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using FluentModbus;
 using Microsoft.EntityFrameworkCore;
+using ModbusDatalogger.Contracts;
 using ModbusDatalogger.Server.Data;
 using ModbusDatalogger.Server.Licensing;
 using ModbusDatalogger.Server.Models.Entities;
