@@ -55,9 +55,9 @@ public sealed class TagDefinition : IScalingSpec
 
     /// <summary>Adresse als Text: bei OPC UA die NodeId, sonst die Modbus-Adresse.</summary>
     public string AddressText(DeviceProtocol protocol) =>
-        protocol == DeviceProtocol.OpcUa
+        protocol == DeviceProtocol.OpcUa || TagRules.UsesSymbolicAddress(protocol)
             ? NodeId
-            : ModbusAddress.Format(RegisterType, Address, BitIndex);
+            : ModbusAddress.Format(RegisterType, Address, BitIndex, AddressStyle.Modicon);
 
     public static TagDefinition From(Tag t) => new()
     {
