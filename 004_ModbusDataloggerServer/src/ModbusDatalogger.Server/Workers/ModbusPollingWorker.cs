@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using ModbusDatalogger.Contracts;
 using ModbusDatalogger.Server.Data;
 using ModbusDatalogger.Server.Drivers;
 using ModbusDatalogger.Server.Licensing;
