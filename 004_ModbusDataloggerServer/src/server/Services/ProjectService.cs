@@ -29,6 +29,7 @@ public class ProjectService(
     ScriptHost? scriptHost = null)
     : IProjectService
 {
+    private readonly IDeviceService devices = devices;
     private static readonly JsonSerializerOptions Json = new()
     {
         WriteIndented = true,

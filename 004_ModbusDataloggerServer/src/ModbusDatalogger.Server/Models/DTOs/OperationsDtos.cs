@@ -15,6 +15,9 @@ public class RecipeParameterDto
     public string Tag { get; set; } = "";
     public double Value { get; set; }
     public string? Note { get; set; }
+    /// <summary>Filled when shown: the tag's unit and description as configured now.</summary>
+    public string Unit { get; set; } = "";
+    public string Description { get; set; } = "";
 }
 
 /// <summary>A handover checklist item; State is Done, NA or Issue once answered.</summary>
