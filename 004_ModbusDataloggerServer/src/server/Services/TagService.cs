@@ -23,7 +23,7 @@ public partial class TagService : ITagService
         db.TagGroups.Remove(g);
         await db.SaveChangesAsync();
         await _audit.LogAsync(user.UserId, user.UserName, "Tag folder deleted", "Config",
-            "TagGroup", id.ToString(), g.Name, ipAddress: user.Ip);
+            "TagGroup", id.ToString(), g.Name, ip: user.Ip);
         _catalog.Bump();
         return ServiceResult.Ok("Folder deleted");
     }
