@@ -11,7 +11,7 @@ public static class ControllerExtensions
         new(c.User.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier) ?? "UNKNOWN",
             c.User.Identity?.Name ?? "Unknown",
             c.HttpContext.Connection.RemoteIpAddress?.ToString(),
-            signReason);
+            string.IsNullOrEmpty(signReason) ? null : signReason);
 
     public static ActionResult ToResult(this ControllerBase c, ServiceResult r) =>
         c.StatusCode(r.Success ? 200 : r.Status,

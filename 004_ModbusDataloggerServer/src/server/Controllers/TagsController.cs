@@ -138,7 +138,7 @@ namespace ModbusDatalogger.Server.Controllers
             {
                 var (ok, name, err) = await _esign.VerifyAsync(HttpContext);
                 if (!ok) return StatusCode(403, ApiResponse.Fail(err));
-                username = Request.Headers["X-ESign-Reason"];
+                username = name;
             }
 
             var result = await _tags.BulkAsync(req, this.UserContext(username));
@@ -206,7 +206,7 @@ namespace ModbusDatalogger.Server.Controllers
             {
                 var (ok, name, err) = await _esign.VerifyAsync(HttpContext);
                 if (!ok) return StatusCode(403, ApiResponse.Fail(err));
-                username = Request.Headers["X-ESign-Reason"];
+                username = name;
             }
 
             var result = await _tags.ImportCsvAsync(req, this.UserContext(username));

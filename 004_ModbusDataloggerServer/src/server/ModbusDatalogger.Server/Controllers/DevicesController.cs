@@ -36,7 +36,7 @@ public class DevicesController : ControllerBase
     {
         var (ok, user, err) = await _esign.VerifyAsync(HttpContext);
         if (!ok) return StatusCode(StatusCodes.Status403Forbidden, ApiResponse.Fail(err!));
-        return this.ToResult(await _devices.CreateAsync(dto, this.UserContext(Request.Headers["X-ESign-Reason"])));
+        return this.ToResult(await _devices.CreateAsync(dto, this.UserContext(user)));
     }
 
     [HttpPut("{id:int}")]
@@ -46,7 +46,7 @@ public class DevicesController : ControllerBase
         var (ok, user, err) = await _esign.VerifyAsync(HttpContext);
         if (!ok) return StatusCode(StatusCodes.Status403Forbidden, ApiResponse.Fail(err!));
         dto.Id = id;
-        return this.ToResult(await _devices.UpdateAsync(dto, this.UserContext(Request.Headers["X-ESign-Reason"])));
+        return this.ToResult(await _devices.UpdateAsync(dto, this.UserContext(user)));
     }
 
     [HttpGet("{id:int}/delete-impact")]
@@ -64,7 +64,7 @@ public class DevicesController : ControllerBase
     {
         var (ok, user, err) = await _esign.VerifyAsync(HttpContext);
         if (!ok) return StatusCode(StatusCodes.Status403Forbidden, ApiResponse.Fail(err!));
-        return this.ToResult(await _devices.DeleteAsync(id, this.UserContext(Request.Headers["X-ESign-Reason"])));
+        return this.ToResult(await _devices.DeleteAsync(id, this.UserContext(user)));
     }
 
     [HttpPost("{id:int}/clone")]
@@ -73,7 +73,7 @@ public class DevicesController : ControllerBase
     {
         var (ok, user, err) = await _esign.VerifyAsync(HttpContext);
         if (!ok) return StatusCode(StatusCodes.Status403Forbidden, ApiResponse.Fail(err!));
-        return this.ToResult(await _devices.CloneAsync(id, req, this.UserContext(Request.Headers["X-ESign-Reason"])));
+        return this.ToResult(await _devices.CloneAsync(id, req, this.UserContext(user)));
     }
 
     [HttpPost("{id:int}/enable")]
@@ -88,7 +88,7 @@ public class DevicesController : ControllerBase
     {
         var (ok, user, err) = await _esign.VerifyAsync(HttpContext);
         if (!ok) return StatusCode(StatusCodes.Status403Forbidden, ApiResponse.Fail(err!));
-        return this.ToResult(await _devices.SetEnabledAsync(id, enabled, this.UserContext(Request.Headers["X-ESign-Reason"])));
+        return this.ToResult(await _devices.SetEnabledAsync(id, enabled, this.UserContext(user)));
     }
 
     [HttpPost("{id:int}/restart")]
@@ -147,7 +147,7 @@ public class DevicesController : ControllerBase
     {
         var (ok, user, err) = await _esign.VerifyAsync(HttpContext);
         if (!ok) return StatusCode(StatusCodes.Status403Forbidden, ApiResponse.Fail(err!));
-        return this.ToResult(await _devices.ImportAsync(req, this.UserContext(Request.Headers["X-ESign-Reason"])));
+        return this.ToResult(await _devices.ImportAsync(req, this.UserContext(user)));
     }
 
     /// <summary>Browse a device's address space for one-click tag import.</summary>
@@ -198,7 +198,7 @@ public class DevicesController : ControllerBase
         var (ok, user, err) = await _esign.VerifyAsync(HttpContext);
         if (!ok) return StatusCode(StatusCodes.Status403Forbidden, ApiResponse.Fail(err!));
         g.DeviceId = id;
-        return this.ToResult(await tags.SaveGroupAsync(g, this.UserContext(Request.Headers["X-ESign-Reason"])));
+        return this.ToResult(await tags.SaveGroupAsync(g, this.UserContext(user)));
     }
 
     [HttpDelete("groups/{groupId:int}")]
@@ -207,6 +207,6 @@ public class DevicesController : ControllerBase
     {
         var (ok, user, err) = await _esign.VerifyAsync(HttpContext);
         if (!ok) return StatusCode(StatusCodes.Status403Forbidden, ApiResponse.Fail(err!));
-        return this.ToResult(await tags.DeleteGroupAsync(groupId, this.UserContext(Request.Headers["X-ESign-Reason"])));
+        return this.ToResult(await tags.DeleteGroupAsync(groupId, this.UserContext(user)));
     }
 }
