@@ -354,7 +354,7 @@ public class TrendsController : ControllerBase
 
         // One row per timestamp, one column per tag.
         var rows = await _store.ReadRawAsync(
-            columns.SelectMany(c => c.Ids).ToList(), a, b,
+            columns.SelectMany(c => c.Ids).ToList(), a, b, offset: 0,
             limit: MaxExportRows * Math.Max(1, columns.Count) + 1, ct: ct);
 
         var csv = BuildCsv(columns, rows, TimeZoneInfo.Local, out var truncated);
