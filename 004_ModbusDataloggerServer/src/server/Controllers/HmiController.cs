@@ -85,7 +85,7 @@ public class HmiController : ControllerBase
         await _audit.LogAsync(
             User.FindFirstValue(ClaimTypes.NameIdentifier) ?? "UNKNOWN", userName,
             $"HMI Screen Saved: {screen.Name}", "Config", "HmiScreen", screen.Id.ToString(),
-            ipAddress: HttpContext.Connection.RemoteIpAddress?.ToString());
+            ip: HttpContext.Connection.RemoteIpAddress?.ToString());
         return Ok(ApiResponse<HmiScreenDto>.Ok(screen, "Screen saved"));
     }
 
