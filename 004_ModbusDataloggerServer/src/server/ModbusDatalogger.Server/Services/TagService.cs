@@ -32,59 +32,6 @@ public partial class TagService : ITagService
 
     // --- Reads ---------------------------------------------------------------
 
-    public async Task<TagPageDto> QueryAsync(TagQuery q)
-    {
-        await using var db = await _dbFactory.CreateDbContextAsync();
-
-        var byId = (await db.Devices.AsNoTracking().OrderBy(d => d.SortOrder).ThenBy(d => d.Name)
-                                    .ToListAsync())
-            .ToDictionary(d => d.Id);
-        var groups = await db.TagGroups.AsNoTracking().ToListAsync();
-
-        var q1 = db.Tags.AsNoTracking().AsQueryable();
-        if (q.DeviceId.HasValue) q1 = q1.Where(t => t.DeviceId == q.DeviceId.Value);
-        if (!string.IsNullOrWhiteSpace(q.Search))
-        {
-            var s = q.Search.Trim().ToLower();
-            q1 = q1.Where(t => t.Name.ToLower().Contains(s) || t.Description.ToLower().Contains(s));
-        }
-
-        // Folder filter is computed over the group tree in memory (the tree is small) so that
-        // selecting a folder also shows tags in its sub-folders.
-        HashSet<int>? subtree = q.GroupId.HasValue ? Subtree(groups, q.GroupId.Value) : null;
-
-        var all = await q1.ToListAsync();
-        if (subtree != null)
-            all = all.Where(t => t.GroupId.HasValue && subtree.Contains(t.GroupId.Value)).ToList();
-
-        // Folder display name per tag (group path), needed for the by-folder sort.
-        string? FolderOf(Tag t)
-        {
-            if (!t.GroupId.HasValue) return null;
-            return GroupPath(groups, t.GroupId.Value);
-        }
-
-        IEnumerable<Tag> ordered = (q.SortBy ?? "").ToLowerInvariant() switch
-        {
-            "name"     => q.SortDesc ? all.OrderByDescending(t => t.Name, StringComparer.OrdinalIgnoreCase)
-                                     : all.OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase),
-            "folder"   => q.SortDesc
-                ? all.OrderByDescending(t => FolderOf(t), StringComparer.OrdinalIgnoreCase)
-                     .ThenByDescending(t => t.Name, StringComparer.OrdinalIgnoreCase)
-                : all.OrderBy(t => FolderOf(t), StringComparer.OrdinalIgnoreCase)
-                     .ThenBy(t => t.Name, StringComparer.OrdinalIgnoreCase),
-            "updated"  => q.SortDesc ? all.OrderByDescending(t => t.UpdatedAt)
-                                     : all.OrderBy(t => t.UpdatedAt),
-            _          => q.SortDesc ? all.OrderByDescending(t => t.SortOrder).ThenByDescending(t => t.Name)
-                                     : all.OrderBy(t => t.SortOrder).ThenBy(t => t.Name),
-        };
-
-        var total = all.Count;
-        var page = ordered.Skip(Math.Max(0, q.Skip)).Take(Math.Max(1, q.Take)).ToList();
-        var items = await ToDtosAsync(db, page);
-        return new TagPageDto { Items = items, Total = total, Devices = byId.Values.Select(ToDto).ToList() };
-    }
-
     public async Task<TagDto?> GetAsync(int id)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
@@ -118,6 +65,9 @@ public partial class TagService : ITagService
         var groups = referenced.Count == 0
             ? new List<TagGroup>()
             : await db.TagGroups.AsNoTracking().ToListAsync();  // needed for ancestors, not just the named rows
+        var tagIds = tags.Select(t => t.Id).ToList();
+        var alarmCounts = await db.AlarmRules.AsNoTracking().Where(r => r.TagId != null && tagIds.Contains(r.TagId.Value))
+            .GroupBy(r => r.TagId!.Value).Select(g => new { g.Key, Count = g.Count() }).ToDictionaryAsync(x => x.Key, x => x.Count);
 
         return tags.Select(t =>
         {
@@ -125,7 +75,7 @@ public partial class TagService : ITagService
             return new TagDto
             {
                 Id = t.Id, Name = t.Name, DeviceId = t.DeviceId,
-                DeviceName = dev?.Name ?? "", DeviceProtocol = dev?.Protocol ?? DeviceProtocol.ModbusTcp,
+                DeviceName = dev?.Name ?? "", Protocol = dev?.Protocol ?? DeviceProtocol.ModbusTcp,
                 GroupId = t.GroupId, GroupPath = GroupPath(groups, t.GroupId),
                 Description = t.Description, IsEnabled = t.IsEnabled, SortOrder = t.SortOrder,
                 RegisterType = t.RegisterType, Address = t.Address, BitIndex = t.BitIndex,
@@ -141,6 +91,7 @@ public partial class TagService : ITagService
                 ShowOnDashboard = t.ShowOnDashboard, TileColor = t.TileColor, TileFontSize = t.TileFontSize,
                 TileSize = t.TileSize,
                 Version = t.Version, CreatedAt = t.CreatedAt, UpdatedAt = t.UpdatedAt,
+                AlarmCount = alarmCounts.GetValueOrDefault(t.Id),
             };
         }).ToList();
     }
@@ -213,235 +164,6 @@ public partial class TagService : ITagService
         t.LogDeadbandMode = d.LogDeadbandMode; t.LogMaxIntervalSec = d.LogMaxIntervalSec;
         t.ShowOnDashboard = d.ShowOnDashboard; t.TileColor = d.TileColor ?? "";
         t.TileFontSize = d.TileFontSize; t.TileSize = string.IsNullOrEmpty(d.TileSize) ? "medium" : d.TileSize;
-    }
-
-    // --- Bulk operations (phase 12.4) ----------------------------------------
-
-    /// <summary>
-    /// Apply one change to many tags. All inputs are validated first; if any tag
-    /// fails, NOTHING is written. One audit entry, one polling restart.
-    /// </summary>
-    public async Task<TagBulkResult> BulkAsync(TagBulkRequest req, UserContext user)
-    {
-        await using var db = await _dbFactory.CreateDbContextAsync();
-
-        var tags = await db.Tags.Where(t => req.Ids.Contains(t.Id)).ToListAsync();
-        if (tags.Count == 0)
-            return TagBulkResult.Fail(new List<TagBulkRowError>{ new() { Name = "", Error = "No tags selected." } });
-
-        var deviceIds = tags.Select(t => t.DeviceId).Distinct().ToList();
-        var devices = await db.Devices.AsNoTracking()
-            .Where(d => deviceIds.Contains(d.Id)).ToDictionaryAsync(d => d.Id);
-        var groups = await db.TagGroups.AsNoTracking().ToListAsync();
-
-        var errors = new List<TagBulkRowError>();
-        var planned = new List<(Tag Row, Tag Old, TagBulkResult.Entry Entry)>();
-
-        foreach (var row in tags)
-        {
-            var old = new Tag { Id = row.Id, Name = row.Name, DeviceId = row.DeviceId, GroupId = row.GroupId,
-                                SortOrder = row.SortOrder, IsEnabled = row.IsEnabled };
-            var after = new Tag { Id = row.Id, Name = row.Name, DeviceId = row.DeviceId, GroupId = row.GroupId,
-                                  SortOrder = row.SortOrder, IsEnabled = row.IsEnabled };
-            var dto = req.Operation switch
-            {
-                TagBulkOp.Move => new TagDto { Name = row.Name, DeviceId = row.DeviceId, GroupId = req.GroupId },
-                TagBulkOp.Enable => new TagDto { Name = row.Name, DeviceId = row.DeviceId, GroupId = row.GroupId, IsEnabled = req.Enabled },
-                _ => new TagDto { Name = row.Name, DeviceId = row.DeviceId, GroupId = row.GroupId },
-            };
-            if (req.Operation == TagBulkOp.SetScanRate) dto.ScanRateMs = req.ScanRateMs;
-            if (req.Operation == TagBulkOp.SetLogging)  dto.LogMode = req.LogMode;
-
-            // Validate against the device the tag WOULD land on.
-            TagGroup? target = req.GroupId.HasValue ? groups.FirstOrDefault(g => g.Id == req.GroupId.Value) : null;
-            int checkDevice = target?.DeviceId ?? row.DeviceId;
-
-            var device = devices.GetValueOrDefault(checkDevice);
-            if (device == null)
-            {
-                errors.Add(new TagBulkRowError { Name = row.Name,
-                    Error = $"Target device {checkDevice} has been deleted." });
-                continue;
-            }
-            var problems = ValidateRow(dto, device, groups).ToList();
-            if (problems.Count > 0)
-            {
-                errors.Add(new TagBulkRowError { Name = row.Name,
-                    Error = req.Operation == TagBulkOp.Move
-                        ? "Move to '" + DeviceName(devices, row.DeviceId) + "' would fail: " + string.Join("; ", problems)
-                        : string.Join("; ", problems) });
-                continue;
-            }
-
-            // Entry is built BEFORE the change is applied.
-            var entry = new TagBulkResult.Entry
-            {
-                Apply = dto, OldDevice = old, NewDevice = after,
-                ExpectedDescription = dto.Description ?? row.Description ?? "",
-            };
-            switch (req.Operation)
-            {
-                case TagBulkOp.Enable:
-                    entry.AuditLine = row.Name + " enabled = " + req.Enabled;
-                    after.IsEnabled = req.Enabled;
-                    break;
-                case TagBulkOp.SetScanRate:
-                    entry.AuditLine = row.Name + " scan = " + (req.ScanRateMs == 0 ? "inherit" : req.ScanRateMs + "ms");
-                    after.ScanRateMs = req.ScanRateMs;
-                    break;
-                case TagBulkOp.SetLogging:
-                    entry.AuditLine = row.Name + " logging = " + req.LogMode;
-                    after.LogMode = req.LogMode;
-                    if (req.LogMode == LogMode.OnChange) after.LogDeadband = 0;  // keep the rule coherent
-                    break;
-                case TagBulkOp.Move:
-                    var oldPath = GroupPath(groups, row.GroupId);
-                    var newPath = target is null ? null : TagService.GroupPath(groups, target.Id) ??
-                                  (string?)null;
-                    entry.AuditLine = row.Name + " folder '" + (oldPath ?? "root") + "' → '" +
-                                      (newPath ?? "root") + "'";
-                    if (!string.IsNullOrEmpty(req.MoveNoteOverride)) entry.AuditLine += " (" + req.MoveNoteOverride + ")";
-                    after.GroupId = req.GroupId;
-                    break;
-            }
-            planned.Add((row, old, entry));
-        }
-
-        if (errors.Count > 0)
-            return TagBulkResult.Fail(errors);   // nothing written
-
-        // Apply + save one at a time with concurrency handling. The entity apply is
-        // idempotent, so a retry after reloading the row just re-applies.
-        const int maxRetries = 3;
-        for (int pass = 0; pass < maxRetries; pass++)
-        {
-            foreach (var p in planned.ToList())
-            {
-                var attempts = 0;
-                while (true)
-                {
-                    try
-                    {
-                        Tag fresh;
-                        if (attempts == 0)
-                        {
-                            fresh = p.Row;   // attempt path: row already loaded
-                        }
-                        else
-                        {
-                            var loaded = await db.Tags.FirstOrDefaultAsync(t => t.Id == p.Row.Id);
-                            if (loaded == null) break;   // deleted since — skip this row
-                            fresh = loaded;
-                            fresh.RowVersion = p.Old.RowVersion = p.Entry.OldDevice.RowVersion;
-                            p.Entry.RowVersion = fresh.Version;
-                        }
-                        // Customize moves the row to its automatic folder if one exists;
-                        // otherwise (force) the user's picked folder; otherwise leave it.
-                        if (p.Entry.FolderToApply != null)
-                            fresh.GroupId = p.Entry.FolderToApply;
-                        else if (req.Operation == TagBulkOp.Customize && req.MoveToFolder)
-                            fresh.GroupId = req.MoveTargetGroupId;
-                        Apply(p.Entry.Apply!, fresh);
-                        // Exception logging without a scan override and without an interval
-                        // would log nothing, so apply the default floor.
-                        if (fresh.LogMode == LogMode.OnChange && fresh.ScanRateMs == 0
-                            && fresh.LogIntervalMs <= 0)
-                            fresh.LogIntervalMs = ModbusDatalogger.Contracts.TagRules.DefaultExceptionScanMs;
-                        var row1 = fresh;
-                        var old1 = new Tag { Id = fresh.Id, Name = fresh.Name, DeviceId = p.Old.DeviceId, GroupId = p.Old.GroupId,
-                                             SortOrder = p.Old.SortOrder, IsEnabled = p.Old.IsEnabled };
-                        // The after snapshot takes the row's OWN sort order.
-                        var after1 = new Tag { Id = row1.Id, Name = row1.Name, DeviceId = row1.DeviceId, GroupId = row1.GroupId,
-                                               SortOrder = row1.SortOrder, IsEnabled = row1.IsEnabled };
-                        p.Entry.OldDevice = old1; p.Entry.NewDevice = after1;
-                        await db.SaveChangesAsync();
-                        p.Entry.RowVersion = fresh.Version;
-                        p.Entry.ResultingLogMode = fresh.LogMode;
-                        break;
-                    }
-                    catch (DbUpdateConcurrencyException)
-                    {
-                        if (++attempts >= maxRetries) { planned.Remove(p); break; }
-                        db.ChangeTracker.Clear();
-                    }
-                }
-            }
-            break;   // first full pass wins
-        }
-        if (planned.Count == 0)
-            return TagBulkResult.Fail(new List<TagBulkRowError>{ new() { Name = "", Error = "Tags were changed by someone else. Refresh and retry." } });
-        List<TagBulkResult.Entry> outEntries = planned.Select(p => p.Entry).ToList();
-
-        var affectedMat = new HashSet<int>();
-        foreach (var p in planned)
-        {
-            affectedMat.Add(p.Row.DeviceId);
-            if (req.Operation == TagBulkOp.Move) affectedMat.Add(p.Entry.TargetDeviceId);
-        }
-        // Follow-up: apply the customize profile now that the base change is saved.
-        if (req.Operation == TagBulkOp.Customize && req.FolderCustomization != null && planned.Count > 0 && req.Ids.Length > 0)
-        {
-            var materialize = new TagMaterializeService(_dbFactory, _audit, _features, _control, _catalog);
-            var deviceId = planned[0].Row.DeviceId;
-            await materialize.MaterializeAsync(deviceId, MaterializeScope.FolderProfile, req.Ids[0], req.FolderCustomization, user);
-            affectedMat.Add(deviceId);
-        }
-
-        var folderToMat = new HashSet<int?>();
-        foreach (var p in planned)
-            if (p.Entry.FolderToCustomize != null)
-                folderToMat.Add(p.Entry.FolderToCustomize);
-        if (req.Operation == TagBulkOp.Customize && folderToMat.Count > 0 && req.Ids.Length > 0)
-        {
-            var materialize = new TagMaterializeService(_dbFactory, _audit, _features, _control, _catalog);
-            var deviceId = planned[0].Row.DeviceId;
-            foreach (var targetFolder in folderToMat)
-            {
-                await materialize.MaterializeAsync(deviceId, MaterializeScope.FolderProfile, req.Ids![0], req.FolderCustomization, user);
-                foreach (var p in planned)
-                    p.Entry.CustomizedSiblings.Add(p.Row.Name);
-            }
-            affectedMat.Add(deviceId);
-        }
-
-        foreach (var d in affectedMat)
-            await _control.MarkDeviceNeedsRestartAsync(d);
-
-        // Audit last, once, summarising everything.
-        if (planned.Count > 0)
-        {
-            var title = planned.Count == 1
-                ? "Tag " + outEntries[0].AuditLine.Split(' ')[0]
-                : "Tags changed (" + planned.Count + ")";
-            var detail = string.Join("\n", outEntries.Select(e => e.AuditLine).Take(AuditDetailRows));
-            if (planned.Count > AuditDetailRows) detail += $"\n… and {planned.Count - AuditDetailRows} more";
-            await _audit.LogAsync(user.UserId, user.UserName, title, "Config", "Tag",
-                planned.Count == 1 ? req.Ids[0].ToString() : null, null, null, user.Ip,
-                detail + user.AuditSuffix);
-        }
-        _catalog.Bump();
-        _control.RequestRestart();
-        // Entries whose folder profile was customized are reported as warnings.
-        var collisions = outEntries.Where(e => e.CustomizedSiblings.Count > 0).ToList();
-        var warnings = new List<Tag>();
-        foreach (var c in collisions)
-            warnings.Add(new Tag { Id = 0, Name = "Folder customized for " + c.ExpectedDescription, DeviceId = 0 });
-        return new TagBulkResult
-        {
-            Success = true,
-            Message = planned.Count == 1
-                ? outEntries[0].AuditLine
-                : req.Operation switch
-                {
-                    TagBulkOp.Move         => $"Moved {planned.Count} tags",
-                    TagBulkOp.Enable       => $"{(req.Enabled ? "Enabled" : "Disabled")} {planned.Count} tags",
-                    TagBulkOp.SetScanRate  => $"Set scan rate on {planned.Count} tags",
-                    TagBulkOp.SetLogging   => $"Changed logging on {planned.Count} tags",
-                    _ => ""
-                },
-            Entries = outEntries,
-            WarningZones = warnings,
-        };
     }
 
     private static string DeviceName(Dictionary<int, Device> devices, int id) =>
@@ -542,9 +264,12 @@ public partial class TagService : ITagService
             .Where(g => g.DeviceId == deviceId)
             .OrderBy(g => g.ParentId).ThenBy(g => g.SortOrder).ThenBy(g => g.Name)
             .ToListAsync();
+        var counts = await db.Tags.AsNoTracking().Where(t => t.DeviceId == deviceId && t.GroupId != null)
+            .GroupBy(t => t.GroupId!.Value).Select(x => new { x.Key, Count = x.Count() }).ToDictionaryAsync(x => x.Key, x => x.Count);
         return groups.Select(g => new TagGroupDto
         {
             Id = g.Id, DeviceId = g.DeviceId, ParentId = g.ParentId, Name = g.Name, SortOrder = g.SortOrder,
+            TagCount = counts.GetValueOrDefault(g.Id),
         }).ToList();
     }
 
