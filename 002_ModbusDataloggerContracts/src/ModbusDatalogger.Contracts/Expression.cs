@@ -119,6 +119,9 @@ public static class Expr
         _ => null
     };
 
+    /// <summary>Text made safe to place between quotes in an expression (backslash escapes, as the lexer reads them).</summary>
+    public static string EscapeString(string text) => text.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"");
+
     /// <summary>A value as text.</summary>
     public static string Text(object? v) => v switch
     {

@@ -139,15 +139,15 @@ public partial class HmiBuilder : ComponentBase, IAsyncDisposable
             ys.Add(o.Y); ys.Add(o.Y + o.H / 2.0); ys.Add(o.Y + o.H);
         }
         var th = 6 / Zoom;
-        var dX = Bov(new[] { mL, (mL + mR) / 2, mR }, xs, th);
-        var dY = Bov(new[] { mT, (mT + mB) / 2, mB }, ys, th);
+        var dX = NearestSnap(new[] { mL, (mL + mR) / 2, mR }, xs, th);
+        var dY = NearestSnap(new[] { mT, (mT + mB) / 2, mB }, ys, th);
         foreach (var m in mv)
         {
             if (dX is { } ax) m.X = Math.Max(0, Math.Round(m.X + ax.Delta));
             if (dY is { } ay) m.Y = Math.Max(0, Math.Round(m.Y + ay.Delta));
         }
-        if (dX is { } gx) _guideX.Add(gx.Guide);
-        if (dY is { } gy) _guideY.Add(gy.Guide);
+        if (dX is { } gx) _guideX.Add(gx.At);
+        if (dY is { } gy) _guideY.Add(gy.At);
     }
 
     private void EndDrag(PointerEventArgs e)

@@ -140,10 +140,10 @@ namespace ModbusDatalogger.Client.Pages
                 }
                 Snapshot();
                 // ISA‑18.2 priority: High-High outranks High.
-                double? hh = Level(rules, "HighHigh", "HiHi");
-                double? hi = Level(rules, "High", "Hi");
-                double? ll = Level(rules, "LowLow", "LoLo");
-                double? lo = Level(rules, "Low", "Lo");
+                double? hh = RuleLimit(new[] { "HighHigh", "HiHi" }, rules);
+                double? hi = RuleLimit(new[] { "High", "Hi" }, rules);
+                double? ll = RuleLimit(new[] { "LowLow", "LoLo" }, rules);
+                double? lo = RuleLimit(new[] { "Low", "Lo" }, rules);
                 w.AlarmHigh = hh ?? hi;       w.WarnHigh  = hh is null ? null : hi;
                 w.AlarmLow  = ll ?? lo;       w.WarnLow   = ll is null ? null : lo;
                 Show($"Limits copied from {rules.Count} alarm rule{(rules.Count == 1 ? "" : "s")}.", true);

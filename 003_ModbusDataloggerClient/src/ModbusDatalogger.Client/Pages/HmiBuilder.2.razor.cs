@@ -25,7 +25,7 @@ public partial class HmiBuilder : ComponentBase, IAsyncDisposable
             if (alarms.Data != null) _live.SetAlarms(alarms.Data);
         }
         catch { /* preview just won't tint alarms */ }
-        await LoadScreens(StartId);
+        await HandleScreenSelection(StartId);
         if (Current == null) NewScreen("screen");
     }
 

@@ -337,8 +337,8 @@ public partial class HmiBuilder : ComponentBase, IAsyncDisposable
             await Api.DeleteHmiScreenAsync(Current.Id);
             _docCache.Remove(Current.Id);
             Current = null; Deselect(); _savedJson = null; _dirtyCache = false;
-            await LoadScreens();
-            if (Current is null) await NewScreenAsync(); // never leave the designer with nothing open
+            await HandleScreenSelection(null);
+            if (Current is null) await NewScreenAsync("screen"); // never leave the designer with nothing open
             Show($"Deleted “{name}”.", true);
         }
         catch (Exception ex) { Show("Error: " + ex.Message, false); }
@@ -377,7 +377,7 @@ public partial class HmiBuilder : ComponentBase, IAsyncDisposable
     static string Str(ChangeEventArgs e) => e.Value?.ToString() ?? "";
 
 
-    void FindKey(KeyboardEventArgs e) { if (e.Key == "Enter") FindInProject(); }
+    void FindKey(KeyboardEventArgs e) { if (e.Key == "Enter") _ = Find(); }
 
     // ---- screen params ----
     void SetParamDefault(HmiParam p, ChangeEventArgs e) { Snapshot(); p.Default = Str(e); }
@@ -445,7 +445,7 @@ public partial class HmiBuilder : ComponentBase, IAsyncDisposable
     static string Px(double v) => Num(v) + "px";
 
     // ---- helpers ----
-    void Show(string msg, bool ok)
+    void Show(string msg, bool ok = true)
     {
         Alert = msg; AlertOk = ok;
         if (!ok) return;                                   // errors stay until dismissed

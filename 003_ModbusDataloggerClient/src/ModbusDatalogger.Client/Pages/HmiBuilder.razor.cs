@@ -44,10 +44,10 @@ public partial class HmiBuilder : ComponentBase, IAsyncDisposable
     private double _origW;
     private double _origH;
     private bool _dragMoved;
-    private (double, double, double, double)? _marquee;
+    private (double X1, double Y1, double X2, double Y2)? _marquee;
     private bool _marqueeAdd;
     private const double MinSize = 10.0;
-    private (string, string)? _dragNew;
+    private (string Type, string Data)? _dragNew;
     private string? _clip;
     private string? _savedJson;
     private bool _dirtyCache;
