@@ -35,9 +35,9 @@ public static class WtpDemo
             var d = (await ServerFixture.ReadAsync(await c.GetAsync("/api/live"))).GetProperty("data").GetProperty("delta");
             var id = d.GetProperty("tags").EnumerateArray().Where(t => t.GetProperty("name").GetString() == tag)
                 .Select(t => t.GetProperty("id").GetInt32()).DefaultIfEmpty(-1).First();
-            foreach (var v in d.GetProperty("values").EnumerateArray())
-                if (v.GetProperty("id").GetInt32() == id && v.GetProperty("quality").GetInt32() == 192
-                    && v.GetProperty("value").GetDouble() is var x && (until is null || until(x)))
+            foreach (var v in d.GetProperty("v").EnumerateArray())
+                if (v.GetProperty("i").GetInt32() == id && v.GetProperty("q").GetInt32() == 192
+                    && v.GetProperty("v").GetDouble() is var x && (until is null || until(x)))
                     return x;
             await Task.Delay(250);
         }
@@ -103,7 +103,7 @@ public class ScriptingTests(WebFixture web)
         Assert.Equal("Line 2, column 3: TypeError: A tag name (non-empty string) is required.", r.Error);
 
         var first = ScriptRunService.DryRun("null.x", "{}", [], null, null, null, CancellationToken.None);
-        Assert.StartsWith("Line 1, column 1: TypeError", first.Error);
+        Assert.StartsWith("Line 1, column 6: TypeError", first.Error);
     }
 
     [Fact]
