@@ -163,4 +163,61 @@ public class ScriptingTests(WebFixture web)
         Assert.False(refused.GetProperty("success").GetBoolean());
         Assert.StartsWith("Only administrators", refused.GetProperty("message").GetString());
     }
+
+    [Fact]
+    public async Task The_water_treatment_demo_provisions_its_device_screens_and_alarms_and_polls_the_simulator()
+    {
+        var admin = await WtpDemo.AdminWithDemoAsync(web);
+        Assert.NotNull(await WtpDemo.LiveAsync(admin, "FT411"));
+        var screens = (await ServerFixture.ReadAsync(await admin.GetAsync("/api/hmi/screens"))).GetProperty("data");
+        Assert.Contains(screens.EnumerateArray(), s => s.GetProperty("name").GetString() == "WTP Overview");
+        var rules = (await ServerFixture.ReadAsync(await admin.GetAsync("/api/alarms/rules"))).GetProperty("data");
+        Assert.Contains(rules.EnumerateArray(), r => r.GetProperty("tag").GetString()!.StartsWith("LT101"));
+        var again = await ServerFixture.ReadAsync(await admin.PostAsync("/api/simulator/demo/wtp", null));
+        Assert.True(again.GetProperty("success").GetBoolean(), again.ToString());
+        var devices = (await ServerFixture.ReadAsync(await admin.GetAsync("/api/devices"))).GetRawText();
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(devices, "WTP PLC \\(demo\\)"));
+    }
+
+    [Fact]
+    public async Task A_scene_script_runs_on_its_ui_event_from_the_stored_document_and_an_old_version_is_kept()
+    {
+        var admin = await WtpDemo.AdminWithDemoAsync(web);
+        const string json = """{"objects":[{"id":"tank","events":{"click":[{"type":"script","script":"scene.flyTo('tank'); ui.notify('LT101 ' + (tags.read('LT101') > 0))"}]}}]}""";
+        var saved = await ServerFixture.ReadAsync(await admin.PutAsJsonAsync("/api/scada3d/scenes", new { name = "Plant 3D", json }));
+        Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
+        var id = saved.GetProperty("data").GetProperty("id").GetInt32();
+        await WtpDemo.LiveAsync(admin, "LT101");
+
+        var run = (await ServerFixture.ReadAsync(await admin.PostAsJsonAsync("/api/scripts/ui/run",
+            new { docType = "scene", docId = id, elementId = "tank", trigger = "click", actionIndex = 0 }))).GetProperty("data");
+        Assert.True(run.GetProperty("ok").GetBoolean(), run.ToString());
+        Assert.Equal(["scene:flyTo:tank", "notify:info:LT101 true"], run.GetProperty("actions").EnumerateArray()
+            .Select(a => $"{a.GetProperty("type")}:{a.GetProperty("target")}:{a.GetProperty("value")}"));
+
+        await admin.PutAsJsonAsync("/api/scada3d/scenes", new { id, name = "Plant 3D v2", json });
+        var revisions = (await ServerFixture.ReadAsync(await admin.GetAsync($"/api/revisions/scene/{id}"))).GetProperty("data");
+        Assert.Equal("Plant 3D", revisions.EnumerateArray().Single().GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task An_svg_asset_is_stored_and_served_inert_and_one_with_a_script_is_refused()
+    {
+        var admin = await web.AdminAsync();
+        async Task<JsonElement> UploadAsync(string svg)
+        {
+            using var form = new MultipartFormDataContent { { new StringContent("icon"), "name" } };
+            form.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(svg)), "file", "icon.svg");
+            return await ServerFixture.ReadAsync(await admin.PostAsync("/api/assets", form));
+        }
+        var ok = await UploadAsync("<svg xmlns=\"http://www.w3.org/2000/svg\"><rect width=\"4\" height=\"4\"/></svg>");
+        Assert.True(ok.GetProperty("success").GetBoolean(), ok.ToString());
+        var served = await admin.GetAsync($"/api/assets/{ok.GetProperty("data").GetProperty("id").GetInt32()}");
+        Assert.Equal("image/svg+xml", served.Content.Headers.ContentType!.MediaType);
+        Assert.Equal("nosniff", served.Headers.GetValues("X-Content-Type-Options").Single());
+
+        var bad = await UploadAsync("<svg xmlns=\"http://www.w3.org/2000/svg\"><rect onclick=\"alert(1)\"/></svg>");
+        Assert.False(bad.GetProperty("success").GetBoolean());
+        Assert.Contains("event-handler", bad.GetProperty("message").GetString());
+    }
 }
