@@ -4,7 +4,14 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using ModbusDatalogger.Contracts;
+using ModbusDatalogger.Server.Models.Entities;
+using ModbusDatalogger.Server.Runtime;
+using ModbusDatalogger.Server.Services.OpcUaServer;
 using MQTTnet.Server;
+using Opc.Ua;
+using Opc.Ua.Server;
 
 namespace ModbusDatalogger.Tests;
 
@@ -127,5 +134,32 @@ public class IntegrationsTests(WebFixture web)
         }
         Assert.StartsWith("Running at opc.tcp://", s.GetProperty("opcUaServerStatus").GetString());
         Assert.EndsWith($":{port}/torroria", s.GetProperty("opcUaEndpointUrl").GetString());
+    }
+}
+
+public class OpcUaAddressSpaceTests
+{
+    [Fact]
+    public void The_address_space_takes_the_registry_values_and_refuses_writes_without_an_operator_account()
+    {
+        var registry = new TagRegistry();
+        registry.SetLayout([], [(7, "Level", 1)]);
+        var tag = new UaTag { Name = "Level", Device = "PLC", DataType = TagDataType.Float32, Writable = true };
+        var nodes = new TagNodeManager(new ServerInternalData(), new ApplicationConfiguration(), [tag], registry, null!,
+            new InteropSettings { OpcUaServerAllowWrites = true }, NullLogger.Instance);
+        nodes.CreateAddressSpace(new Dictionary<NodeId, IList<IReference>>());
+        var node = (BaseDataVariableState)nodes.Find(new NodeId("Level", nodes.NamespaceIndex))!;
+        Assert.True(StatusCode.IsBad(node.StatusCode));
+
+        registry.Publish(7, 42.5, DateTime.UtcNow);
+        nodes.Refresh();
+        Assert.Equal((42.5, true), (node.Value, StatusCode.IsGood(node.StatusCode)));
+
+        foreach (var who in new[] { null, new RoleUserIdentity("viewer1", "Viewer") })
+        {
+            var result = node.WriteAttribute(new ServerSystemContext { UserIdentity = who }, Attributes.Value, NumericRange.Empty, new QualifiedName(""), new DataValue(new Variant(10.0)));
+            Assert.Equal(Opc.Ua.StatusCodes.BadUserAccessDenied, result.StatusCode.Code);
+        }
+        Assert.Equal(42.5, node.Value);
     }
 }
