@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging.Abstractions;
 using ModbusDatalogger.Contracts;
 using ModbusDatalogger.Server.Historian;
@@ -98,5 +102,116 @@ public class RuntimeTests
         reg.SetLayout([], [(-4, "_Comms.Pump", 4)]);
         Assert.NotEqual(layout, reg.LayoutVersion);
         Assert.False(reg.TryGet("Flow", out _));
+    }
+}
+
+/// <summary>The polling path through the running server: the built-in simulator on a free 127.0.0.1 port.</summary>
+[Collection("web")]
+public class RuntimeServerTests(WebFixture web)
+{
+    static async Task<int> SimulatorAsync(HttpClient c)
+    {
+        var st = (await ServerFixture.ReadAsync(await c.GetAsync("/api/simulator/status"))).GetProperty("data");
+        if (st.GetProperty("running").GetBoolean()) return st.GetProperty("port").GetInt32();
+        var port = ServerFixture.FreePort();
+        var r = await ServerFixture.ReadAsync(await c.PostAsJsonAsync("/api/simulator/start", new { port, unitId = 1 }));
+        Assert.True(r.GetProperty("success").GetBoolean(), r.ToString());
+        return port;
+    }
+
+    static async Task AddDeviceAsync(HttpClient c, string name, int port, object register)
+    {
+        var r = await ServerFixture.ReadAsync(await c.PutAsJsonAsync("/api/config", new
+        {
+            deviceName = name, ipAddress = "127.0.0.1", port, unitIdentifier = 1,
+            pollingFrequencyValue = 500, pollingUnit = "ms", isActive = true, registers = new[] { register },
+        }));
+        Assert.True(r.GetProperty("success").GetBoolean(), r.ToString());
+    }
+
+    /// <summary>Tag name to (value, quality) from a full GET /api/live.</summary>
+    static async Task<Dictionary<string, (double V, int Q)>> LiveAsync(HttpClient c)
+    {
+        var d = (await ServerFixture.ReadAsync(await c.GetAsync("/api/live?since=0"))).GetProperty("data").GetProperty("delta");
+        var names = d.GetProperty("tags").EnumerateArray()
+            .ToDictionary(t => t.GetProperty("id").GetInt32(), t => t.GetProperty("name").GetString()!);
+        return d.GetProperty("v").EnumerateArray().ToDictionary(v => names[v.GetProperty("i").GetInt32()],
+            v => (v.GetProperty("v").GetDouble(), v.GetProperty("q").GetInt32()));
+    }
+
+    static async Task<T> UntilAsync<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        T last = default!;
+        for (var i = 0; i < 120; i++)
+        {
+            last = await read();
+            if (done(last)) return last;
+            await Task.Delay(250);
+        }
+        Assert.Fail("Timed out; last read: " + JsonSerializer.Serialize(last));
+        return last;
+    }
+
+    [Fact]
+    public async Task Polls_a_simulator_device_into_live_values_and_the_historian_and_marks_it_bad_when_it_goes()
+    {
+        var c = await web.AdminAsync();
+        var port = await SimulatorAsync(c);
+        await AddDeviceAsync(c, "RT Sim A", port,
+            new { registerAddress = 0, dataType = "Int16", tagName = "RtTempA", unit = "C", scaleFactor = 0.1 });
+
+        var live = await UntilAsync(() => LiveAsync(c), l => l.TryGetValue("RtTempA", out var t) && t.Q == 192
+            && l.TryGetValue("_Comms.RT Sim A", out var comms) && comms.V == 1);
+        Assert.InRange(live["RtTempA"].V, 20, 30);                               // the simulator's 200..300 raw, x0.1
+
+        var series = await UntilAsync(async () => (await ServerFixture.ReadAsync(
+                await c.GetAsync("/api/history/trend?tags=RtTempA&minutes=5"))).GetProperty("data")[0],
+            s => s.GetProperty("points").GetArrayLength() > 0);
+        Assert.Equal("C", series.GetProperty("unit").GetString());
+        Assert.InRange(series.GetProperty("points")[0].GetProperty("avg").GetDouble(), 20, 30);
+
+        await c.PostAsync("/api/simulator/stop", null);
+        await UntilAsync(() => LiveAsync(c), l => l["RtTempA"].Q == 0 && l["_Comms.RT Sim A"].V == 0);
+    }
+
+    [Fact]
+    public async Task A_tag_write_goes_out_over_modbus_tcp_and_reads_back()
+    {
+        var c = await web.AdminAsync();
+        var port = await SimulatorAsync(c);
+        await AddDeviceAsync(c, "RT Sim B", port,
+            new { registerAddress = 20, dataType = "Int16", tagName = "RtSetB", writable = true });
+        await UntilAsync(() => LiveAsync(c), l => l.TryGetValue("RtSetB", out var t) && t.Q == 192);
+
+        var w = await ServerFixture.ReadAsync(await c.PostAsJsonAsync("/api/hmi/write", new { tag = "RtSetB", value = 42 }));
+        Assert.True(w.GetProperty("success").GetBoolean(), w.ToString());
+        Assert.True(w.GetProperty("data").GetProperty("verified").GetBoolean());
+        Assert.Equal(42, w.GetProperty("data").GetProperty("readBack").GetDouble());
+        await UntilAsync(() => LiveAsync(c), l => l["RtSetB"].V == 42);           // and the poller reads it back
+    }
+
+    [Fact]
+    public async Task The_live_hub_greets_then_pushes_a_snapshot_and_status_to_a_subscriber()
+    {
+        await web.AdminAsync();
+        var url = web.Server.BaseUrl + "/hubs/live";
+        await Assert.ThrowsAnyAsync<Exception>(() => new HubConnectionBuilder().WithUrl(url).Build().StartAsync());
+
+        var cookies = new CookieContainer();
+        using var c = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(web.Server.BaseUrl) };
+        Assert.True((await WebFixture.LoginAsync(c, "admin", WebFixture.NewPassword)).GetProperty("success").GetBoolean());
+        var hello = new TaskCompletionSource<int>();
+        var full = new TaskCompletionSource<LiveDeltaDto>();
+        var status = new TaskCompletionSource<JsonElement>();
+        await using var hub = new HubConnectionBuilder().WithUrl(url, o => o.Cookies = cookies).Build();
+        hub.On<JsonElement>("hello", h => hello.TrySetResult(h.GetProperty("protocol").GetInt32()));
+        hub.On<LiveDeltaDto>("live", d => { if (d.Full) full.TrySetResult(d); });
+        hub.On<JsonElement>("status", s => status.TrySetResult(s));
+        await hub.StartAsync();
+
+        Assert.Equal(LiveProtocol.Version, await hello.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.True(await hub.InvokeAsync<bool>("Subscribe"));
+        Assert.NotNull((await full.Task.WaitAsync(TimeSpan.FromSeconds(10))).Tags);
+        Assert.True((await status.Task.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("isPolling").GetBoolean());
     }
 }
