@@ -5,7 +5,14 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using ModbusDatalogger.Contracts;
 using ModbusDatalogger.Licensing;
+using System.Net;
+using FluentModbus;
 using ModbusDatalogger.Server.Data;
+using ModbusDatalogger.Server.Drivers;
+using ModbusDatalogger.Server.Drivers.Modbus;
+using ModbusDatalogger.Server.Historian;
+using ModbusDatalogger.Server.Runtime;
+using ModbusDatalogger.Server.Security;
 using ModbusDatalogger.Server.Licensing;
 using ModbusDatalogger.Server.Services;
 using Xunit;
@@ -40,6 +47,18 @@ public sealed class DevicesTests : IAsyncLifetime
         // Templates are applied without alarms here, so the alarm service is never reached.
         s.AddScoped<IDeviceTemplateService>(sp => new DeviceTemplateService(sp.GetRequiredService<IDbContextFactory<AppDbContext>>(),
             sp.GetRequiredService<ITagService>(), null!, sp.GetRequiredService<IAuditLogService>()));
+        // The on-demand read/write path: device I/O through the driver, and the audited tag write.
+        s.AddSingleton(new HistorianOptions { Path = Path.Combine(_dir, "historian.db") });
+        s.AddSingleton<HistorianStore>();
+        s.AddSingleton<TagDirectory>();
+        s.AddSingleton<TagRegistry>();
+        s.AddScoped<IDataRotationService, DataRotationService>();
+        s.AddScoped<IDiagnosticsService, DiagnosticsService>();
+        s.AddSingleton<ModbusConnectionPool>();
+        s.AddSingleton<IProtocolDriver, ModbusDriver>();
+        s.AddSingleton<DriverRegistry>();
+        s.AddScoped<IDeviceIoService, DeviceIoService>();
+        s.AddScoped<ITagWriteService, TagWriteService>();
         _sp = s.BuildServiceProvider();
         await using (var db = await _sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContextAsync())
             await SchemaMigrator.MigrateAsync(db, dbPath, NullLogger.Instance);
@@ -54,12 +73,12 @@ public sealed class DevicesTests : IAsyncLifetime
         Directory.Delete(_dir, true);
     }
 
-    private async Task<int> DeviceAsync(string name, bool enabled = true)
+    private async Task<int> DeviceAsync(string name, bool enabled = true, int port = 5020)
     {
         var r = await Devices.CreateAsync(new DeviceDto
         {
             Name = name, Protocol = DeviceProtocol.ModbusTcp, IsEnabled = enabled,
-            Settings = new ModbusTcpSettings { Host = "127.0.0.1", Port = 5020, UnitId = 1 },
+            Settings = new ModbusTcpSettings { Host = "127.0.0.1", Port = port, UnitId = 1 },
         }, User);
         Assert.True(r.Success, r.Message);
         return r.Data!.Id;
@@ -203,5 +222,35 @@ public sealed class DevicesTests : IAsyncLifetime
         Assert.Equal("PLC1", catalog["PLC1_Level"].Path);
         Assert.True(catalog["_Comms.PLC1"].IsSystem);
         Assert.Equal(1, (await Tags.GetGroupsAsync(dev)).Single(g => g.Name == "Pumps").TagCount);
+    }
+
+    [Fact]
+    public async Task A_tag_write_goes_to_the_device_is_read_back_and_audited_and_limits_are_kept()
+    {
+        var port = ServerFixture.FreePort();
+        using var plc = new ModbusTcpServer();
+        plc.Start(new IPEndPoint(IPAddress.Loopback, port));
+        var dev = await DeviceAsync("Plc", port: port);
+        var tag = Tag(dev, "Setpoint", 5);
+        (tag.DataType, tag.ScalingType) = (TagDataType.Int16, ScalingType.None);
+        Assert.True((await Tags.BulkAsync(new TagBulkRequest { Create = { tag } }, User)).Applied);
+
+        var writes = _scope.ServiceProvider.GetRequiredService<ITagWriteService>();
+        var actor = new WriteActor("u1", "tester", "127.0.0.1", "batch start");
+        var ok = await writes.WriteAsync("Setpoint", 42, actor, "test", CancellationToken.None);
+        Assert.True(ok.Success && ok.Verified, ok.Message);
+        Assert.Equal(42, ok.ReadBack);
+
+        var refused = await writes.WriteAsync("Setpoint", 500, actor, "test", CancellationToken.None);
+        Assert.False(refused.Success);
+        Assert.Contains("above the maximum", refused.Message);
+        var read = await _scope.ServiceProvider.GetRequiredService<IDeviceIoService>()
+            .TestAsync((await Devices.GetAsync(dev))!, null, new(), CancellationToken.None);
+        Assert.Equal(42, Assert.Single(read.Values).Value);
+
+        await using var db = await _sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContextAsync();
+        var audit = await db.AuditLogEntries.Where(a => a.Action.StartsWith("HMI Write")).Select(a => a.Action + " | " + a.Details).ToListAsync();
+        Assert.Contains(audit, a => a.StartsWith("HMI Write: Setpoint = 42") && a.Contains("E-SIGNED, reason: batch start"));
+        Assert.Contains(audit, a => a.StartsWith("HMI Write REFUSED: Setpoint = 500"));
     }
 }
