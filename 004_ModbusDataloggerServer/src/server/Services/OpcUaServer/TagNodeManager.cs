@@ -7,6 +7,9 @@ using StatusCodes = Opc.Ua.StatusCodes;
 
 namespace ModbusDatalogger.Server.Services.OpcUaServer;
 
+using ServiceResult = Opc.Ua.ServiceResult;
+using StatusCodes = Opc.Ua.StatusCodes;
+
 /// <summary>
 /// The address-space half of the OPC UA server: every application tag becomes a
 /// <c>BaseDataVariable</c> (writable only where the tag and the settings allow it)
