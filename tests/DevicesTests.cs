@@ -114,7 +114,7 @@ public sealed class DevicesTests : IAsyncLifetime
     {
         var (dev, _) = await SeedAsync();
 
-        var page = await Tags.QueryAsync(new TagQuery { DeviceId = dev, Search = "flow" });
+        var page = await Tags.QueryAsync(new TagQuery { DeviceId = dev, Search = "_flow" });
         var flow = Assert.Single(page.Items);
         Assert.Equal(("PLC1", "Area/Pumps", 10), (flow.DeviceName, flow.GroupPath, flow.Address));
 
