@@ -183,7 +183,7 @@ public class ProductionController : ControllerBase
     [HttpGet("batches/{id:long}")]
     public async Task<ActionResult<ApiResponse<BatchDto>>> Batch(long id)
     {
-        var b = await _prod.GetBatchAsync(id, includeTraceability: true);
+        var b = await _prod.GetBatchAsync(id, includeLive: true);
         return b == null ? Ok(ApiResponse<BatchDto>.Fail("Batch not found")) : Ok(ApiResponse<BatchDto>.Ok(b, "Success"));
     }
 
@@ -212,7 +212,7 @@ public class ProductionController : ControllerBase
             if (!signed)
                 return Ok(ApiResponse<BatchDto>.Fail("Batch closed but the signature was not applied: " + signErr +
                     " Sign it from the batch record."));
-            var final = await _prod.GetBatchAsync(id, includeTraceability: false);
+            var final = await _prod.GetBatchAsync(id, includeLive: false);
             return Ok(ApiResponse<BatchDto>.Ok(final!, req.Abort ? "Batch aborted" : "Batch completed and signed"));
         }
         catch (ArgumentException ex) { return Ok(ApiResponse<BatchDto>.Fail(ex.Message)); }
@@ -227,10 +227,10 @@ public class ProductionController : ControllerBase
         {
             var (_, recordHash) = await _prod.GetBatchRecordAsync(id);
             var (signed, _, signErr) = await esign.SignAsync(HttpContext, "Batch", id.ToString(),
-                req.Approve ? "Approved" : "Rejected", recordHash, isSignerCheck: true);
+                req.Approve ? "Approved" : "Rejected", recordHash, always: true);
             if (!signed) return Ok(ApiResponse<BatchDto>.Fail(signErr));
             await _prod.ReviewBatchAsync(id, req, UserId, UserName, Ip);
-            var fresh = await _prod.GetBatchAsync(id, includeTraceability: false);
+            var fresh = await _prod.GetBatchAsync(id, includeLive: false);
             return Ok(ApiResponse<BatchDto>.Ok(fresh!, req.Approve ? "Batch released" : "Batch rejected"));
         }
         catch (ArgumentException ex) { return Ok(ApiResponse<BatchDto>.Fail(ex.Message)); }
@@ -247,9 +247,9 @@ public class ProductionController : ControllerBase
         try
         {
             var (_, recordHash) = await _prod.GetBatchRecordAsync(id);
-            var (granted, _, err) = await esign.SignAsync(HttpContext, "Batch", id.ToString(), meaning, recordHash, isSignerCheck: true);
+            var (granted, _, err) = await esign.SignAsync(HttpContext, "Batch", id.ToString(), meaning, recordHash, always: true);
             if (!granted) return Ok(ApiResponse<BatchDto>.Fail(err));
-            var fresh = await _prod.GetBatchAsync(id, includeTraceability: false);
+            var fresh = await _prod.GetBatchAsync(id, includeLive: false);
             return Ok(ApiResponse<BatchDto>.Ok(fresh!, "Signed"));
         }
         catch (ArgumentException ex) { return Ok(ApiResponse<BatchDto>.Fail(ex.Message)); }
@@ -268,7 +268,7 @@ public class ProductionController : ControllerBase
     [HttpGet("batches/{id:long}/report")]
     public async Task<IActionResult> BatchReport(long id, [FromServices] IReportSettingsService branding, [FromServices] IAlarmService alarms)
     {
-        var b = await _prod.GetBatchAsync(id, includeTraceability: true);
+        var b = await _prod.GetBatchAsync(id, includeLive: true);
         if (b == null) return NotFound();
         var history = await alarms.GetHistoryAsync(new() { StartDate = b.StartUtc, EndDate = b.EndUtc ?? DateTime.UtcNow, Page = 1, PageSize = 200 });
         var bytes = ModbusDatalogger.Server.Helpers.ProductionReportGenerator.BatchReport(b, history.Items, await branding.GetAsync(), UserName);
