@@ -3,7 +3,6 @@ using ModbusDatalogger.Server.Models.Entities;
 using ModbusDatalogger.Server.Runtime;
 using Opc.Ua;
 using Opc.Ua.Server;
-using StatusCodes = Opc.Ua.StatusCodes;
 
 namespace ModbusDatalogger.Server.Services.OpcUaServer;
 
@@ -140,12 +139,12 @@ sealed class TagNodeManager : CustomNodeManager2
 
     /// <summary>Write-back from an OPC UA client: it needs an Operator or Admin
     /// account and goes through the tag write service.</summary>
-    private Opc.Ua.ServiceResult OnWrite(ISystemContext context, NodeState node, NumericRange indexRange,
+    private ServiceResult OnWrite(ISystemContext context, NodeState node, NumericRange indexRange,
         QualifiedName dataEncoding, ref object? value, ref StatusCode statusCode, ref DateTime timestamp)
     {
         var identity = (context as Opc.Ua.Server.ServerSystemContext)?.UserIdentity as RoleUserIdentity;
         if (identity is null || identity.Role is not ("Admin" or "Operator"))
-            return new Opc.Ua.ServiceResult(StatusCodes.BadUserAccessDenied, "Writing needs an Operator or Admin account.");
+            return new ServiceResult(StatusCodes.BadUserAccessDenied, "Writing needs an Operator or Admin account.");
 
         double number;
         try { number = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture); }
@@ -159,8 +158,8 @@ sealed class TagNodeManager : CustomNodeManager2
         if (!result.Success)
         {
             _logger.LogInformation("OPC UA write to {Tag} by {User} refused: {Message}", tagName, identity.Name, result.Message);
-            return new Opc.Ua.ServiceResult(StatusCodes.BadOutOfRange, result.Message);
+            return new ServiceResult(StatusCodes.BadOutOfRange, result.Message);
         }
-        return Opc.Ua.ServiceResult.Good;
+        return ServiceResult.Good;
     }
 }
