@@ -1,4 +1,5 @@
 using System.Net;
+using Xunit;
 using System.Text;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
@@ -101,10 +102,7 @@ public class ClientTests
         server.Json("/api/projects/active", """{"success":true,"data":{"id":null,"name":null}}""");
         server.Json("/api/health", """{"success":true,"data":{"devicesTotal":2,"devicesOnline":1}}""");
         server.Json("/api/alarms/summary", """{"success":true,"data":{"active":2,"unacked":1}}""");
-        server.Json("/api/alarms/active", """{"success":true,"data":[
-            {"ruleId":1,"priority":"Low","state":"Unacked","raisedAt":"2026-01-01T10:00:00Z"},
-            {"ruleId":2,"priority":"Critical","state":"Acked","raisedAt":"2026-01-01T10:05:00Z"},
-            {"ruleId":3,"priority":"High","state":"Unacked","raisedAt":"2026-01-01T09:00:00Z"}]}""");
+        server.Json("/api/alarms/active", """{"success":true,"data":[{"ruleId":1,"priority":"Low","state":"Unacked","raisedAt":"2026-01-01T10:00:00Z"}, {"ruleId":2,"priority":"Critical","state":"Acked","raisedAt":"2026-01-01T10:05:00Z"}, {"ruleId":3,"priority":"High","state":"Unacked","raisedAt":"2026-01-01T09:00:00Z"}]}""");
         server.Json("/api/devices/usage", """{"success":true,"data":{"enabledDevices":2,"maxDevices":32}}""");
         var changed = 0;
         shell.Changed += () => changed++;
