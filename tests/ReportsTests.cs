@@ -14,6 +14,7 @@ using ModbusDatalogger.Server.Historian;
 using ModbusDatalogger.Server.Models.DTOs;
 using ModbusDatalogger.Server.Models.Entities;
 using ModbusDatalogger.Server.Services;
+using Xunit;
 using Pig = UglyToad.PdfPig.PdfDocument;
 
 namespace ModbusDatalogger.Tests;
