@@ -47,8 +47,8 @@ public static class BootstrapPassword
     public static void Write(string dataDir, string password, ILogger log)
     {
         var file = Path.Combine(dataDir, InitialFile);
-        File.WriteAllText(file, $"User: admin{Environment.NewLine}Password: {password}{Environment.NewLine}" +
-            $"Change it at the first sign-in; this file is deleted then.{Environment.NewLine}");
+        File.WriteAllText(file, "Initial password of the administrator account 'admin'. Change it at the first sign-in; this file is deleted then." +
+            Environment.NewLine + password + Environment.NewLine);
         log.LogWarning("Initial administrator account 'admin' created; its password is in {File}", file);
     }
 
