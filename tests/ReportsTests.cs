@@ -112,7 +112,7 @@ public class ReportsTests(ReportsFixture f) : IClassFixture<ReportsFixture>
     }
 
     /// <summary>A minimal SMTP listener on 127.0.0.1: accepts one message and returns what it was sent.</summary>
-    static async Task<string> ReceiveMailAsync(TcpListener listener)
+    internal static async Task<string> ReceiveMailAsync(TcpListener listener)
     {
         using var client = await listener.AcceptTcpClientAsync();
         var stream = client.GetStream();
