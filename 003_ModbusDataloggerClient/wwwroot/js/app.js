@@ -180,3 +180,30 @@ window.ChartInterop = (() => {
     },
   };
 })();
+
+// Browser push: the service worker shows the alarm notifications the server sends.
+window.torroriaPush = {
+  supported: () => 'serviceWorker' in navigator && 'PushManager' in window && 'Notification' in window,
+  async current() {
+    if (!torroriaPush.supported()) return null;
+    const reg = await navigator.serviceWorker.getRegistration('/push-sw.js');
+    return (await reg?.pushManager.getSubscription())?.endpoint ?? null;
+  },
+  async subscribe(publicKey) {
+    if (!torroriaPush.supported() || await Notification.requestPermission() !== 'granted') return null;
+    const reg = await navigator.serviceWorker.register('/push-sw.js');
+    await navigator.serviceWorker.ready;
+    const raw = atob(publicKey.replace(/-/g, '+').replace(/_/g, '/') + '='.repeat((4 - publicKey.length % 4) % 4));
+    const key = Uint8Array.from(raw, c => c.charCodeAt(0));
+    const sub = (await reg.pushManager.getSubscription()) || await reg.pushManager.subscribe({ userVisibleOnly: true, applicationServerKey: key });
+    const b64 = buf => btoa(String.fromCharCode(...new Uint8Array(buf))).replace(/\+/g, '-').replace(/\//g, '_').replace(/=+$/, '');
+    return { endpoint: sub.endpoint, p256dh: b64(sub.getKey('p256dh')), auth: b64(sub.getKey('auth')) };
+  },
+  async unsubscribe() {
+    const reg = torroriaPush.supported() ? await navigator.serviceWorker.getRegistration('/push-sw.js') : null;
+    const sub = await reg?.pushManager.getSubscription();
+    if (!sub) return null;
+    await sub.unsubscribe();
+    return sub.endpoint;
+  },
+};

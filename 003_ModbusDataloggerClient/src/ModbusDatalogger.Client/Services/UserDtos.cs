@@ -45,4 +45,5 @@ public class PushSubscription
     public string Endpoint { get; set; } = "";
     public string P256dh { get; set; } = "";
     public string Auth { get; set; } = "";
+    public string MinPriority { get; set; } = "High";
 }
