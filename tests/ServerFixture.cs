@@ -50,7 +50,7 @@ public sealed class ServerFixture : IAsyncLifetime
             if (_process!.HasExited) throw new InvalidOperationException("The server exited:\n" + Log);
             try
             {
-                if ((await http.GetAsync("/api/health")).StatusCode is HttpStatusCode.OK) return;
+                if ((await http.GetAsync("/healthz")).StatusCode is HttpStatusCode.OK) return;
             }
             catch (HttpRequestException) { }
             await Task.Delay(250);

@@ -68,10 +68,11 @@ public class WebTests(WebFixture web)
     public async Task Starts_on_an_empty_folder_in_its_trial()
     {
         using var anon = web.Server.NewClient();
-        var health = await anon.GetAsync("/api/health");
-        Assert.Equal(HttpStatusCode.OK, health.StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await anon.GetAsync("/api/auth/me")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await anon.GetAsync("/healthz")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anon.GetAsync("/api/health")).StatusCode);
         var admin = await web.AdminAsync();
+        var health = await ServerFixture.ReadAsync(await admin.GetAsync("/api/health"));
+        Assert.True(health.GetProperty("data").GetProperty("databaseOk").GetBoolean());
         var status = await ServerFixture.ReadAsync(await admin.GetAsync("/api/license/status"));
         Assert.Equal("Trial", status.GetProperty("data").GetProperty("mode").GetString());
         Assert.True(File.Exists(Path.Combine(web.Server.DataDir, "datalogger.db")));
