@@ -25,7 +25,7 @@ public partial class Scada3dBuilder : ComponentBase, IAsyncDisposable
     string? Alert;
     bool AlertOk, Saving, _dirty, _xray, _showHistory, _confirmDelete, _arrayOpen, _keepMenu;
     double _arrDz;
-    string _menu = "pick";
+    string? _menu;
     const int NodeListMax = 300;
     List<ModelNode>? _nodes;
     string? _nodesFor;
