@@ -86,8 +86,14 @@ public partial class AccountSecurity : IAsyncDisposable
         _codes = r.Data?.RecoveryCodes;
         _setup = null; _code = "";
         await LoadMfa();
-        AuthProvider.NotifyAuthStateChanged();   // the enrolment banner goes with the new state
     });
+
+    /// <summary>Re-reads the user (the enrolment banner goes) only once the codes are put away: the refresh re-mounts the page.</summary>
+    private void CodesStored()
+    {
+        _codes = null;
+        AuthProvider.NotifyAuthStateChanged();
+    }
 
     private Task NewCodes() => Run(async () =>
     {
