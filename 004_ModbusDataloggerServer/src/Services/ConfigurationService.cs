@@ -219,7 +219,7 @@ public class ConfigurationService : IConfigurationService
 
         if (reg.ScaleFactor != before.ScaleFactor || reg.Offset != before.Offset)
         {
-            t.ScalingType = reg.ScaleFactor != 1d || reg.Offset != 0d ? ScalingType.Linear : ScalingType.None;
+            t.ScalingType = reg.ScaleFactor != 1d || reg.Offset != 0d ? ScalingType.ScaleOffset : ScalingType.None;
             t.Gain = reg.ScaleFactor;
             t.Offset = reg.Offset;
             changed = true;

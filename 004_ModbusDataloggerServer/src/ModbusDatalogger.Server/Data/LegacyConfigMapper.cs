@@ -126,7 +126,7 @@ public static class LegacyConfigMapper
         t.ByteOrder = order;
         t.Unit = Trunc(r.Unit ?? "", 20);
         var scaled = r.ScaleFactor != 1 || r.Offset != 0;
-        t.ScalingType = scaled ? ScalingType.Linear : ScalingType.None;
+        t.ScalingType = scaled ? ScalingType.ScaleOffset : ScalingType.None;
         t.Gain = r.ScaleFactor;
         t.Offset = r.Offset;
         t.SortOrder = r.DisplayOrder;
@@ -234,8 +234,8 @@ public static class LegacyConfigMapper
             NodeId = t.NodeId,
             TagName = t.Name,
             Unit = t.Unit,
-            ScaleFactor = t.ScalingType == ScalingType.Linear ? t.Gain : 1.0,
-            Offset = t.ScalingType == ScalingType.Linear ? t.Offset : 0.0,
+            ScaleFactor = t.ScalingType == ScalingType.ScaleOffset ? t.Gain : 1.0,
+            Offset = t.ScalingType == ScalingType.ScaleOffset ? t.Offset : 0.0,
             DisplayOrder = t.SortOrder,
             Color = t.TileColor,
             FontSize = t.TileFontSize,
