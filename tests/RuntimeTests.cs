@@ -1,4 +1,5 @@
 using System.Net;
+using Xunit;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
