@@ -175,20 +175,31 @@ public class RuntimeServerTests(WebFixture web)
         await UntilAsync(() => LiveAsync(c), l => l["RtTempA"].Q == 0 && l["_Comms.RT Sim A"].V == 0);
     }
 
+    static async Task<string?> AlarmStateAsync(HttpClient c, string rule) =>
+        (await ServerFixture.ReadAsync(await c.GetAsync("/api/alarms/active"))).GetProperty("data").EnumerateArray()
+            .Where(a => a.GetProperty("name").GetString() == rule).Select(a => a.GetProperty("state").GetString()).FirstOrDefault();
+
     [Fact]
-    public async Task A_tag_write_goes_out_over_modbus_tcp_and_reads_back()
+    public async Task A_tag_write_goes_out_over_modbus_tcp_reads_back_and_the_polled_value_drives_an_alarm()
     {
         var c = await web.AdminAsync();
         var port = await SimulatorAsync(c);
         await AddDeviceAsync(c, "RT Sim B", port,
             new { registerAddress = 20, dataType = "Int16", tagName = "RtSetB", writable = true });
         await UntilAsync(() => LiveAsync(c), l => l.TryGetValue("RtSetB", out var t) && t.Q == 192);
+        var rule = await ServerFixture.ReadAsync(await c.PutAsJsonAsync("/api/alarms/rules",
+            new { name = "RtSetB high", tag = "RtSetB", conditionType = "High", limit = 40, priority = "High", enabled = true }));
+        Assert.True(rule.GetProperty("success").GetBoolean(), rule.ToString());
 
         var w = await ServerFixture.ReadAsync(await c.PostAsJsonAsync("/api/hmi/write", new { tag = "RtSetB", value = 42 }));
         Assert.True(w.GetProperty("success").GetBoolean(), w.ToString());
         Assert.True(w.GetProperty("data").GetProperty("verified").GetBoolean());
         Assert.Equal(42, w.GetProperty("data").GetProperty("readBack").GetDouble());
         await UntilAsync(() => LiveAsync(c), l => l["RtSetB"].V == 42);           // and the poller reads it back
+
+        Assert.Equal("Unacked", await UntilAsync(() => AlarmStateAsync(c, "RtSetB high"), s => s != null));
+        await c.PostAsJsonAsync("/api/hmi/write", new { tag = "RtSetB", value = 10 });
+        await UntilAsync(() => AlarmStateAsync(c, "RtSetB high"), s => s == "RtnUnacked");   // cleared, not yet acknowledged
     }
 
     [Fact]
