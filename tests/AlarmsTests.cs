@@ -145,6 +145,37 @@ public class AlarmsTests(PlantFixture f)
         smtp.Stop();
     }
 
+    [Fact]
+    public async Task The_whatsapp_bridge_is_reported_not_running_until_it_answers_and_is_unlinked_through_it()
+    {
+        var (bridge, _) = Hook();
+        var url = bridge.Prefixes.Single().TrimEnd('/');
+        var notify = f.Get<INotificationService>();
+        await notify.SaveSettingsAsync(new NotificationSettings { WhatsAppBridgeUrl = $"http://127.0.0.1:{ServerFixture.FreePort()}" }, "u1", "alice", "127.0.0.1");
+        Assert.Equal("not running", (await notify.GetWhatsAppStatusAsync())!.Status);
+
+        await notify.SaveSettingsAsync(new NotificationSettings { WhatsAppBridgeUrl = url }, "u1", "alice", "127.0.0.1");
+        var answered = Task.Run(async () =>
+        {
+            var paths = new List<string>();
+            for (var i = 0; i < 3; i++)
+            {
+                var ctx = await bridge.GetContextAsync();
+                paths.Add(ctx.Request.HttpMethod + " " + ctx.Request.Url!.AbsolutePath);
+                await ctx.Response.OutputStream.WriteAsync("{\"status\":\"open\",\"connected\":true,\"user\":\"15550000001\",\"name\":\"Plant\"}"u8.ToArray());
+                ctx.Response.Close();
+            }
+            return paths;
+        });
+        var (ok, qr, message) = await notify.GetWhatsAppQrAsync();
+        Assert.True(ok);
+        Assert.Null(qr);
+        Assert.Equal("Connected to WhatsApp as +15550000001 (Plant)", message);
+        Assert.True(await notify.LogoutWhatsAppAsync());
+        Assert.Equal(["GET /status", "GET /status", "POST /logout"], await answered.WaitAsync(TimeSpan.FromSeconds(30)));
+        bridge.Stop();
+    }
+
     static string TwilioSignature(string url, IEnumerable<(string Key, string Value)> form, string token)
     {
         var data = url + string.Concat(form.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + p.Value));
