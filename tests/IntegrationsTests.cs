@@ -12,6 +12,7 @@ using ModbusDatalogger.Server.Services.OpcUaServer;
 using MQTTnet.Server;
 using Opc.Ua;
 using Opc.Ua.Server;
+using Xunit;
 
 namespace ModbusDatalogger.Tests;
 

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using Xunit;
 using System.Text.Json;
 using ModbusDatalogger.Server.Models.DTOs;
 using ModbusDatalogger.Server.Scripting;
