@@ -40,4 +40,9 @@ public sealed class ApiKeyAuthHandler(
         ], Scheme.Name);
         return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme.Name));
     }
+
+    /// <summary>Answers 401 only to a request that sent a key; otherwise the cookie scheme's
+    /// challenge (401 for the API, the login page for the browser) stands.</summary>
+    protected override Task HandleChallengeAsync(AuthenticationProperties properties)
+        => Request.Headers.ContainsKey(HeaderName) ? base.HandleChallengeAsync(properties) : Task.CompletedTask;
 }
