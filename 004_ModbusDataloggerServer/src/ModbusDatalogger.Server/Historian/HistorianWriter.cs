@@ -83,11 +83,15 @@ public sealed class HistorianWriter : BackgroundService, IHistorianWriter
                 Flush();
         }
         catch (OperationCanceledException) { }
-        finally
-        {
-            Flush();   // what the pollers handed over before they stopped
-            _conn?.Dispose();
-        }
+    }
+
+    /// <summary>Writes what the pollers handed over before they stopped (also when stopped before the loop ran).</summary>
+    public override async Task StopAsync(CancellationToken cancellationToken)
+    {
+        await base.StopAsync(cancellationToken);
+        Flush();
+        _conn?.Dispose();
+        _conn = null;
     }
 
     private void Flush()
