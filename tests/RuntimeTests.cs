@@ -1,6 +1,8 @@
+using System.IO.Compression;
 using System.Net;
 using Xunit;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -50,6 +52,19 @@ public class RuntimeTests
         Assert.Equal(new double[] { 2, 4, 6 }, buckets.Select(b => b.Max));
         var two = await store.ReadBucketsAsync([7], t0, t0 + 4 * Min - 1, 2 * Min);
         Assert.Equal(new[] { (1d, 4d, 4L), (5d, 6d, 2L) }, two.Select(b => (b.Min, b.Max, b.Count)));
+    }
+
+    [Fact]
+    public async Task Archive_writer_writes_gzip_csv_with_a_matching_sha256_manifest()
+    {
+        var dir = Directory.CreateTempSubdirectory("sentriq-arch").FullName;
+        var (path, rows, sha) = await HistorianArchiveWriter.WriteAsync(dir, "a.csv.gz", "Name,Value",
+            async write => { await write(HistorianArchiveWriter.Csv("Tank, \"A\"") + ",1"); await write("B,2"); });
+        Assert.Equal(2, rows);
+        using (var gz = new GZipStream(File.OpenRead(path), CompressionMode.Decompress))
+            Assert.Equal(["Name,Value", "\"Tank, \"\"A\"\"\",1", "B,2"], new StreamReader(gz).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries));
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path))), sha);
+        Assert.Equal($"{sha}  a.csv.gz\n", File.ReadAllText(path + ".sha256"));
     }
 
     [Fact]
