@@ -99,7 +99,7 @@ public class DataTests
         Assert.Equal(("Boiler", 5000), (device.Name, device.DefaultScanRateMs));
         var tags = await db.Tags.OrderBy(t => t.Id).ToListAsync();
         Assert.Equal(["Temp", "Boiler.Temp"], tags.Select(t => t.Name));
-        Assert.Equal(ScalingType.Linear, tags[0].ScalingType);
+        Assert.Equal((ScalingType.ScaleOffset, 0.1), (tags[0].ScalingType, tags[0].Gain));
         Assert.Equal((TagDataType.Float32, ByteOrder.BADC), (tags[1].DataType, tags[1].ByteOrder));
         Assert.True(await SchemaMigrator.TableExistsAsync(db, "_v15_DeviceConfigs"));
         Assert.False(await SchemaMigrator.TableExistsAsync(db, "RegisterDefinitions"));

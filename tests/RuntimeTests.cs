@@ -4,6 +4,7 @@ using Xunit;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
+using FluentModbus;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging.Abstractions;
 using ModbusDatalogger.Contracts;
@@ -169,25 +170,35 @@ public class RuntimeServerTests(WebFixture web)
     }
 
     [Fact]
-    public async Task Polls_a_simulator_device_into_live_values_and_the_historian_and_marks_it_bad_when_it_goes()
+    public async Task Polls_a_simulator_device_into_live_values_and_the_historian_and_drops_a_device_that_is_disabled()
     {
         var c = await web.AdminAsync();
         var port = await SimulatorAsync(c);
+        using (var m = new ModbusTcpClient())                                     // a raw value no simulator signal drives
+        {
+            m.Connect(new IPEndPoint(IPAddress.Loopback, port), ModbusEndianness.BigEndian);
+            m.WriteSingleRegister(1, 900, 275);
+        }
         await AddDeviceAsync(c, "RT Sim A", port,
-            new { registerAddress = 0, dataType = "Int16", tagName = "RtTempA", unit = "C", scaleFactor = 0.1 });
+            new { registerAddress = 900, dataType = "Int16", tagName = "RtTempA", unit = "C", scaleFactor = 0.1 });
 
         var live = await UntilAsync(() => LiveAsync(c), l => l.TryGetValue("RtTempA", out var t) && t.Q == 192
             && l.TryGetValue("_Comms.RT Sim A", out var comms) && comms.V == 1);
-        Assert.InRange(live["RtTempA"].V, 20, 30);                               // the simulator's 200..300 raw, x0.1
+        Assert.Equal(27.5, live["RtTempA"].V, 9);
 
         var series = await UntilAsync(async () => (await ServerFixture.ReadAsync(
                 await c.GetAsync("/api/history/trend?tags=RtTempA&minutes=5"))).GetProperty("data")[0],
             s => s.GetProperty("points").GetArrayLength() > 0);
         Assert.Equal("C", series.GetProperty("unit").GetString());
-        Assert.InRange(series.GetProperty("points")[0].GetProperty("avg").GetDouble(), 20, 30);
+        Assert.Equal(27.5, series.GetProperty("points")[0].GetProperty("avg").GetDouble(), 9);
 
-        await c.PostAsync("/api/simulator/stop", null);
-        await UntilAsync(() => LiveAsync(c), l => l["RtTempA"].Q == 0 && l["_Comms.RT Sim A"].V == 0);
+        // Nothing listens on this port: the comms tag says 0; disabled, the device leaves the layout.
+        await AddDeviceAsync(c, "RT Dead", ServerFixture.FreePort(), new { registerAddress = 0, dataType = "Int16", tagName = "RtDead" });
+        await UntilAsync(() => LiveAsync(c), l => l.TryGetValue("_Comms.RT Dead", out var d) && d.V == 0);
+        var id = (await ServerFixture.ReadAsync(await c.GetAsync("/api/devices"))).GetProperty("data").GetProperty("devices")
+            .EnumerateArray().Single(d => d.GetProperty("name").GetString() == "RT Dead").GetProperty("id").GetInt32();
+        Assert.True((await c.PostAsync($"/api/devices/{id}/disable", null)).IsSuccessStatusCode);
+        await UntilAsync(() => LiveAsync(c), l => !l.ContainsKey("_Comms.RT Dead"));
     }
 
     static async Task<string?> AlarmStateAsync(HttpClient c, string rule) =>
@@ -200,7 +211,7 @@ public class RuntimeServerTests(WebFixture web)
         var c = await web.AdminAsync();
         var port = await SimulatorAsync(c);
         await AddDeviceAsync(c, "RT Sim B", port,
-            new { registerAddress = 20, dataType = "Int16", tagName = "RtSetB", writable = true });
+            new { registerAddress = 901, dataType = "Int16", tagName = "RtSetB", writable = true });
         await UntilAsync(() => LiveAsync(c), l => l.TryGetValue("RtSetB", out var t) && t.Q == 192);
         var rule = await ServerFixture.ReadAsync(await c.PutAsJsonAsync("/api/alarms/rules",
             new { name = "RtSetB high", tag = "RtSetB", conditionType = "High", limit = 40, priority = "High", enabled = true }));
