@@ -44,11 +44,16 @@ public class NotificationDispatchWorker : BackgroundService
                 try
                 {
                     // Browser push: each subscribed device filters on its own minimum priority.
-                    using (var pushScope = _services.CreateScope())
+                    try
                     {
+                        using var pushScope = _services.CreateScope();
                         var push = pushScope.ServiceProvider.GetRequiredService<IWebPushService>();
                         if (await push.HasSubscriptionsAsync())
                             await push.SendAsync($"{t.Rule.Priority} alarm {t.Type}: {t.Rule.Name}", t.Message, t.Rule.Priority, "/alarms", t.Rule.Tag);
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        _logger.LogWarning(ex, "Web push failed for rule {Rule}", t.Rule.Name);
                     }
 
                     if (!await _features.IsEnabledAsync(Feature.Notifications))
