@@ -138,9 +138,11 @@ public class AlarmsTests(PlantFixture f)
         Assert.False(await alarms.AckAsync(rule.Id, "u1", "alice", "again", "127.0.0.1"));
 
         await f.SetAsync("Al.Level", 10);
-        await PlantFixture.UntilAsync(() => Task.FromResult(state.GetActive().All(a => a.RuleId != rule.Id)));
+        // The state clears at once; its journal entry is written just after.
+        await PlantFixture.UntilAsync(async () => (await alarms.GetHistoryAsync(new AlarmFilterDto { Tag = "Al.Level", Page = 1, PageSize = 10 })).TotalCount == 3);
         var history = await alarms.GetHistoryAsync(new AlarmFilterDto { Tag = "Al.Level", Page = 1, PageSize = 10 });
         Assert.Equal("Cleared,Acknowledged,Raised", string.Join(",", history.Items.Select(e => e.Transition)));
+        Assert.DoesNotContain(state.GetActive(), a => a.RuleId == rule.Id);
         hook.Stop();
         smtp.Stop();
     }
