@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 namespace ModbusDatalogger.Server.Historian;
 
 /// <summary>
-/// The historian's single writer. Pollers enqueue samples without waiting; every half second the
+/// The historian's single writer. Pollers enqueue samples without waiting; as they arrive the
 /// queue is written in one transaction to TagHistory (TagStats upserted alongside) and the
 /// one-minute roll-up is advanced. A batch that cannot be written stays in a retry backlog and
 /// goes out with the next one. Samples recovered before the start are held until the first pass.
@@ -14,6 +14,7 @@ public sealed class HistorianWriter : BackgroundService, IHistorianWriter
     private const int QueueCapacity = 200_000;
     private const int RetryCapacity = 1_000_000;
     private static readonly TimeSpan FlushEvery = TimeSpan.FromMilliseconds(500);
+    private static readonly TimeSpan GatherFor = TimeSpan.FromMilliseconds(20);
 
     private readonly HistorianOptions _options;
     private readonly ILogger<HistorianWriter> _logger;
@@ -76,11 +77,16 @@ public sealed class HistorianWriter : BackgroundService, IHistorianWriter
             _logger.LogWarning(ex, "Historian totals could not be read from {Path}", _options.Path);
         }
 
-        using var timer = new PeriodicTimer(FlushEvery);
         try
         {
-            while (await timer.WaitForNextTickAsync(stoppingToken))
+            // Write as soon as samples arrive (a poll's burst is gathered for a moment), and at
+            // least every half second for the backlog and the roll-up: queued samples are "buffered".
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                await Task.WhenAny(_queue.Reader.WaitToReadAsync(stoppingToken).AsTask(), Task.Delay(FlushEvery, stoppingToken));
+                await Task.Delay(GatherFor, stoppingToken);
                 Flush();
+            }
         }
         catch (OperationCanceledException) { }
     }
