@@ -16,7 +16,7 @@ using Xunit;
 
 namespace ModbusDatalogger.Tests;
 
-[Collection("web")]
+[Collection("wtp")]
 public class IntegrationsTests(WebFixture web)
 {
     [Fact]

@@ -6,7 +6,12 @@ using ModbusDatalogger.Server.Scripting;
 
 namespace ModbusDatalogger.Tests;
 
-/// <summary>The water-treatment demo on the built-in simulator (started on a free port), loaded once per server.</summary>
+/// <summary>A server of its own for the scripting and integration tests: the water-treatment demo takes over the
+/// simulator and disables the other devices that read it.</summary>
+[CollectionDefinition("wtp")]
+public class WtpCollection : ICollectionFixture<WebFixture>;
+
+/// <summary>The water-treatment demo on the built-in simulator (started on a free port), loaded once.</summary>
 public static class WtpDemo
 {
     private static readonly SemaphoreSlim Once = new(1, 1);
@@ -46,7 +51,7 @@ public static class WtpDemo
     }
 }
 
-[Collection("web")]
+[Collection("wtp")]
 public class ScriptingTests(WebFixture web)
 {
     private static async Task<JsonElement> TestRunAsync(HttpClient c, string code, string mode = "ui") =>
