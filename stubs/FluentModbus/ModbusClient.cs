@@ -159,11 +159,10 @@ public abstract class ModbusClient
     }
 }
 
-/// <summary>Modbus TCP master: MBAP header (transaction id, protocol 0, length, unit) before each PDU.</summary>
-public class ModbusTcpClient : ModbusClient, IDisposable
+/// <summary>A master on a TCP socket: connection, timeouts and the stream its frames go over.</summary>
+public abstract class ModbusSocketClient : ModbusClient, IDisposable
 {
     private TcpClient? _tcp;
-    private ushort _transaction;
 
     public int ConnectTimeout { get; set; } = 1000;
     public int ReadTimeout { get; set; } = 1000;
@@ -186,9 +185,18 @@ public class ModbusTcpClient : ModbusClient, IDisposable
 
     public void Dispose() => Disconnect();
 
+    private protected Stream Stream(string name)
+        => (_tcp ?? throw new InvalidOperationException($"The {name} client is not connected.")).GetStream();
+}
+
+/// <summary>Modbus TCP master: MBAP header (transaction id, protocol 0, length, unit) before each PDU.</summary>
+public class ModbusTcpClient : ModbusSocketClient
+{
+    private ushort _transaction;
+
     private protected override byte[] Transceive(byte unit, byte[] pdu)
     {
-        var stream = (_tcp ?? throw new InvalidOperationException("The Modbus TCP client is not connected.")).GetStream();
+        var stream = Stream("Modbus TCP");
         var id = ++_transaction;
         var frame = new byte[7 + pdu.Length];
         BinaryPrimitives.WriteUInt16BigEndian(frame, id);
@@ -214,33 +222,10 @@ public class ModbusTcpClient : ModbusClient, IDisposable
 }
 
 /// <summary>Modbus RTU frames carried over a TCP socket (serial gateway).</summary>
-public class ModbusRtuOverTcpClient : ModbusClient, IDisposable
+public class ModbusRtuOverTcpClient : ModbusSocketClient
 {
-    private TcpClient? _tcp;
-
-    public int ConnectTimeout { get; set; } = 1000;
-    public int ReadTimeout { get; set; } = 1000;
-    public int WriteTimeout { get; set; } = 1000;
-    public bool IsConnected => _tcp?.Connected == true;
-
-    public void Connect(IPEndPoint remoteEndpoint, ModbusEndianness endianness)
-    {
-        Disconnect();
-        Endianness = endianness;
-        _tcp = ConnectTcp(remoteEndpoint, ConnectTimeout);
-        SetTimeouts(_tcp.Client, ReadTimeout, WriteTimeout);
-    }
-
-    public void Disconnect()
-    {
-        _tcp?.Dispose();
-        _tcp = null;
-    }
-
-    public void Dispose() => Disconnect();
-
     private protected override byte[] Transceive(byte unit, byte[] pdu)
-        => RtuTransceive((_tcp ?? throw new InvalidOperationException("The Modbus RTU-over-TCP client is not connected.")).GetStream(), unit, pdu);
+        => RtuTransceive(Stream("Modbus RTU-over-TCP"), unit, pdu);
 }
 
 /// <summary>Modbus RTU master on a serial port.</summary>
